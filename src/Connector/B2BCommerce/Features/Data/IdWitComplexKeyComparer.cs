@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+
+namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
+{
+    internal class IdWitComplexKeyComparer : IEqualityComparer<(Guid, Guid)>
+    {
+        /// <summary>
+        /// Item order matters: (a, b) and (b, a) differ unless a equals b.
+        /// </summary>
+        public bool Equals((Guid, Guid) x, (Guid, Guid) y)
+        {
+            return x.Item1 == y.Item1 && x.Item2 == y.Item2;
+        }
+
+        /// <summary>
+        /// XOR gives swapped pairs the same hash.
+        /// </summary>
+        public int GetHashCode((Guid, Guid) obj)
+        {
+            return obj.Item1.GetHashCode() ^ obj.Item2.GetHashCode();
+        }
+
+        public static readonly IdWitComplexKeyComparer Default = new IdWitComplexKeyComparer();
+    }
+}

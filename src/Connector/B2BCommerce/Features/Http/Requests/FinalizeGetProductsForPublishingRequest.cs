@@ -1,0 +1,21 @@
+namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests;
+
+/// <summary>
+/// Call that ends a get-products-for-publishing run.
+/// </summary>
+internal class FinalizeGetProductsForPublishingRequest : BaseRequest
+{
+    public FinalizeGetProductsForPublishingRequest()
+    {
+    }
+
+
+    public FinalizeGetProductsForPublishingRequest(IEndpointRequest e) : base(e)
+    {
+    }
+
+    public override string GetEndpoint()
+    {
+        return $"odata/products/FinalizeGetProductsForPublishing";
+    }
+}

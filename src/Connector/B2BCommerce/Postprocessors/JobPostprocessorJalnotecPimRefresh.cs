@@ -1,0 +1,27 @@
+using Jalnotec.Core.Interfaces.Data;
+using Jalnotec.Core.Interfaces.Dependency;
+using Jalnotec.Core.SystemSetting.Groups.Integration;
+using Jalnotec.Integration.Attributes;
+using Jalnotec.Integration.Enums;
+using Jalnotec.Pim.Connector.B2BCommerce.Features.Data;
+using Jalnotec.Pim.Connector.B2BCommerce.Features.Http;
+using Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim;
+using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
+
+namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors;
+
+/// <summary>
+/// Registered as "JalnotecPimRefresh"; all behaviour comes from the data sync base, and the
+/// dependency name is what tells it apart from the publish job.
+/// </summary>
+[DependencyName(DependencyName)]
+[IntegrationConnector(IntegrationConnectorType = IntegrationConnectorType.PostProcessor)]
+internal class JobPostprocessorJalnotecPimRefresh : JobPostprocessorJalnotecPimDataSyncBase
+{
+    internal const string DependencyName = "JalnotecPimRefresh";
+
+    public JobPostprocessorJalnotecPimRefresh(IUnitOfWorkFactory unitOfWorkFactory, IJalnotecPimApiService jalnotecPimApiService, IJalnotecPimRefreshService jalnotecPimRefreshService, IRefreshParameterProvider jalnotecPimRefreshParameterProvider, IntegrationConnectorSettings integrationConnectorSettings, IDataAccess dataPimProductNumberLookup, HttpConnectionHandler httpConnectionHandler, IJalnotecPimRefreshEntityManager entityManager, IProtobufSyncHandler protobufSyncHandler, DatabaseInitRunner databaseInitRunner)
+        : base(unitOfWorkFactory, jalnotecPimApiService, jalnotecPimRefreshService, jalnotecPimRefreshParameterProvider, integrationConnectorSettings, dataPimProductNumberLookup, httpConnectionHandler, entityManager, protobufSyncHandler, databaseInitRunner)
+    {
+    }
+}
