@@ -16,7 +16,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Extensions
 		/// Returns defaultValue when the row is null, the column is missing, the value is empty or
 		/// a Guid, date, bool or int parse fails.
 		/// </summary>
-		internal static T ParseColumnValue<T>(this DataRow? dataRow, string columnName, T defaultValue)
+		internal static T ParseColumnValue<T>(this DataRow? dataRow, string columnName, T defaultValue = default!)
 		{
 			if (dataRow?.Table.Columns.Contains(columnName) != true)
 			{

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using Jalnotec.Core.Interfaces.Dependency;
-using Jalnotec.Pim.Connector.B2BCommerce.Services.JalnotecPimRefreshService;
+using Jalnotec.Pim.Connector.B2BCommerce.Services;
 
 namespace Jalnotec.Pim.Connector.B2BCommerce.Interfaces
 {

@@ -27,6 +27,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
     using Microsoft.Data.SqlClient;
     using Microsoft.EntityFrameworkCore;
     using Newtonsoft.Json;
+    using RefreshJobParameters = global::Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim.RefreshJobParameters;
 
     /// <summary>Base class for jalnotec pim connector postprocessors that syncs data.</summary>
     internal abstract class JobPostprocessorJalnotecPimDataSyncBase : JobPostprocessorJalnotecPimBase

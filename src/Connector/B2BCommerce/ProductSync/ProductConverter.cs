@@ -4,7 +4,7 @@ using System.Data;
 using System.Linq;
 using Jalnotec.Admin;
 using Jalnotec.Common.Providers;
-using Jalnotec.Core.Interfaces.Plugins.DeviceTypeProvider;
+using static Jalnotec.Core.Interfaces.Plugins.DeviceTypeProvider;
 using Jalnotec.Data.Entities;
 using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
 

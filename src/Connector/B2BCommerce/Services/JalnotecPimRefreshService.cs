@@ -297,7 +297,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			{
 				foreach (var category in this.GetCategories(categoryDataTable))
 				{
-					this.ProcessCategoryDataTable(category, categoryDataTable);
+					ProcessCategoryDataTable(category, categoryDataTable);
 					this.ProcessCategoryAttributeDataTable(category, dataSet.GetDataTable("CategoryAttribute"));
 					processedCategories.Add(category);
 				}
@@ -327,7 +327,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 				ProcessProductImageDataTable(product, dataSet.GetDataTable("ProductImage"));
 				ProcessProductDocumentDataTable(product, dataSet.GetDataTable("ProductDocument"));
 
-				ProcessStyleClassesAndTraitsHandler.Process(product, context);
+				Features.RefreshDataFromPim.ProcessStyleClassesAndTraitsHandler.Process(product, context);
 				
 				// Category assignment runs last and only after categories from this data set were
 				// created above. GetCategoriesByPimCategoryId relies on PimCategoryId values

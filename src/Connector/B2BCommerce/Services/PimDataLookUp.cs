@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using Jalnotec.Core.Interfaces.Providers;
 using Jalnotec.Core.Providers;
 using Jalnotec.Integration.WebService.Interfaces;
 using Jalnotec.Pim.Connector.B2BCommerce.FileStorage;
 using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
-using Jalnotec.Pim.Connector.B2BCommerce.Services.JalnotecPimRefreshService;
+using Jalnotec.Pim.Connector.B2BCommerce.Services;
 
 namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 {
@@ -49,7 +49,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                     {
                         // The flag alone picks insert or update; an update for an id not in the
                         // table changes no row and raises no error.
-                        if (pim.IsNewProduct)
+                        if (pim.IsNewMapping)
                             cmd.CommandText =
                                 "INSERT INTO pimProductLookup  (pimProductId, ProductName) VALUES (@pimProductId, @productName); ";
                         else

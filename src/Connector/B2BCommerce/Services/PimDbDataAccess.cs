@@ -3,7 +3,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Data.SqlClient;
+    using Microsoft.Data.SqlClient;
     using System.Text;
 
     using Jalnotec.Core.Interfaces.Dependency;
@@ -100,7 +100,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             foreach (var idMapping in idMappings)
             {
                 updateLookupsSql.AppendFormat(
-                    "INSERT INTO pimIdToCommerceId (pimtId, commerceId, mappingType) VALUES ('{0}','{1}','{2}'); ",
+                    "INSERT INTO pimIdToCommerceId (pimId, commerceId, mappingType) VALUES ('{0}','{1}','{2}'); ",
                     idMapping.PimId,
                     idMapping.CommerceId,
                     idMapping.MappingType.ToString());
@@ -122,9 +122,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                 // Single quotes are doubled so a name such as O'Brien stays inside its string
                 // literal.
                 var productName = productIdToProductNumber.ProductName?.ToString().Replace("'", "''");
-                // IsNewProduct chooses between INSERT and UPDATE; an update for a missing row
+                // IsNewMapping chooses between INSERT and UPDATE; an update for a missing row
                 // changes nothing.
-                if (productIdToProductNumber.IsNewProduct)
+                if (productIdToProductNumber.IsNewMapping)
                 {
                     updateLookupsSql.AppendFormat(
                         "INSERT INTO pimProductLookup (pimProductId, ProductName) VALUES ('{0}','{1}'); ",

@@ -124,9 +124,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 			return results;
         }
 
-        public async Task<IReadOnlyDictionary<(Guid pimId,Guid parentPimId), Guid>> GetExistingSyncedItems(IdMappingType mappingType, TableValueParameterFilter<Guid>? pimIdsInBatch, CancellationToken cancellationToken)
+        public async Task<IReadOnlyDictionary<(Guid ComplexId, Guid PimId), Guid>> GetExistingSyncedItems(IdMappingType mappingType, TableValueParameterFilter<Guid>? pimIdsInBatch, CancellationToken cancellationToken)
         {
-            Dictionary<(Guid pimId, Guid parentPimId), Guid> existingIdMappings = new Dictionary<(Guid, Guid), Guid>(pimIdsInBatch?.Count ?? 0);
+            Dictionary<(Guid ComplexId, Guid PimId), Guid> existingIdMappings = new Dictionary<(Guid, Guid), Guid>(pimIdsInBatch?.Count ?? 0);
 			await using var connection = new SqlConnection(connectionString);
 			await connection.OpenAsync(cancellationToken);
 			// clean up any orphaned mappings.
@@ -224,7 +224,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
         }
 
         public async Task<IdMap> SyncIdsForMappingType(IdMappingType idMapping, RefreshDataFromPim.DataContext context,
-            IReadOnlyDictionary<(Guid pimId, string naturalKey), Guid> pimItemsByNaturalKeyWithMaybeParentId)
+            IReadOnlyDictionary<(Guid PimId, string NaturalKey), Guid>? pimItemsByNaturalKeyWithMaybeParentId)
 		{
 			var cancellationToken = context.CancellationToken;
 			await using var connection = new SqlConnection(connectionString);

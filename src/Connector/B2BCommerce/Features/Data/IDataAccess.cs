@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Jalnotec.Common.Extensions;
 using Jalnotec.Common.Logging;
-using Jalnotec.Core.Context;
 using Jalnotec.Core.Interfaces.Data;
 using Jalnotec.Core.Interfaces.Dependency;
 using Jalnotec.Data.Entities;
@@ -36,9 +35,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 			CancellationToken cancellationToken);
 
 		/// <summary>
-		/// Keyed by PIM id with its parent PIM id; each key maps to a store id.
+		/// Keyed by the mapping's complex id (the website id for categories) with its PIM id; each
+		/// key maps to a store id.
 		/// </summary>
-		Task<IReadOnlyDictionary<(Guid PimId, Guid ParentPimId), Guid>> GetExistingSyncedItems(
+		Task<IReadOnlyDictionary<(Guid ComplexId, Guid PimId), Guid>> GetExistingSyncedItems(
 			IdMappingType mappingType, TableValueParameterFilter<Guid>? pimIdsInBatch = null,
 			CancellationToken cancellationToken = default);
 

@@ -105,3 +105,14 @@ internal class TableValueParameterFilter<TValue> : HashSet<TValue>, IEnumerable<
         return new("Unable to use " + typeof(TValue).FullName + " in an " + nameof(TableValueParameterFilter<TValue>));
     }
 }
+
+/// <summary>
+/// A map of IDs to values, read by the same callers that build <see cref="TableValueParameterFilter{TValue}"/>
+/// lists from its keys or values.
+/// </summary>
+/// <typeparam name="TKey">The type of the ID.</typeparam>
+/// <typeparam name="TValue">The type of the value held for each ID.</typeparam>
+internal class TableValueParameterFilter<TKey, TValue> : Dictionary<TKey, TValue>
+    where TKey : notnull
+{
+}

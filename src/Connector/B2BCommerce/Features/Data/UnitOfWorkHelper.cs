@@ -263,7 +263,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
                 {
                     var allIdsInDb = await repository.GetTable().AsNoTracking().Select(o => o.Id).ToArrayAsync(cancellationToken).ConfigureAwait(false);
                     var idsToDelete = allIdsInDb.Except(entityIdsToKeep).ToArray();
-                    var numberOfBatches = idsToDelete.Length.GetNumberOfBatches(batchSize);
+                    var numberOfBatches = ((long)idsToDelete.Length).GetNumberOfBatches(batchSize);
                     for (var i = 0; i < numberOfBatches; i++)
                     {
                         // Cancellation is not a SqlException, so it escapes the catch and

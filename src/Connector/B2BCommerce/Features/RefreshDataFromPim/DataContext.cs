@@ -13,6 +13,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
     using Jalnotec.Pim.Connector.B2BCommerce.Features.Http;
     using Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests;
     using Jalnotec.Pim.Connector.B2BCommerce.Features.Logging;
+    using Jalnotec.Pim.Connector.B2BCommerce.Postprocessors;
     using Jalnotec.Pim.Data;
     using Jalnotec.Pim.Data.Protos;
 

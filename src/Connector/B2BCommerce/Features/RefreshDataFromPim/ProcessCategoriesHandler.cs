@@ -908,7 +908,7 @@ internal static class ProcessCategoriesHandler
         }
 
         // Remove any categories where the category ID mapping is not in the PIM source
-        foreach (var kvp in existingMappings.Where(o => !context.PimAllCategories.Entities.ContainsKey(o.Key.PimCategoryId)))
+        foreach (var kvp in existingMappings.Where(o => !context.PimAllCategories.Entities.ContainsKey(o.Key.PimId)))
         {
             categoriesToDelete.Add(kvp.Value);
         }

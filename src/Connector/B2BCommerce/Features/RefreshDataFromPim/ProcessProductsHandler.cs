@@ -9,7 +9,6 @@ using Jalnotec.Pim.Connector.B2BCommerce.Features.Data;
 using Jalnotec.Pim.Connector.B2BCommerce.Features.Http;
 using Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests;
 using Jalnotec.Pim.Data.Protos;
-using Jalnotec.Pim.Data.Protos.KeyProperties;
 
 using IsolationLevel = System.Data.IsolationLevel;
 

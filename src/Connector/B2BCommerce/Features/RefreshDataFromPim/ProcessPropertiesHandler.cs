@@ -88,7 +88,7 @@ internal static class ProcessPropertiesHandler {
             attributeIdMap.TryGetValue(attributeTypeGuid, out var pimAttrId, out var _);
 
             if (context.Attributes.TryGetValue(pimAttrId, out var attributeProtoAndMapping)) {
-                SetAttributeTypeValues(attributeType, attributeProtoAndMapping.Property, attributeProtoAndMapping.mapping);
+                SetAttributeTypeValues(attributeType, attributeProtoAndMapping.Property, attributeProtoAndMapping.Mapping);
             }
         }
 
@@ -108,7 +108,7 @@ internal static class ProcessPropertiesHandler {
 
             commerceAttributeTypeRepository.Insert(newAttributeType);
 
-            SetAttributeTypeValues(newAttributeType, result.Value.Property, result.Value.mapping);
+            SetAttributeTypeValues(newAttributeType, result.Value.Property, result.Value.Mapping);
         }
 
         // New attribute types must be saved before their mappings are stored and before

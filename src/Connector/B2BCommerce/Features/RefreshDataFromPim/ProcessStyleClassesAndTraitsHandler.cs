@@ -9,7 +9,6 @@ using Jalnotec.Pim.Connector.B2BCommerce.Extensions;
 using Jalnotec.Pim.Connector.B2BCommerce.Services;
 using Jalnotec.Pim.Data.Protos;
 using Jalnotec.Core.Interfaces.Data;
-using Jalnotec.Pim.Connector.B2BCommerce.Features.SKUVariants.Syncronization.Data;
 using Newtonsoft.Json;
 using System.Diagnostics;
 using Jalnotec.Pim.Connector.B2BCommerce.Features.Data;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 {
-    internal class IdWitComplexKeyComparer : IEqualityComparer<(Guid, Guid)>
+    internal class IdWithComplexKeyComparer : IEqualityComparer<(Guid, Guid)>
     {
         /// <summary>
         /// Item order matters: (a, b) and (b, a) differ unless a equals b.
@@ -21,6 +21,6 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
             return obj.Item1.GetHashCode() ^ obj.Item2.GetHashCode();
         }
 
-        public static readonly IdWitComplexKeyComparer Default = new IdWitComplexKeyComparer();
+        public static readonly IdWithComplexKeyComparer Default = new IdWithComplexKeyComparer();
     }
 }
