@@ -30,7 +30,7 @@ namespace Jalnotec.Data
                 .Where(o => o.EntityConfigurationId == entityConfiguration.Id).ToList();
             var entityType = typeof(EntityBase).Assembly.GetType("Jalnotec.Data.Entities." + entityName, false, true);
             var properties = (entityType?.GetProperties(BindingFlags.Public | BindingFlags.Instance) ?? [])
-                .Where(o => o.PropertyType == typeof(string) || o.PropertyType.IsValueType)
+                .Where(o => o.PropertyType == typeof(string) || o.PropertyType.IsValueType || o.PropertyType.IsSubclassOf(typeof(EntityBase)))
                 .Select(o => new PropertyDefinitionDto
                 {
                     Name = o.Name,

@@ -1,4 +1,5 @@
 using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
+using Jalnotec.Pim.Connector.B2BCommerce.Models;
 
 namespace Jalnotec.Pim.Connector.B2BCommerce.Handlers
 {
@@ -6,5 +7,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Handlers
 
 	public partial class PropertyAuditSyncHandler : IDataSyncHandler<PropertyAuditSyncRecord, PropertyAuditSyncContext>
 	{
+		public SyncResult HandleSync(IReadOnlyDictionary<string, PropertyAuditSyncRecord> syncRecords,
+			PropertyAuditSyncContext syncContext)
+		{
+			var productIdsToCreate = syncRecords.Keys.Where(o => !syncContext.ExistingEntities.ContainsKey(o)).ToList();
+
+			return new SyncResult { IsSuccess = false };
+		}
 	}
 }

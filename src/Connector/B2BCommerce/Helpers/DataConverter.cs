@@ -6,6 +6,7 @@ using Jalnotec.Pim.Connector.B2BCommerce.CategoryTreeAuditSync;
 using Jalnotec.Pim.Connector.B2BCommerce.CategoryTreePropertyAuditSync;
 using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
 using Jalnotec.Pim.Connector.B2BCommerce.ProductSync;
+using Jalnotec.Pim.Connector.B2BCommerce.PropertyAuditSync;
 
 namespace Jalnotec.Pim.Connector.B2BCommerce.Helpers;
 
@@ -19,7 +20,7 @@ public class DataConverter
 
     public DataConverter() : this(new IDatasetConverter<ISyncRecord>[]
     {
-        new CategoryTreePropertyAuditConverter(),
+        new PropertyAuditSyncConverter(),
         new ProductConverter(),
         new CategoryTreePropertyAuditConverter(),
         new CategoryTreeAuditConverter(),

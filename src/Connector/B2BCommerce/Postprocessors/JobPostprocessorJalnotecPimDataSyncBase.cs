@@ -544,7 +544,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                     // or changed are seen by the next ProcessProductDataSet call.
                     jobContext.ExistingStyleClasses = this.unitOfWork.GetRepository<StyleClass>()
                                                             .GetTable()
-                                                            .Include(o => o.StyleTraits.Select(p => p.StyleTraitValues)).ToDictionary(o => o.Id);
+                                                            .Include(o => o.StyleTraits).ThenInclude(p => p.StyleTraitValues).ToDictionary(o => o.Id);
 
                     this.jobLogger.Info($"Processing products {totalCount - currentCount + 1} to {totalCount}");
 
@@ -589,7 +589,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             /// Both steps must share this one connection, because the # temp tables exist only for
             /// the session that created them.
             /// </summary>
-            private void SyncCategoryTreesForRefresh(CancellationToken cancellationToken)
+            internal void SyncCategoryTreesForRefresh(CancellationToken cancellationToken)
             {
                 using var connection = new SqlConnection(ConnectionStringProvider.Current.ConnectionString);
                 connection.Open();

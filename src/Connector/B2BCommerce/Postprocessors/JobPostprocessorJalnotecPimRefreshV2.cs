@@ -13,6 +13,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
     using Jalnotec.Pim.Connector.B2BCommerce.CategoryTreeAuditSync;
     using Jalnotec.Pim.Connector.B2BCommerce.CategoryTreePropertyAuditSync;
     using Jalnotec.Pim.Connector.B2BCommerce.Factories;
+    using Jalnotec.Pim.Connector.B2BCommerce.Features.Data;
+    using Jalnotec.Pim.Connector.B2BCommerce.Features.Http;
     using Jalnotec.Pim.Connector.B2BCommerce.Handlers;
     using Jalnotec.Pim.Connector.B2BCommerce.Helpers;
     using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
@@ -22,7 +24,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 
     [DependencyName("JalnotecPimRefreshV2")]
     [IntegrationConnector(IntegrationConnectorType = (IntegrationConnectorType)5)]
-    public partial class JobPostprocessorJalnotecPimRefreshV2 : JobPostprocessorJalnotecPimBase
+    internal partial class JobPostprocessorJalnotecPimRefreshV2 : JobPostprocessorJalnotecPimBase
     {
         private const string ApprovedStatus = "APPROVED";
         private const string GetProductsForPublishingApiPath = "odata/products/getproductsforpublishing";
@@ -39,6 +41,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
         private readonly IntegrationConnectorSettings integrationConnectorSettings;
         private readonly IEntityDefinitionProvider entityDefinitionProvider;
         private readonly IEntityCacheRunnerHelper entityCacheRunnerHelper;
+        private readonly IJalnotecPimRefreshService jalnotecPimRefreshService;
+        private readonly IDataAccess pimDbDataAccess;
+        private readonly HttpConnectionHandler connectionHandler;
         private readonly DataConverter dataConverter = new DataConverter();
 
         public JobPostprocessorJalnotecPimRefreshV2(
@@ -47,27 +52,35 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             IJalnotecPimRefreshParameterProvider jalnotecPimRefreshParameterProvider,
             IntegrationConnectorSettings integrationConnectorSettings,
             IEntityDefinitionProvider entityDefinitionProvider,
-            IEntityCacheRunnerHelper entityCacheRunnerHelper)
-            : base(unitOfWorkFactory, jalnotecPimApiService, integrationConnectorSettings)
+            IEntityCacheRunnerHelper entityCacheRunnerHelper,
+            IJalnotecPimRefreshService jalnotecPimRefreshService,
+            IDataAccess dataPimProductNumberLookup,
+            HttpConnectionHandler httpConnectionHandler,
+            DatabaseInitRunner databaseInitRunner)
+            : base(unitOfWorkFactory, jalnotecPimApiService, integrationConnectorSettings, databaseInitRunner)
         {
             this.unitOfWorkFactory = unitOfWorkFactory;
             this.jalnotecPimRefreshParameterProvider = jalnotecPimRefreshParameterProvider;
             this.integrationConnectorSettings = integrationConnectorSettings;
             this.entityDefinitionProvider = entityDefinitionProvider;
             this.entityCacheRunnerHelper = entityCacheRunnerHelper;
+            this.jalnotecPimRefreshService = jalnotecPimRefreshService;
+            this.pimDbDataAccess = dataPimProductNumberLookup;
+            this.connectionHandler = httpConnectionHandler;
         }
 
         /// <summary>
         /// Runs one pass of the job. A cancellation during any sync ends the whole pass without an
         /// error, so whatever was already handled stays handled.
         /// </summary>
-        public void Execute(DataSet dataSet, CancellationToken cancellationToken)
+        protected override Task ExecuteAsync(CancellationToken cancellationToken)
         {
             var page = 0;
-            var pageSize = this.jalnotecPimRefreshParameterProvider.GetPageSize(this.IntegrationJob);
-            var environment = this.jalnotecPimRefreshParameterProvider.GetEnvironment();
-            var productPublishStatus = this.jalnotecPimRefreshParameterProvider.GetStatus(this.IntegrationJob, ApprovedStatus);
-            var earliestPublishedDate = this.jalnotecPimRefreshParameterProvider.GetEarliestPublishedDate(this.IntegrationJob);
+            var parameters = this.jalnotecPimRefreshParameterProvider.GetParameters(this.IntegrationJob, cancellationToken);
+            var pageSize = parameters.PageSize;
+            var environment = parameters.Environment;
+            var productPublishStatus = parameters.Status;
+            var earliestPublishedDate = parameters.EarliestPublishedDate;
 
             IUnitOfWork unitOfWork = this.unitOfWorkFactory.GetUnitOfWork();
 
@@ -86,7 +99,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                 {
                     // Category trees are reloaded before products so that product assignments can
                     // refer to the refreshed trees.
-                    this.SyncCategoryTreesForRefresh(cancellationToken);
+                    new JobPostprocessorJalnotecPimDataSyncBase.OldRefreshJob(unitOfWork, this.JalnotecPimApiService, this.JobLogger, this.jalnotecPimRefreshService, this.JalnotecPimIntegrationConnection, this.pimDbDataAccess, this.connectionHandler)
+                        .SyncCategoryTreesForRefresh(cancellationToken);
                 }
 
                 // Products are synced on both paths, and always after the category data.
@@ -95,6 +109,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             catch (OperationCanceledException)
             {
             }
+
+            return Task.CompletedTask;
         }
         
         /// <summary>

@@ -7,7 +7,6 @@ using Jalnotec.Core.SystemSetting.Groups.Integration;
 using Jalnotec.Integration.WebService.Interfaces;
 using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
 using Jalnotec.Plugins.Caching.EntityCacheRunners;
-using Jalnotec.Plugins.Integration;
 
 namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 {

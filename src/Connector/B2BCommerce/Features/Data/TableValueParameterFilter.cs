@@ -44,7 +44,8 @@ internal class TableValueParameterFilter<TValue> : HashSet<TValue>, IEnumerable<
         // The type check runs only when the parameter is enumerated at command execution. An
         // unsupported TValue throws then, not when AsSqlParameter is called.
         var sqlDbType = GetSqlDbType();
-        var metaData = new SqlMetaData("Id", sqlDbType, this.StringMaxLength);
+        // Only the string column takes a length; fixed-size types reject one.
+        var metaData = sqlDbType == SqlDbType.VarChar ? new SqlMetaData("Id", sqlDbType, this.StringMaxLength) : new SqlMetaData("Id", sqlDbType);
 
         // The HashSet base has already dropped duplicate IDs, so each value is sent as one row
         // only once.

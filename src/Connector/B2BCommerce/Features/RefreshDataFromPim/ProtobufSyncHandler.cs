@@ -77,6 +77,7 @@ internal sealed class ProtobufSyncHandler : IProtobufSyncHandler, Core.Interface
 			var propDefinitions = entityDefinitionProvider
 				.GetByNameForRoles(typeof(Product).Name, EntityDefinitionAccessRoles).Properties
 				.ToDictionarySkippingDuplicates(o => o.Name, o => o);
+			await ProcessProductsHandler.Handle(context, baseRequest, httpConnectionHandler, unitOfWorkHelper, pimDbDataAccess);
 		}
 
 		unitOfWork.DataProvider.SetConfiguration(previousConfig);
