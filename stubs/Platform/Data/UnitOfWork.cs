@@ -72,6 +72,7 @@ namespace Jalnotec.Data
         {
             context = new CommerceContext(new DbContextOptionsBuilder<CommerceContext>()
                 .UseInMemoryDatabase(UnitOfWorkFactory.DatabaseName)
+                .UseLazyLoadingProxies()
                 .ConfigureWarnings(o => o.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.InMemoryEventId.TransactionIgnoredWarning))
                 .Options);
             dataProvider = new DataProvider(context);
@@ -157,6 +158,7 @@ namespace Jalnotec.Data
         {
             this.configuration = configuration;
             entityContext.ChangeTracker.AutoDetectChangesEnabled = configuration.ChangeTrackingEnabled;
+            entityContext.ChangeTracker.LazyLoadingEnabled = configuration.LazyLoadingEnabled;
         }
 
         public IEnumerable<T> SqlQuery<T>(string sql, Collection<IDbDataParameter>? parameters, bool useTransaction, int commandTimeout) =>

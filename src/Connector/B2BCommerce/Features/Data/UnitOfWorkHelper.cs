@@ -59,6 +59,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
                 throw new InvalidOperationException("Unable to access DbContext for db provider");
             }
 
+            // Callers commit or roll back through DbTransaction, which leaves the context holding the
+            // finished transaction; it is let go so that the next one can begin.
+            commerceContext.Database.CurrentTransaction?.Dispose();
             var transaction = commerceContext.Database.BeginTransaction(isolationLevel);
 
             return this.DbTransaction = transaction.GetDbTransaction();
