@@ -23,19 +23,23 @@ namespace Jalnotec.Pim.Example;
 /// </summary>
 public sealed class JobRun : IDisposable
 {
-    /// <summary>The PIM client id and key the integration connection signs with.</summary>
-    public const string ClientId = "commerce-connector";
-
+    /// <summary>
+    /// The key the integration connection signs with. The client id differs per run, because the
+    /// connector keeps one HTTP client per client id, with the base address of its first request.
+    /// </summary>
     public static readonly string ClientKey = Convert.ToBase64String("stand-in signing key for loopback"u8.ToArray());
 
     private readonly CommerceData data;
 
-    private JobRun(CommerceData data, SqlServerStandIn sqlServer, PimStandIn pim)
+    private JobRun(CommerceData data, SqlServerStandIn sqlServer, PimStandIn pim, string clientId)
     {
         this.data = data;
+        ClientId = clientId;
         SqlServer = sqlServer;
         Pim = pim;
     }
+
+    public string ClientId { get; }
 
     public SqlServerStandIn SqlServer { get; }
 
@@ -47,8 +51,9 @@ public sealed class JobRun : IDisposable
     {
         var data = JsonConvert.DeserializeObject<CommerceData>(File.ReadAllText(commerceDataFile)) ?? new CommerceData();
         var sqlServer = SqlServerStandIn.Start();
-        var pim = PimStandIn.Start(pimDataFile, ClientId, ClientKey, output: pimOutput);
-        var run = new JobRun(data, sqlServer, pim);
+        var clientId = "commerce-connector-" + Guid.NewGuid().ToString("N");
+        var pim = PimStandIn.Start(pimDataFile, clientId, ClientKey, output: pimOutput);
+        var run = new JobRun(data, sqlServer, pim, clientId);
 
         ConnectionStringProvider.Current = new ConnectionStringProvider { ConnectionString = sqlServer.ConnectionString };
         PrivateConnectionStringProvider.Current = new PrivateConnectionStringProvider { AdminConnectionString = sqlServer.ConnectionString };

@@ -1,0 +1,215 @@
+using Jalnotec.Data;
+using Jalnotec.Data.Entities;
+using Jalnotec.Pim.Example;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using StandIns.Pim;
+
+namespace Jalnotec.Pim.Connector.B2BCommerce.Tests;
+
+/// <summary>Each job run by name through the example host, against the stand-ins, on data made here.</summary>
+public sealed class JobTests : IDisposable
+{
+    private const string ConnectionId = "0c1d6c1e-0000-4000-8000-000000000001";
+    private const string WebsiteId = "3eb00000-0000-4000-8000-000000000001";
+    private const string PimWebsiteId = "a0000000-0000-4000-8000-000000000001";
+    private const string CategoryId = "f0000000-0000-4000-8000-000000000001";
+
+    private readonly string folder = Directory.CreateTempSubdirectory("jobs").FullName;
+    private readonly StringWriter pimOutput = new();
+    private readonly JobLogger jobLogger = new();
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void Sync_pushes_relationships_languages_websites_and_fields_computed_from_commerce_rows()
+    {
+        using var run = Start(Commerce(), Pim());
+        run.Execute("JalnotecPimSync", jobLogger);
+
+        var pushes = run.Pim.Catalogue.SyncPushes;
+        Assert.Equal(["Accessory"], pushes["productRelationships"].Select(o => (string)o["name"]!));
+        Assert.Equal(["en-us"], pushes["languages"].Select(o => (string)o["languageCode"]!));
+        Assert.Equal([WebsiteId], pushes["websites"].Select(o => (string)o["iscWebsiteId"]!));
+        var fields = pushes["iscProductDictionaries"].Select(o => (string)o["fieldName"]!).ToList();
+        Assert.Contains("WarrantyYears", fields);
+        Assert.Equal(["_Attribute", "_Specification"], fields[^2..]);
+        AssertJobDefinitionsCleanedUp(run);
+    }
+
+    [Fact]
+    public void UpdateExternalProperties_sends_changed_values_of_fields_synced_to_the_pim()
+    {
+        using var run = Start(Commerce(), Pim());
+        run.Execute("JalnotecPimUpdateExternalProperties", jobLogger);
+
+        var product = run.Pim.Catalogue.Product("P-100")!;
+        Assert.Equal("Waterproof", (string)product.Values["ShortDescription"]);
+        Assert.Equal("3", (string)product.Values["WarrantyYears"]);
+        Assert.Equal("secret", (string)product.Values["InternalNote"]);
+        Assert.Contains(jobLogger.Lines, o => o.StartsWith("Warning: ") && o.Contains("\"P-999\":\"ProductNotFound\""));
+    }
+
+    [Fact]
+    public void EstablishProducts_counts_what_it_found_waiting_in_product_transfer()
+    {
+        using var run = Start(Commerce(), Pim());
+        var postprocessor = run.Execute("JalnotecPimEstablishProducts", jobLogger);
+
+        // The SQL Server stand-in holds no ProductTransfer rows, so nothing is sent.
+        Assert.Equal(0, postprocessor.IntegrationJob.RecordCount);
+        Assert.Empty(run.Pim.Catalogue.EstablishedProducts);
+        Assert.Contains("Info: Found 0 products to establish in Jalnotec Pim", jobLogger.Lines);
+        AssertJobDefinitionsCleanedUp(run);
+    }
+
+    [Fact]
+    public void Refresh_pulls_audits_categories_and_products_into_the_catalogue_and_publishes_them()
+    {
+        using var run = Start(Commerce(), Pim());
+        run.Execute("JalnotecPimRefresh", jobLogger);
+
+        Assert.Equal("Boot", Products(run).Single(o => o.ErpNumber == "P-100").ShortDescription);
+        Assert.Contains(Entities<Category>(run), o => o.PimCategoryId == Guid.Parse(CategoryId) && o.Name == "Outdoor");
+        Assert.True(run.Pim.Catalogue.Product("P-100")!.Published);
+        Assert.True(run.Pim.Catalogue.CategoryTreeAudits.Single().Published);
+    }
+
+    [Fact]
+    public void Publish_runs_only_in_the_publishing_environment()
+    {
+        using (var staging = Start(Commerce(), Pim()))
+        {
+            staging.Execute("JalnotecPimPublish", jobLogger);
+            Assert.False(staging.Pim.Catalogue.Product("P-100")!.Published);
+            Assert.Contains(jobLogger.Lines, o => o.StartsWith("Error: Unable to execute the JobPostprocessorJalnotecPimPublish job"));
+        }
+
+        using var production = Start(Commerce(environment: "Production", lookbackDays: "7"), Pim());
+        production.Execute("JalnotecPimPublish", jobLogger);
+        Assert.Equal("Boot", Products(production).Single(o => o.ErpNumber == "P-100").ShortDescription);
+        Assert.True(production.Pim.Catalogue.Product("P-100")!.Published);
+    }
+
+    [Fact]
+    public void Refresh_with_the_rewrite_flag_runs_the_product_step()
+    {
+        using var run = Start(Commerce(), Pim(rewrite: true, categories: false));
+        run.Execute("JalnotecPimRefresh", jobLogger);
+
+        Assert.Contains(Products(run), o => o.ErpNumber == "P-100" && o.ShortDescription == "Trail Boot");
+        Assert.True(run.Pim.Catalogue.Product("P-100")!.Published);
+    }
+
+    [Fact]
+    public void RefreshV2_runs_its_audit_syncs_and_publishes_approved_products()
+    {
+        using var run = Start(Commerce(), Pim());
+        run.Execute("JalnotecPimRefreshV2", jobLogger);
+
+        Assert.Contains("Debug: PropertyAuditSync Started.", jobLogger.Lines);
+        Assert.Contains("Debug: CategoryTreePropertyAuditSync Started.", jobLogger.Lines);
+        Assert.True(run.Pim.Catalogue.Product("P-100")!.Published);
+        Assert.False(run.Pim.Catalogue.Product("P-200")!.Published);
+        AssertJobDefinitionsCleanedUp(run);
+    }
+
+    [Fact]
+    public void A_job_stops_on_a_blank_connection_id_or_a_refused_call()
+    {
+        using (var blank = Start(Commerce(connectionId: " "), Pim()))
+        {
+            var error = Assert.Throws<ArgumentException>(() => blank.Execute("JalnotecPimSync", jobLogger));
+            Assert.Equal("Jalnotec Pim Integration Connection Id is null.", error.Message);
+        }
+
+        using var refused = Start(Commerce(), Pim());
+        var unitOfWork = refused.UnitOfWorkFactory.GetUnitOfWork();
+        unitOfWork.GetRepository<IntegrationConnection>().Get(ConnectionId)!.Password = Convert.ToBase64String("not the key"u8.ToArray());
+        unitOfWork.Save();
+
+        var refusal = Assert.ThrowsAny<Exception>(() => refused.Execute("JalnotecPimSync", jobLogger));
+        Assert.Contains("Status Code: Unauthorized", refusal.Message);
+        Assert.Empty(refused.Pim.Catalogue.SyncPushes);
+    }
+
+    private static List<Product> Products(JobRun run) => Entities<Product>(run);
+
+    private static List<T> Entities<T>(JobRun run)
+        where T : EntityBase => run.UnitOfWorkFactory.GetUnitOfWork().GetRepository<T>().GetTableAsNoTracking().ToList();
+
+    private static void AssertJobDefinitionsCleanedUp(JobRun run)
+    {
+        var definition = run.UnitOfWorkFactory.GetUnitOfWork().GetRepository<JobDefinition>().GetTableAsNoTracking()
+            .Include(o => o.JobDefinitionParameters).Single();
+        Assert.Equal(("JalnotecPimPublish", Guid.Parse(ConnectionId)), (definition.PostProcessor, definition.IntegrationConnectionId));
+        Assert.Contains(definition.JobDefinitionParameters, o => o.Name == "DisableDataDeletes");
+    }
+
+    private JobRun Start(object commerce, object pim) => JobRun.Start(Write("commerce.json", commerce), Write("pim.json", pim), pimOutput);
+
+    private string Write(string name, object content)
+    {
+        var path = Path.Combine(folder, Guid.NewGuid() + name);
+        File.WriteAllText(path, JsonConvert.SerializeObject(content));
+        return path;
+    }
+
+    private static object Commerce(string environment = "Staging", string lookbackDays = "", string connectionId = ConnectionId) => new
+    {
+        appSettings = new { Environment = environment },
+        integrationConnectorSettings = new { JalnotecPimIntegrationConnectionId = connectionId },
+        jobParameters = new { LookbackDays = lookbackDays },
+        entities = new Dictionary<string, object[]>
+        {
+            ["IntegrationConnection"] = [new { Id = ConnectionId }],
+            ["SystemSetting"] = [new { Id = Guid.NewGuid(), Name = "IntegrationConnector_JalnotecPimIntegrationConnectionId", Value = ConnectionId }],
+            ["JobDefinition"] = [new { Id = Guid.NewGuid(), PostProcessor = "JalnotecPimRefresh", JobDefinitionParameters = new[] { new { Id = Guid.NewGuid(), Name = "Status" } } }],
+            ["Language"] = [new { Id = "1a000000-0000-4000-8000-000000000001", LanguageCode = "en-us", IsDefault = true }, new { Id = "1a000000-0000-4000-8000-000000000002", LanguageCode = "de-de", IsDefault = false }],
+            ["Website"] = [new { Id = WebsiteId, Name = "Main", IsActive = true }, new { Id = Guid.NewGuid(), Name = "Old", IsActive = false }],
+            ["WebsiteLanguage"] = [new { Id = Guid.NewGuid(), WebsiteId, LanguageId = "1a000000-0000-4000-8000-000000000001" }],
+            ["Persona"] = [new { Id = Guid.NewGuid(), IsDefault = true }],
+            ["SystemList"] = [new { Id = "5157e000-0000-4000-8000-000000000001", Name = "ProductRelationship" }],
+            ["SystemListValue"] =
+            [
+                new { Id = Guid.NewGuid(), SystemListId = "5157e000-0000-4000-8000-000000000001", Name = "Accessory", DeactivateOn = (DateTimeOffset?)null },
+                new { Id = Guid.NewGuid(), SystemListId = "5157e000-0000-4000-8000-000000000001", Name = "Retired", DeactivateOn = (DateTimeOffset?)DateTimeOffset.Now.AddDays(-1) },
+            ],
+            ["EntityConfiguration"] = [new { Id = "e0000000-0000-4000-8000-000000000001", Name = "product" }],
+            ["PropertyConfiguration"] =
+            [
+                new { Id = Guid.NewGuid(), EntityConfigurationId = "e0000000-0000-4000-8000-000000000001", Name = "ShortDescription", SyncToPim = true },
+                new { Id = Guid.NewGuid(), EntityConfigurationId = "e0000000-0000-4000-8000-000000000001", Name = "WarrantyYears", SyncToPim = true },
+                new { Id = Guid.NewGuid(), EntityConfigurationId = "e0000000-0000-4000-8000-000000000001", Name = "InternalNote", SyncToPim = false },
+            ],
+            ["Product"] = [new { Id = "90000000-0000-4000-8000-000000000001", ErpNumber = "P-100", ShortDescription = "Waterproof" }, new { Id = Guid.NewGuid(), ErpNumber = "P-999" }],
+            ["CustomProperty"] =
+            [
+                new { Id = Guid.NewGuid(), ParentId = "90000000-0000-4000-8000-000000000001", ParentTable = "Product", Name = "WarrantyYears", Value = "3" },
+                new { Id = Guid.NewGuid(), ParentId = "90000000-0000-4000-8000-000000000001", ParentTable = "Product", Name = "InternalNote", Value = "changed" },
+            ],
+        },
+    };
+
+    private static object Pim(bool rewrite = false, bool categories = true) => new
+    {
+        settings = new[] { new { name = "ACTIVE_PUBLISHING_ENVIRONMENT", storageValue = "Production" } },
+        featureFlags = new Dictionary<string, bool> { ["commerce-performance-rewrite"] = rewrite },
+        languages = new[] { new { languageCode = "en-us", isActive = true, pimEnabled = true } },
+        websites = new[] { new { id = PimWebsiteId, name = "Main", iscWebsiteId = WebsiteId } },
+        properties = new[]
+        {
+            new { id = Guid.NewGuid(), name = "ShortDescription", isExternallyManaged = true, mappings = new[] { new { mappedToIscField = "ShortDescription" } } },
+            new { id = Guid.NewGuid(), name = "WarrantyYears", isExternallyManaged = true, mappings = new[] { new { mappedToIscField = "WarrantyYears" } } },
+            new { id = Guid.NewGuid(), name = "InternalNote", isExternallyManaged = true, mappings = new[] { new { mappedToIscField = "InternalNote" } } },
+        },
+        taxonomies = new[] { new { id = "e0000000-0000-4000-8000-000000000001", name = "Catalogue", websiteIds = new[] { PimWebsiteId } } },
+        categories = categories ? new[] { new { id = CategoryId, taxonomyId = "e0000000-0000-4000-8000-000000000001", name = "Outdoor", urlSegment = "outdoor" } } : [],
+        products = new[]
+        {
+            new { id = Guid.NewGuid(), productNumber = "P-100", productTitle = "Trail Boot", status = "APPROVED", categoryIds = categories ? new[] { CategoryId } : [], values = new { ShortDescription = "Boot", WarrantyYears = "1", InternalNote = "secret" } },
+            new { id = Guid.NewGuid(), productNumber = "P-200", productTitle = "Tent", status = "DRAFT", categoryIds = Array.Empty<string>(), values = new { ShortDescription = "Tent", WarrantyYears = "1", InternalNote = "" } },
+        },
+        categoryTreeAudits = categories ? new[] { new { createdOn = "2024-05-01T10:05:00+00:00", categoryId = CategoryId } } : [],
+    };
+}
