@@ -29,7 +29,8 @@ public sealed class Container
     }
 
     /// <summary>Registers an instance the start made, such as a settings group.</summary>
-    public void Add(object instance) => singletons[instance.GetType()] = instance;
+    public void Add<TService>(TService instance)
+        where TService : notnull => singletons[typeof(TService)] = instance;
 
     /// <summary>All classes carrying the given attribute, for finding a postprocessor by name.</summary>
     public IEnumerable<Type> TypesWith<TAttribute>()
@@ -37,6 +38,11 @@ public sealed class Container
 
     public object Resolve(Type type)
     {
+        if (singletons.TryGetValue(type, out var registered))
+        {
+            return registered;
+        }
+
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>))
         {
             var itemType = type.GetGenericArguments()[0];

@@ -70,13 +70,15 @@ public sealed class JobRun : IDisposable
 
     /// <summary>
     /// Finds the postprocessor by its dependency name, builds it, hands it the job and the job log,
-    /// and executes it with no data set.
+    /// and executes it with no data set. <paramref name="register"/> may put further instances into
+    /// the container first.
     /// </summary>
-    public IJobPostprocessor Execute(string jobName, IJobLogger jobLogger, CancellationToken cancellationToken = default)
+    public IJobPostprocessor Execute(string jobName, IJobLogger jobLogger, Action<Container>? register = null, CancellationToken cancellationToken = default)
     {
         var container = new Container(typeof(Jalnotec.Pim.BuildInfoAttribute).Assembly, typeof(EntityBase).Assembly);
         container.Add(data.IntegrationConnectorSettings);
         container.Add(data.IntegrationGeneralSettings);
+        register?.Invoke(container);
         var type = container.TypesWith<DependencyNameAttribute>().SingleOrDefault(o => o.GetCustomAttribute<DependencyNameAttribute>()!.Name == jobName)
             ?? throw new ArgumentException($"No postprocessor is named {jobName}.");
         var postprocessor = (IJobPostprocessor)container.Resolve(type);

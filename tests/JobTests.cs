@@ -1,3 +1,4 @@
+using Jalnotec.Core.Interfaces.Data;
 using Jalnotec.Data;
 using Jalnotec.Data.Entities;
 using Jalnotec.Pim.Example;
@@ -28,10 +29,10 @@ public sealed class JobTests : IDisposable
         run.Execute("JalnotecPimSync", jobLogger);
 
         var pushes = run.Pim.Catalogue.SyncPushes;
-        Assert.Equal(["Accessory"], pushes["productRelationships"].Select(o => (string)o["name"]!));
-        Assert.Equal(["en-us"], pushes["languages"].Select(o => (string)o["languageCode"]!));
-        Assert.Equal([WebsiteId], pushes["websites"].Select(o => (string)o["iscWebsiteId"]!));
-        var fields = pushes["iscProductDictionaries"].Select(o => (string)o["fieldName"]!).ToList();
+        Assert.Equal(["Accessory"], pushes["productRelationships"].Select(o => (string?)o["name"]));
+        Assert.Equal(["en-us"], pushes["languages"].Select(o => (string?)o["languageCode"]));
+        Assert.Equal([WebsiteId], pushes["websites"].Select(o => (string?)o["iscWebsiteId"]));
+        var fields = pushes["iscProductDictionaries"].Select(o => (string?)o["fieldName"]).ToList();
         Assert.Contains("WarrantyYears", fields);
         Assert.Equal(["_Attribute", "_Specification"], fields[^2..]);
         AssertJobDefinitionsCleanedUp(run);
@@ -51,15 +52,16 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public void EstablishProducts_counts_what_it_found_waiting_in_product_transfer()
+    public void EstablishProducts_sends_the_waiting_products_and_counts_the_answers()
     {
         using var run = Start(Commerce(), Pim());
-        var postprocessor = run.Execute("JalnotecPimEstablishProducts", jobLogger);
+        var transfer = new ProductTransferTable(run.UnitOfWorkFactory, "P-100", "P-999", "");
+        var postprocessor = run.Execute("JalnotecPimEstablishProducts", jobLogger, o => o.Add<IUnitOfWorkFactory>(transfer));
 
-        // The SQL Server stand-in holds no ProductTransfer rows, so nothing is sent.
-        Assert.Equal(0, postprocessor.IntegrationJob.RecordCount);
-        Assert.Empty(run.Pim.Catalogue.EstablishedProducts);
-        Assert.Contains("Info: Found 0 products to establish in Jalnotec Pim", jobLogger.Lines);
+        Assert.Equal((3, 1), (postprocessor.IntegrationJob.RecordCount, postprocessor.IntegrationJob.RecordsAdded));
+        Assert.Equal(["P-999"], transfer.Deleted);
+        Assert.Equal("DRAFT", run.Pim.Catalogue.Product("P-999")!.Status);
+        Assert.Contains("Info: Finished establishing products in Jalnotec Pim. 1 products added, 1 products skipped, 1 products errored", jobLogger.Lines);
         AssertJobDefinitionsCleanedUp(run);
     }
 
@@ -182,7 +184,7 @@ public sealed class JobTests : IDisposable
                 new { Id = Guid.NewGuid(), EntityConfigurationId = "e0000000-0000-4000-8000-000000000001", Name = "WarrantyYears", SyncToPim = true },
                 new { Id = Guid.NewGuid(), EntityConfigurationId = "e0000000-0000-4000-8000-000000000001", Name = "InternalNote", SyncToPim = false },
             ],
-            ["Product"] = [new { Id = "90000000-0000-4000-8000-000000000001", ErpNumber = "P-100", ShortDescription = "Waterproof" }, new { Id = Guid.NewGuid(), ErpNumber = "P-999" }],
+            ["Product"] = [new { Id = "90000000-0000-4000-8000-000000000001", ErpNumber = "P-100", ShortDescription = "Waterproof" }, new { Id = Guid.NewGuid(), ErpNumber = "P-999" }, new { Id = Guid.NewGuid(), ErpNumber = "" }],
             ["CustomProperty"] =
             [
                 new { Id = Guid.NewGuid(), ParentId = "90000000-0000-4000-8000-000000000001", ParentTable = "Product", Name = "WarrantyYears", Value = "3" },
