@@ -260,8 +260,9 @@ public class JalnotecPimApiService : IJalnotecPimApiService, IDependency
             }
             finally
             {
-                // Disposing the request message also disposes the content attached to it, so a
-                // retry after the first attempt reuses content that has already been disposed.
+                // The content is detached first: disposing the request message would dispose it
+                // too, and a retry sends the same content again. The caller disposes it.
+                httpRequestMessage.Content = null;
                 httpRequestMessage.Dispose();
             }
         }
