@@ -101,4 +101,19 @@ public class DataRulesTests
         Assert.Equal(Guid.Empty, ((DataRow?)null).ParseColumnValue<Guid>("Id"));
         Assert.True(table.HasRows());
     }
+
+    [Fact]
+    public void Compatibility_helpers_make_url_segments_and_find_tables()
+    {
+        Assert.Equal("Salt-And-Pepper-Mill-2", " Salt & Pepper Mill #2 ".ToFriendlyUrl());
+        Assert.Equal("Caf-a-b", "Caf%C3%A9 a_-_b".ToFriendlyUrl());
+        Assert.True("Color".ContainsInsensitive("COLOR"));
+        Assert.False("Colors".ContainsInsensitive("color"));
+
+        var dataSet = new DataSet();
+        dataSet.Tables.Add("Product");
+        Assert.Same(dataSet.Tables[0], dataSet.GetRequiredDataTable("Product"));
+        Assert.Null(dataSet.GetDataTable("Category"));
+        Assert.Throws<InvalidDataException>(() => dataSet.GetRequiredDataTable("Category"));
+    }
 }

@@ -1,9 +1,16 @@
+using System.Data;
 using Jalnotec.Core.Interfaces.Data;
+using Jalnotec.Core.SystemSetting.Groups.Integration;
 using Jalnotec.Data;
 using Jalnotec.Data.Entities;
+using Jalnotec.Pim.Connector.B2BCommerce.Features.Http;
+using Jalnotec.Pim.Connector.B2BCommerce.Helpers;
+using Jalnotec.Pim.Connector.B2BCommerce.ProductSync;
+using Jalnotec.Pim.Connector.B2BCommerce.Services;
 using Jalnotec.Pim.Example;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using StandIns.Pim;
 
 namespace Jalnotec.Pim.Connector.B2BCommerce.Tests;
@@ -15,6 +22,7 @@ public sealed class JobTests : IDisposable
     private const string WebsiteId = "3eb00000-0000-4000-8000-000000000001";
     private const string PimWebsiteId = "a0000000-0000-4000-8000-000000000001";
     private const string CategoryId = "f0000000-0000-4000-8000-000000000001";
+    private const string AssetId = "a5000000-0000-4000-8000-000000000001";
 
     private readonly string folder = Directory.CreateTempSubdirectory("jobs").FullName;
     private readonly StringWriter pimOutput = new();
@@ -135,6 +143,25 @@ public sealed class JobTests : IDisposable
         Assert.Empty(refused.Pim.Catalogue.SyncPushes);
     }
 
+    [Fact]
+    public void ProductConverter_builds_a_product_with_its_image_and_translations()
+    {
+        using var run = Start(Commerce(), Pim());
+        var unitOfWork = run.UnitOfWorkFactory.GetUnitOfWork();
+        var context = new DataContextFactory().Create<ProductSyncContext>(unitOfWork, new EntityDefinitionProvider(run.UnitOfWorkFactory), new IntegrationConnectorSettings(), new EntityCacheRunnerHelper(run.UnitOfWorkFactory), jobLogger);
+        var connection = unitOfWork.GetRepository<IntegrationConnection>().Get(ConnectionId)!;
+        var json = new JalnotecPimApiService(new HttpConnectionHandler()).DoGetEntitiesForPublishingRequest(connection, "odata/products/getproductsforpublishing", "Staging", "APPROVED", "null", 10, 0);
+        var dataSet = JsonConvert.DeserializeObject<DataSet>((string)JObject.Parse(json)["value"]!)!;
+
+        var record = new ProductConverter().ConvertDataset(dataSet, context).Single();
+
+        Assert.Equal(("P-100", "Boot"), (record.Product!.ErpNumber, record.Product.ShortDescription));
+        var image = record.Product.ProductImages.Single();
+        Assert.Equal(("/img/boot.jpg", "A boot"), (image.LargeImagePath, image.AltText));
+        Assert.Contains(record.ProductPropertyTranslations, o => o.Language == "fr-ca" && o.Value == "Botte");
+        Assert.Contains(record.ProductImagePropertyTranslations, o => o.Language == "fr-ca" && o.Value == "Une botte");
+    }
+
     private static List<Product> Products(JobRun run) => Entities<Product>(run);
 
     private static List<T> Entities<T>(JobRun run)
@@ -167,7 +194,12 @@ public sealed class JobTests : IDisposable
             ["IntegrationConnection"] = [new { Id = ConnectionId }],
             ["SystemSetting"] = [new { Id = Guid.NewGuid(), Name = "IntegrationConnector_JalnotecPimIntegrationConnectionId", Value = ConnectionId }],
             ["JobDefinition"] = [new { Id = Guid.NewGuid(), PostProcessor = "JalnotecPimRefresh", JobDefinitionParameters = new[] { new { Id = Guid.NewGuid(), Name = "Status" } } }],
-            ["Language"] = [new { Id = "1a000000-0000-4000-8000-000000000001", LanguageCode = "en-us", IsDefault = true }, new { Id = "1a000000-0000-4000-8000-000000000002", LanguageCode = "de-de", IsDefault = false }],
+            ["Language"] =
+            [
+                new { Id = "1a000000-0000-4000-8000-000000000001", LanguageCode = "en-us", IsDefault = true },
+                new { Id = "1a000000-0000-4000-8000-000000000002", LanguageCode = "de-de", IsDefault = false },
+                new { Id = "1a000000-0000-4000-8000-000000000003", LanguageCode = "fr-ca", IsDefault = false },
+            ],
             ["Website"] = [new { Id = WebsiteId, Name = "Main", IsActive = true }, new { Id = Guid.NewGuid(), Name = "Old", IsActive = false }],
             ["WebsiteLanguage"] = [new { Id = Guid.NewGuid(), WebsiteId, LanguageId = "1a000000-0000-4000-8000-000000000001" }],
             ["Persona"] = [new { Id = Guid.NewGuid(), IsDefault = true }],
@@ -197,7 +229,8 @@ public sealed class JobTests : IDisposable
     {
         settings = new[] { new { name = "ACTIVE_PUBLISHING_ENVIRONMENT", storageValue = "Production" } },
         featureFlags = new Dictionary<string, bool> { ["commerce-performance-rewrite"] = rewrite },
-        languages = new[] { new { languageCode = "en-us", isActive = true, pimEnabled = true } },
+        languages = new[] { new { languageCode = "en-us", isActive = true, pimEnabled = true }, new { languageCode = "fr-ca", isActive = true, pimEnabled = true } },
+        assets = new[] { new { id = AssetId, name = "boot", assetType = "image", altText = "A boot", urlLarge = "/img/boot.jpg", translations = new Dictionary<string, string> { ["fr-ca"] = "Une botte" } } },
         websites = new[] { new { id = PimWebsiteId, name = "Main", iscWebsiteId = WebsiteId } },
         properties = new[]
         {
@@ -207,9 +240,9 @@ public sealed class JobTests : IDisposable
         },
         taxonomies = new[] { new { id = "e0000000-0000-4000-8000-000000000001", name = "Catalogue", websiteIds = new[] { PimWebsiteId } } },
         categories = categories ? new[] { new { id = CategoryId, taxonomyId = "e0000000-0000-4000-8000-000000000001", name = "Outdoor", urlSegment = "outdoor" } } : [],
-        products = new[]
+        products = new object[]
         {
-            new { id = Guid.NewGuid(), productNumber = "P-100", productTitle = "Trail Boot", status = "APPROVED", categoryIds = categories ? new[] { CategoryId } : [], values = new { ShortDescription = "Boot", WarrantyYears = "1", InternalNote = "secret" } },
+            new { id = Guid.NewGuid(), productNumber = "P-100", productTitle = "Trail Boot", status = "APPROVED", categoryIds = categories ? new[] { CategoryId } : [], values = new { ShortDescription = "Boot", WarrantyYears = "1", InternalNote = "secret" }, assets = new[] { new { assetId = AssetId, sortOrder = 1 } }, translations = new Dictionary<string, object> { ["fr-ca"] = new { ShortDescription = "Botte" } } },
             new { id = Guid.NewGuid(), productNumber = "P-200", productTitle = "Tent", status = "DRAFT", categoryIds = Array.Empty<string>(), values = new { ShortDescription = "Tent", WarrantyYears = "1", InternalNote = "" } },
         },
         categoryTreeAudits = categories ? new[] { new { createdOn = "2024-05-01T10:05:00+00:00", categoryId = CategoryId } } : [],
