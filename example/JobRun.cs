@@ -9,6 +9,7 @@ using Jalnotec.Data;
 using Jalnotec.Data.Entities;
 using Jalnotec.Integration.WebService.Interfaces;
 using Jalnotec.Integration.WebService.SystemSettings;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using StandIns.Pim;
@@ -129,9 +130,8 @@ public sealed class JobRun : IDisposable
     private IntegrationJob CreateIntegrationJob(string jobName)
     {
         var jobDefinition = UnitOfWorkFactory.GetUnitOfWork().GetRepository<JobDefinition>().GetTableAsNoTracking()
-            .Where(o => o.PostProcessor == jobName)
-            .Select(o => new { o, o.JobDefinitionParameters }).AsEnumerable()
-            .Select(o => o.o).FirstOrDefault() ?? new JobDefinition { PostProcessor = jobName };
+            .Include(o => o.JobDefinitionParameters)
+            .FirstOrDefault(o => o.PostProcessor == jobName) ?? new JobDefinition { PostProcessor = jobName };
         var job = new IntegrationJob { JobDefinition = jobDefinition };
         foreach (var (name, value) in data.JobParameters)
         {

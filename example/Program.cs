@@ -1,5 +1,4 @@
 using Jalnotec.Data;
-using Jalnotec.Pim.Connector.B2BCommerce.Postprocessors;
 using Jalnotec.Pim.Example;
 
 // Runs one job of the connector as the platform's integration job runner does:
