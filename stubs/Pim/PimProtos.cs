@@ -51,7 +51,7 @@ internal static class PimProtos
         }
     }
 
-    public sealed record ProductFilter(string? Status, DateTimeOffset? DateFilter);
+    public sealed record ProductFilter(string? Status);
 
     private static byte[] Page<TItem, TContext>(IEnumerable<TItem> all, int take, int skip, Action<List<TItem>, TContext> fillContext)
         where TItem : IConvertToByteArray, new() where TContext : IConvertToByteArray, new()

@@ -209,19 +209,17 @@ public sealed class PimStandIn : IDisposable
         return JToken.ReadFrom(reader) as JObject ?? throw new FormatException("The body must be a JSON object.");
     }
 
-    /// <summary>"null" or empty means no date; otherwise yyyy-MM-dd (or any ISO date), taken as UTC.</summary>
-    private static DateTimeOffset? Date(string text) => text is "" or "null" ? null
-        : DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
-
-    /// <summary>The product filter: base64url JSON {"Status":"APPROVED","DateFilter":null|date}.</summary>
+    /// <summary>
+    /// The product filter: base64url JSON {"Status":"APPROVED","DateFilter":null|date}. Only the
+    /// status narrows the list; what is published has left it already.
+    /// </summary>
     private static PimProtos.ProductFilter? ProductFilter(string? filter)
     {
         if (string.IsNullOrEmpty(filter)) return null;
         var base64 = filter.Replace('-', '+').Replace('_', '/');
         var json = Encoding.UTF8.GetString(Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=')));
         var o = Body(Encoding.UTF8.GetBytes(json));
-        var date = o.GetValue("DateFilter", StringComparison.OrdinalIgnoreCase)?.ToString();
-        return new(o.GetValue("Status", StringComparison.OrdinalIgnoreCase)?.ToString(), Date(date ?? ""));
+        return new(o.GetValue("Status", StringComparison.OrdinalIgnoreCase)?.ToString());
     }
 
     /// <summary>The assignment succeeds when every product's categories exist in the catalogue.</summary>
