@@ -81,6 +81,7 @@ public sealed class JobTests : IDisposable
 
         Assert.Equal("Boot", Products(run).Single(o => o.ErpNumber == "P-100").ShortDescription);
         Assert.Contains(Entities<Category>(run), o => o.PimCategoryId == Guid.Parse(CategoryId) && o.Name == "Outdoor");
+        Assert.Equal("1", Entities<CustomProperty>(run).Single(o => o.Name == "WarrantyYears").Value);
         Assert.True(run.Pim.Catalogue.Product("P-100")!.Published);
         Assert.True(run.Pim.Catalogue.CategoryTreeAudits.Single().Published);
     }

@@ -53,6 +53,10 @@ public class Product : EntityBase
     [ForeignKey(nameof(Document.ParentId))]
     public virtual ICollection<Document> Documents { get; set; } = new List<Document>();
 
+    /// <summary>The product's custom fields, which <see cref="EntityBase.SetProperty"/> sets.</summary>
+    [ForeignKey(nameof(CustomProperty.ParentId))]
+    public virtual ICollection<CustomProperty> CustomProperties { get; set; } = new List<CustomProperty>();
+
     public virtual ICollection<ProductImage> ProductImages { get; set; } = new List<ProductImage>();
 
     public virtual ICollection<ProductRelatedProduct> ProductRelatedProducts { get; set; } = new List<ProductRelatedProduct>();
