@@ -1,5 +1,4 @@
 // Stand-in for the commerce platform (see README): the base class of every entity.
-using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Reflection;
 using Jalnotec.Core.Interfaces.Data;
@@ -21,7 +20,7 @@ public abstract class EntityBase : IBusinessObject
     /// <summary>
     /// Sets a custom property: the matching row of the entity's CustomProperties collection, added
     /// when missing. An entity without that collection gets its public property of that name set
-    /// instead (the text converted to the property's type); an unknown name is ignored.
+    /// instead, as the field-mapping helper sets it; an unknown name is ignored.
     /// </summary>
     public virtual void SetProperty(string name, string? value)
     {
@@ -45,10 +44,6 @@ public abstract class EntityBase : IBusinessObject
             return;
         }
 
-        var property = type.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-        if (property is { CanWrite: true })
-        {
-            property.SetValue(this, value == null ? null : TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(value));
-        }
+        Jalnotec.Integration.WebService.PlugIns.Postprocessor.FieldMap.FieldMapHelper.SetPropertyValue(type, this, name, value);
     }
 }
