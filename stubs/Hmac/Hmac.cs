@@ -1,7 +1,7 @@
-// Stand-in for the PIM's HMAC request-signing package (namespace EPiServer.Turnstile.Contracts.Hmac),
-// which no registry serves. It holds the members the connector and the PIM replacement call, and
-// computes a real HMAC-SHA256 over the application key, method, target, a timestamp, a nonce and
-// a hash of the body. The declaration travels as "key:timestamp:nonce:signature".
+// Stand-in for the PIM's HMAC request-signing package, which no registry serves. It holds the
+// members the connector and the PIM replacement call, and computes a real HMAC-SHA256 over the
+// application key, method, target, a timestamp, a nonce and a hash of the body. The declaration
+// travels as "key:timestamp:nonce:signature".
 using System.Security.Cryptography;
 using System.Text;
 
