@@ -51,7 +51,7 @@ public sealed class JobRun : IDisposable
     public static JobRun Start(string commerceDataFile, string pimDataFile, TextWriter pimOutput)
     {
         var data = JsonConvert.DeserializeObject<CommerceData>(File.ReadAllText(commerceDataFile)) ?? new CommerceData();
-        var sqlServer = SqlServerStandIn.Start();
+        var sqlServer = SqlServerStandIn.Start(tables: data.SqlTables);
         var clientId = "commerce-connector-" + Guid.NewGuid().ToString("N");
         var pim = PimStandIn.Start(pimDataFile, clientId, ClientKey, output: pimOutput);
         var run = new JobRun(data, sqlServer, pim, clientId);
@@ -142,7 +142,7 @@ public sealed class JobRun : IDisposable
         return job;
     }
 
-    /// <summary>The commerce data file: settings, the job's parameters and the catalogue rows.</summary>
+    /// <summary>The commerce data file: settings, the job's parameters, the catalogue rows and the SQL tables' rows.</summary>
     public sealed class CommerceData
     {
         public Dictionary<string, string> AppSettings { get; set; } = [];
@@ -155,5 +155,8 @@ public sealed class JobRun : IDisposable
 
         /// <summary>Rows by entity name, inserted in the order given.</summary>
         public Dictionary<string, JArray> Entities { get; set; } = [];
+
+        /// <summary>Rows by table name ("schema.table"), values as text, kept by the SQL Server stand-in.</summary>
+        public Dictionary<string, List<Dictionary<string, string?>>> SqlTables { get; set; } = [];
     }
 }

@@ -1,5 +1,4 @@
 using System.Data;
-using Jalnotec.Core.Interfaces.Data;
 using Jalnotec.Core.SystemSetting.Groups.Integration;
 using Jalnotec.Data;
 using Jalnotec.Data.Entities;
@@ -62,12 +61,12 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void EstablishProducts_sends_the_waiting_products_and_counts_the_answers()
     {
-        using var run = Start(Commerce(), Pim());
-        var transfer = new ProductTransferTable(run.UnitOfWorkFactory, "P-100", "P-999", "");
-        var postprocessor = run.Execute("JalnotecPimEstablishProducts", jobLogger, o => o.Add<IUnitOfWorkFactory>(transfer));
+        using var run = Start(Commerce(productTransfers: ["P-100", "P-999", ""]), Pim());
+        var postprocessor = run.Execute("JalnotecPimEstablishProducts", jobLogger);
 
+        Assert.Contains("Info: Found 3 products to establish in Jalnotec Pim", jobLogger.Lines);
         Assert.Equal((3, 1), (postprocessor.IntegrationJob.RecordCount, postprocessor.IntegrationJob.RecordsAdded));
-        Assert.Equal(["P-999"], transfer.Deleted);
+        Assert.Equal(["P-100", ""], run.SqlServer.Rows("dbo.ProductTransfer").Select(o => o["ERPNumber"]));
         Assert.Equal("DRAFT", run.Pim.Catalogue.Product("P-999")!.Status);
         Assert.Contains("Info: Finished establishing products in Jalnotec Pim. 1 products added, 1 products skipped, 1 products errored", jobLogger.Lines);
         AssertJobDefinitionsCleanedUp(run);
@@ -185,8 +184,9 @@ public sealed class JobTests : IDisposable
         return path;
     }
 
-    private static object Commerce(string environment = "Staging", string lookbackDays = "", string connectionId = ConnectionId) => new
+    private static object Commerce(string environment = "Staging", string lookbackDays = "", string connectionId = ConnectionId, string[]? productTransfers = null) => new
     {
+        sqlTables = new Dictionary<string, object> { ["dbo.ProductTransfer"] = (productTransfers ?? []).Select(o => new { ERPNumber = o }) },
         appSettings = new { Environment = environment },
         integrationConnectorSettings = new { JalnotecPimIntegrationConnectionId = connectionId },
         jobParameters = new { LookbackDays = lookbackDays },

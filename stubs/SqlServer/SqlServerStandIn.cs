@@ -1,6 +1,7 @@
 // Stand-in for SQL Server for the connector's runs and tests: it speaks just enough TDS on 127.0.0.1
-// for Microsoft.Data.SqlClient and EF Core's SqlServer provider, and keeps no data. This file holds
-// the listener; TdsSession.cs answers one connection; TableShapes.cs reads CREATE TABLE text.
+// for Microsoft.Data.SqlClient and EF Core's SqlServer provider, and keeps no data but the rows of the
+// tables the start hands it. This file holds the listener; TdsSession.cs answers one connection;
+// TableShapes.cs reads CREATE TABLE text; StoredTables.cs keeps those rows.
 using System.Net;
 using System.Net.Sockets;
 
@@ -10,23 +11,31 @@ public sealed class SqlServerStandIn : IDisposable
 {
     private readonly TcpListener listener;
     private readonly HashSet<TcpClient> clients = new();
+    private readonly StoredTables tables;
     private bool disposed;
 
-    private SqlServerStandIn(int port)
+    private SqlServerStandIn(int port, IDictionary<string, List<Dictionary<string, string?>>>? tables)
     {
+        this.tables = new StoredTables(tables);
         listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         new Thread(Accept) { IsBackground = true, Name = "SqlServerStandIn accept" }.Start();
     }
 
-    /// <summary>Starts listening on 127.0.0.1; port 0 takes a free port.</summary>
-    public static SqlServerStandIn Start(int port = 0) => new(port);
+    /// <summary>
+    /// Starts listening on 127.0.0.1; port 0 takes a free port. <paramref name="tables"/> holds rows by
+    /// table name ("schema.table"), values as text.
+    /// </summary>
+    public static SqlServerStandIn Start(int port = 0, IDictionary<string, List<Dictionary<string, string?>>>? tables = null) => new(port, tables);
 
     public int Port { get; }
 
     public string ConnectionString =>
         $"Data Source=127.0.0.1,{Port};Initial Catalog=Commerce;User ID=sa;Password=standin;Encrypt=False;TrustServerCertificate=True;Connect Timeout=10";
+
+    /// <summary>The rows a kept table holds now.</summary>
+    public IReadOnlyList<IReadOnlyDictionary<string, string?>> Rows(string table) => tables.Rows(table);
 
     /// <summary>Stops listening and closes every client connection.</summary>
     public void Dispose()
@@ -62,7 +71,7 @@ public sealed class SqlServerStandIn : IDisposable
         try
         {
             client.NoDelay = true;
-            new TdsSession(client.GetStream()).Run();
+            new TdsSession(client.GetStream(), tables).Run();
         }
         catch (Exception)
         {

@@ -1,5 +1,5 @@
 // Stand-in for SQL Server for the connector's runs and tests: it speaks just enough TDS on 127.0.0.1
-// for Microsoft.Data.SqlClient and EF Core's SqlServer provider, and keeps no data. This file reads
+// for Microsoft.Data.SqlClient and EF Core's SqlServer provider. This file reads
 // the column names and types out of CREATE TABLE text, so that SqlBulkCopy's look at a destination
 // table declared earlier on the same connection can be answered with TDS column metadata.
 using System.Text.RegularExpressions;
@@ -8,7 +8,7 @@ namespace StandIns.SqlServer;
 
 internal static class TableShapes
 {
-    private const string Name = @"(?:\[(?:[^\]]|\]\])+\]|""[^""]+""|[\w#@$]+)";
+    internal const string Name = @"(?:\[(?:[^\]]|\]\])+\]|""[^""]+""|[\w#@$]+)";
     private static readonly Regex CreateTable = new($@"\bCREATE\s+TABLE\s+({Name}(?:\s*\.\s*{Name})*)\s*\(", RegexOptions.IgnoreCase);
     private static readonly Regex ColumnDefinition = new($@"^\s*({Name})\s+\[?(\w+)\]?\s*(?:\(\s*(\w+)\s*(?:,\s*(\d+)\s*)?\))?", RegexOptions.IgnoreCase);
     private static readonly Regex LastName = new(@"(?:\[((?:[^\]]|\]\])*)\]|""([^""]*)""|([^.\[\]""\s]+))\s*$");

@@ -1,7 +1,8 @@
 // Stand-in for SQL Server for the connector's runs and tests: it speaks just enough TDS on 127.0.0.1
-// for Microsoft.Data.SqlClient and EF Core's SqlServer provider, and keeps no data. This file answers
-// one connection: pre-login without encryption, login, SQL batches and RPCs as done with no rows,
-// transaction manager requests, SqlBulkCopy's metadata query and bulk load, and attention.
+// for Microsoft.Data.SqlClient and EF Core's SqlServer provider. This file answers one connection:
+// pre-login without encryption, login, the SELECT batch and the DELETE through sp_executesql that
+// StoredTables.cs serves, other SQL batches and RPCs as done with no rows, transaction manager
+// requests, SqlBulkCopy's metadata query and bulk load, and attention.
 using System.Buffers.Binary;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -10,12 +11,13 @@ namespace StandIns.SqlServer;
 
 internal sealed record Column(string Name, byte[] TypeInfo);
 
-internal sealed class TdsSession(Stream stream)
+internal sealed class TdsSession(Stream stream, StoredTables storedTables)
 {
     // LCID 0x0409 with the flags and sort id of SQL_Latin1_General_CP1_CI_AS.
     internal static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
     private static readonly byte[] IntN = [0x26, 4];
     private static readonly byte[] SysName = [0xE7, 0x00, 0x01, .. Collation];
+    private static readonly byte[] Text = [0xE7, 0x40, 0x1F, .. Collation]; // nvarchar(4000)
     private static readonly Regex TableCollations = new(@"sp_tablecollations_\w+\s+N'((?:[^']|'')*)'", RegexOptions.IgnoreCase);
 
     private const int DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
@@ -37,7 +39,7 @@ internal sealed class TdsSession(Stream stream)
                 case 0x12: PreLogin(w); break;
                 case 0x10: Login(body, w); break;
                 case 0x01: Batch(Encoding.Unicode.GetString(body.AsSpan(SkipHeaders(body))), w); break;
-                case 0x03: SkipHeaders(body); w.U8(0x79).U32(0).Done(0xFE, 0, 0); break; // RETURNSTATUS 0, DONEPROC
+                case 0x03: Rpc(body, w); break;
                 case 0x0E: TransactionRequest(body, w); break;
                 case 0x07: w.Done(0xFD, DoneCount, CountBulkRows(body)); break;
                 case 0x06: w.Done(0xFD, DoneAttention, 0); break;
@@ -113,6 +115,24 @@ internal sealed class TdsSession(Stream stream)
     private void Batch(string sql, TdsWriter w)
     {
         TableShapes.Learn(sql, tables);
+        if (storedTables.TrySelect(sql, out var names, out var rows))
+        {
+            w.ColMetadata(names.Select(o => new Column(o, Text)).ToList());
+            foreach (var row in rows)
+            {
+                w.U8(0xD1);
+                foreach (var value in row)
+                {
+                    var bytes = value is null ? null : Encoding.Unicode.GetBytes(value);
+                    if (bytes is null) w.U16(0xFFFF);
+                    else w.U16(bytes.Length).Bytes(bytes);
+                }
+            }
+
+            w.Done(0xFD, DoneCount, rows.Count);
+            return;
+        }
+
         var match = TableCollations.Match(sql);
         if (!match.Success)
         {
@@ -140,6 +160,68 @@ internal sealed class TdsSession(Stream stream)
         }
         w.Done(0xFD, (aliases ? DoneMore : 0) | DoneCount, columns.Count);
         if (aliases) w.ColMetadata([new("Canonical_Column_Name", SysName), new("Aliased_Column_Name", SysName)]).Done(0xFD, DoneCount, 0);
+    }
+
+    // sp_executesql of a DELETE on a kept table removes its rows and counts them; every RPC ends with
+    // RETURNSTATUS 0 and DONEPROC.
+    private void Rpc(byte[] body, TdsWriter w)
+    {
+        if (ExecuteSql(body) is { } call && storedTables.TryDelete(call.Sql, call.Parameters, out int count))
+        {
+            w.Done(0xFF, DoneMore | DoneCount, count);
+        }
+
+        w.U8(0x79).U32(0).Done(0xFE, 0, 0);
+    }
+
+    // The statement and the values by name of an sp_executesql call whose parameters are all nvarchar;
+    // null for any other RPC.
+    private static (string Sql, Dictionary<string, string?> Parameters)? ExecuteSql(byte[] b)
+    {
+        try
+        {
+            int p = SkipHeaders(b);
+            if (BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(p)) != 0xFFFF || BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(p + 2)) != 10) return null;
+            p += 6; // procedure id, option flags
+            string? sql = null;
+            var parameters = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+            while (p < b.Length)
+            {
+                string name = Encoding.Unicode.GetString(b, p + 1, b[p] * 2);
+                p += 2 + b[p] * 2; // name, status flags
+                if (b[p] != 0xE7) return null;
+                bool plp = BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(p + 1)) == 0xFFFF;
+                p += 8; // type, maximum length, collation
+                string? value = null;
+                if (plp && BinaryPrimitives.ReadUInt64LittleEndian(b.AsSpan(p)) != ulong.MaxValue)
+                {
+                    var text = new MemoryStream();
+                    p += 8;
+                    for (int chunk; (chunk = BinaryPrimitives.ReadInt32LittleEndian(b.AsSpan(p))) != 0; p += 4 + chunk) text.Write(b, p + 4, chunk);
+                    p += 4; // terminator
+                    value = Encoding.Unicode.GetString(text.ToArray());
+                }
+                else if (plp)
+                {
+                    p += 8; // NULL
+                }
+                else
+                {
+                    int length = BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(p));
+                    value = length == 0xFFFF ? null : Encoding.Unicode.GetString(b, p + 2, length);
+                    p += 2 + (length == 0xFFFF ? 0 : length);
+                }
+
+                if (sql is null) sql = value ?? string.Empty;
+                else parameters[name] = value;
+            }
+
+            return sql is null ? null : (sql, parameters);
+        }
+        catch (Exception e) when (e is IndexOutOfRangeException or ArgumentOutOfRangeException or ArgumentException)
+        {
+            return null;
+        }
     }
 
     private void TransactionRequest(byte[] body, TdsWriter w)
