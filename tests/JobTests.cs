@@ -104,10 +104,14 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Refresh_with_the_rewrite_flag_runs_the_product_step()
     {
-        using var run = Start(Commerce(), Pim(rewrite: true, categories: false));
+        using var run = Start(Commerce(), Pim(rewrite: true));
         run.Execute("JalnotecPimRefresh", jobLogger);
 
+        var color = Entities<AttributeType>(run).Single(o => o.Name == "Color");
+        Assert.Equal(["Blue", "Red"], Entities<AttributeValue>(run).Where(o => o.AttributeTypeId == color.Id).Select(o => o.Value).Order());
+        Assert.Contains(Entities<Category>(run), o => o.PimCategoryId == Guid.Parse(CategoryId) && o.Name == "Outdoor");
         Assert.Contains(Products(run), o => o.ErpNumber == "P-100" && o.ShortDescription == "Trail Boot");
+        Assert.Contains("Info: Completed products processing", jobLogger.Lines.Select(o => o.Split(" in ")[0]));
         Assert.True(run.Pim.Catalogue.Product("P-100")!.Published);
     }
 
@@ -233,11 +237,12 @@ public sealed class JobTests : IDisposable
         languages = new[] { new { languageCode = "en-us", isActive = true, pimEnabled = true }, new { languageCode = "fr-ca", isActive = true, pimEnabled = true } },
         assets = new[] { new { id = AssetId, name = "boot", assetType = "image", altText = "A boot", urlLarge = "/img/boot.jpg", translations = new Dictionary<string, string> { ["fr-ca"] = "Une botte" } } },
         websites = new[] { new { id = PimWebsiteId, name = "Main", iscWebsiteId = WebsiteId } },
-        properties = new[]
+        properties = new object[]
         {
             new { id = Guid.NewGuid(), name = "ShortDescription", isExternallyManaged = true, mappings = new[] { new { mappedToIscField = "ShortDescription" } } },
             new { id = Guid.NewGuid(), name = "WarrantyYears", isExternallyManaged = true, mappings = new[] { new { mappedToIscField = "WarrantyYears" } } },
             new { id = Guid.NewGuid(), name = "InternalNote", isExternallyManaged = true, mappings = new[] { new { mappedToIscField = "InternalNote" } } },
+            new { id = Guid.NewGuid(), name = "Color", mappings = new[] { new { mappedToIscField = "_Attribute" } }, values = new[] { new { id = Guid.NewGuid(), value = "Red", displaySequence = 1 }, new { id = Guid.NewGuid(), value = "Blue", displaySequence = 2 } } },
         },
         taxonomies = new[] { new { id = "e0000000-0000-4000-8000-000000000001", name = "Catalogue", websiteIds = new[] { PimWebsiteId } } },
         categories = categories ? new[] { new { id = CategoryId, taxonomyId = "e0000000-0000-4000-8000-000000000001", name = "Outdoor", urlSegment = "outdoor" } } : [],

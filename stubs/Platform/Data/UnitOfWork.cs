@@ -1,5 +1,6 @@
 // Stand-in for the commerce platform (see README): the unit of work. Entities live in an EF Core
-// InMemory database shared by every unit of work of a run, so a job reads what the start put there.
+// InMemory database shared by every unit of work of a run, so a job reads what the start put there;
+// RawSqlQueries.cs answers the connector's FromSqlRaw queries over it.
 // The data provider also holds, in the non-public field "commerceContext", a relational DbContext on
 // the SQL Server connection string; the connector begins transactions on it and runs raw SQL on its
 // connection.
@@ -73,6 +74,7 @@ namespace Jalnotec.Data
             context = new CommerceContext(new DbContextOptionsBuilder<CommerceContext>()
                 .UseInMemoryDatabase(UnitOfWorkFactory.DatabaseName)
                 .UseLazyLoadingProxies()
+                .AddInterceptors(RawSqlQueries.Instance)
                 .ConfigureWarnings(o => o.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.InMemoryEventId.TransactionIgnoredWarning))
                 .Options);
             dataProvider = new DataProvider(context);
