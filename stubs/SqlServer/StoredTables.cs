@@ -19,7 +19,7 @@ internal sealed class StoredTables
     {
         foreach (var (name, rows) in tables ?? new Dictionary<string, List<Dictionary<string, string?>>>())
         {
-            this.tables[name] = rows.Select(o => new Dictionary<string, string?>(o, StringComparer.OrdinalIgnoreCase)).ToList();
+            this.tables[name] = rows.Select(Copy).ToList();
         }
     }
 
@@ -28,7 +28,7 @@ internal sealed class StoredTables
     {
         lock (tables)
         {
-            return tables.TryGetValue(table, out var rows) ? rows.Select(o => new Dictionary<string, string?>(o, StringComparer.OrdinalIgnoreCase)).ToList() : [];
+            return tables.TryGetValue(table, out var rows) ? rows.Select(Copy).ToList() : [];
         }
     }
 
@@ -63,6 +63,8 @@ internal sealed class StoredTables
     }
 
     private static string Key(Match match) => TableShapes.LastPart(match.Groups["schema"].Value) + "." + TableShapes.LastPart(match.Groups["table"].Value);
+
+    private static Dictionary<string, string?> Copy(Dictionary<string, string?> row) => new(row, StringComparer.OrdinalIgnoreCase);
 
     private static IEnumerable<string> Split(string list) => list.Split(',').Select(o => o.Trim());
 }

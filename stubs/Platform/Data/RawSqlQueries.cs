@@ -51,7 +51,8 @@ namespace Jalnotec.Data
             var filter = match.Groups["filter"].Value.Trim();
             var text = TextFilter.Match(filter);
             var latest = LatestFilter.Match(filter);
-            if (!match.Success || (filter.Length > 0 && !text.Success && !(latest.Success && latest.Groups["table"].Value.Equals(match.Groups["table"].Value, StringComparison.OrdinalIgnoreCase))))
+            bool latestOfSameTable = latest.Success && latest.Groups["table"].Value.Equals(match.Groups["table"].Value, StringComparison.OrdinalIgnoreCase);
+            if (!match.Success || !(filter.Length == 0 || text.Success || latestOfSameTable))
             {
                 throw new InvalidOperationException($"The platform stand-in does not answer this SQL: {sql}");
             }
