@@ -87,25 +87,18 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                              .Take(batchSize)
                              .ToList();
 
-                // Skip/Take runs over a narrower filter than listPropertiesBatch (DisplayName
-                // required), so the same batch index can select different properties; only
-                // properties present in both get their display name translations written.
-                var bufferedPropertiesBatch = context
-                                .PimProperties.Entities.Values
-                                .Where(o => o.Mappings.Any(p => p.MappedToIscField == Attribute)
-                                && o.Translations.Any(p => p.Value.DisplayName != null))
-                                .Skip(index * batchSize)
-                                .Take(batchSize)
+                // Taken from listPropertiesBatch, so each property of the batch that has a display
+                // name gets its display name translations written.
+                var bufferedPropertiesBatch = listPropertiesBatch
+                                .Where(o => o.Translations.Any(p => p.Value.DisplayName != null))
                                 .ToDictionary(x => x.Id);
 
-                // Skip/Take here counts properties that have any translated value, and only each
-                // property's first value is kept; other values of a property never match in the
-                // later TryGetValue, so their translations are skipped. ToDictionary throws if a
-                // property has no values or two first values share an Id.
-                var bufferedValuesBatch = context.PimProperties.Entities.Values
-                    .Where(o => o.PropertyValues.Any(p => p.Translations.Any(U => U.Value.Value != null)))
-                    .Skip(index * batchSize).Take(batchSize)
-                    .Select(o => o.PropertyValues.FirstOrDefault())
+                // Every value of the batch's properties that has a translated value is kept, so
+                // each such value gets its translations written. ToDictionary throws if two values
+                // share an Id.
+                var bufferedValuesBatch = listPropertiesBatch
+                    .SelectMany(o => o.PropertyValues)
+                    .Where(p => p.Translations.Any(U => U.Value.Value != null))
                     .ToDictionary(x => x.Id);
 
                 foreach (var property in listPropertiesBatch)
@@ -129,9 +122,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                     attributeType.Name = propertyName;
                     attributeType.Label = property.DisplayName;
 
-                    // With several mappings the last one sets the flags, including mappings not
-                    // targeting _Attribute.
-                    foreach (var propertyAttribute in property.Mappings)
+                    // With several _Attribute mappings the last one sets the flags; mappings not
+                    // targeting _Attribute are skipped.
+                    foreach (var propertyAttribute in property.Mappings.Where(p => p.MappedToIscField == Attribute))
                     {
                         attributeType.IsSearchable = propertyAttribute.AttributeIsSearchable;
                         attributeType.IsFilter = propertyAttribute.AttributeIsFilter;
@@ -161,12 +154,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                         {
                             foreach (var translation in attributeValue.Translations)
                             {
-                                if (translation.Value.Value != null)
+                                // A translation whose language code is not in the language
+                                // table is skipped.
+                                if (translation.Value.Value != null && languageTable.TryGetValue(translation.Key, out var language))
                                 {
-                                    // TryGetValue leaves language null for a code not in the
-                                    // language table, and language.Id then throws; every
-                                    // translation key must be a known language code.
-                                    languageTable.TryGetValue(translation.Key, out var language);
                                     // Translations are keyed by parent id, name, language and
                                     // table; the name is the value text, so renaming a value
                                     // creates a new translation and the old one is deleted at the
@@ -189,9 +180,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                     {
                         foreach (var translation in property.Translations)
                         {
-                            if (translation.Value.DisplayName != null)
+                            if (translation.Value.DisplayName != null && languageTable.TryGetValue(translation.Key, out var language))
                             {
-                                languageTable.TryGetValue(translation.Key, out var language);
                                 if (!translationsTable.TryGetValue(Tuple.Create(pimOrCommerceId, propertyName, language.Id, Property), out var translationProperty))
                                 {
                                     translationProperty = entityManager.CreateEntity<TranslationProperty>(language.Id, MappingType.Property.ToString(), pimOrCommerceId, propertyName);
@@ -270,9 +260,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                 context.Logger.Info($"End Specification sync of batch {batch}, {stopWatch.ElapsedMilliseconds} ms");
             }
 
-            // Names present in the feed minus names already in the table; the delete therefore
-            // matches only names with no stored specification.
-            var specificationsToDelete = codesInProtobuf.Except(specificationNamesInBatch).ToArray();
+            // Names in the table minus the stored names still in the feed; the delete therefore
+            // matches only stored specifications that are no longer in the feed.
+            var specificationsToDelete = specificationsInIscTable.Keys.Except(specificationNamesInBatch).ToArray();
             stopWatch.Restart();
             context.Logger.Info($"Start Specification delete");
             var maxDeleteTimeInSeconds = 300;
@@ -314,12 +304,11 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                 jalnotecPimIntegrationConnection,
                 pimDbDataAccess,
                 httpConnectionHandler);
-            // The audit runs and its flag is saved before the mappings, so a failure while mapping
-            // leaves the flag set and the mapping is not retried.
+            // The audit runs before the mappings and its flag is saved after them, so a failure
+            // while mapping leaves the flag unset and the next run retries.
             oldReferenceJob.RefreshAndPublishPropertyAudits(0, context.RefreshJobParameters);
             List<CustomRecords> customRecords = new List<CustomRecords>();
             customRecords.Add(new CustomRecords { Id = Guid.NewGuid(), CustomField = nameof(AuditRecordCheck.RanPropAuditData), Value = true.ToString() });
-            pimDbDataAccess.SaveCustomRecords(customRecords);
 
             var attributeValueRepository = entityManager.UnitOfWork.GetRepository<AttributeValue>();
             var attributeTypesFromRepo = new Dictionary<Guid, AttributeType>();
@@ -372,6 +361,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
                 pimDbDataAccess.SaveIdMappings(idsList, MappingType.Property);
             }
+
+            pimDbDataAccess.SaveCustomRecords(customRecords);
         }
     }
 }

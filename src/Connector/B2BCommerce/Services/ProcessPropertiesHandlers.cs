@@ -181,18 +181,21 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 				},
 			};
 
-			// The marker is saved before the mapping batches run, so if a batch throws, the next
-			// run still skips the mappings and they are not retried.
-			pimDbDataAccess.SaveCustomRecords(customAuditValuesForHistoryAudits);
-			customAuditValuesForHistoryAudits.Clear();
-
 			for (int index = 0; index < batches; index++)
 			{
 				List<IdMapping> idMapping = await GetIdMapping(idMappingList, context, index, batchSize, entityManager);
-				// Both property and brand mappings from GetIdMapping are saved under
-				// MappingType.Property in this call.
-				pimDbDataAccess.SaveIdMappings(idMapping, MappingType.Property);
+				// Property and brand mappings from GetIdMapping are each saved under their own
+				// mapping type.
+				foreach (var request in idMappingList)
+				{
+					pimDbDataAccess.SaveIdMappings(idMapping.Where(o => o.MappingType == request.MappingType).ToList(), request.MappingType);
+				}
 			}
+
+			// The marker is saved after the mapping batches run, so if a batch throws, the next
+			// run does the mappings again.
+			pimDbDataAccess.SaveCustomRecords(customAuditValuesForHistoryAudits);
+			customAuditValuesForHistoryAudits.Clear();
 		}
 
 		internal static async Task ProcessBrandRecords(
@@ -291,27 +294,23 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 				stopWatch.Restart();
 
 				// Each batch pages by index * batchSize; with batchSize 600, batch 3 covers
-				// filtered items 1200 to 1799. The three queries below filter differently, so the
-				// same index can cover different items in each.
+				// filtered items 1200 to 1799. The two lookups below are taken from that chunk, so
+				// they cover the same items.
 				var itemsInChunk = context.PimProperties.Entities.Values
 					.Where(o => o.Mappings.Any(p => p.MappedToIscField == Attribute || p.MappedToIscField == Brand))
 					.Skip(index * batchSize)
 					.Take(batchSize)
 					.ToList();
 
-				var translationForItemsInChunk = context.PimProperties.Entities.Values
+				var translationForItemsInChunk = itemsInChunk
 					.Where(o => o.Mappings.Any(p => p.MappedToIscField == Attribute) && o.Translations.Any(p => p.Value.DisplayName != null))
-					.Skip(index * batchSize)
-					.Take(batchSize)
 					.ToDictionary(x => x.Id);
 
-				// Only the first value of each property with any translated value is taken, so
-				// translations are applied to at most one value per property in a chunk.
-				var attributeValuesInChunk = context.PimProperties.Entities.Values
-					.Where(o => o.PropertyValues.Any(p => p.Translations.Any(U => U.Value.Value != null)))
-					.Skip(index * batchSize)
-					.Take(batchSize)
-					.Select(o => o.PropertyValues.FirstOrDefault())
+				// Every value in the chunk with any translated value is taken, so translations
+				// are applied to each such value of a property.
+				var attributeValuesInChunk = itemsInChunk
+					.SelectMany(o => o.PropertyValues)
+					.Where(p => p.Translations.Any(U => U.Value.Value != null))
 					.OfType<PropertyValueProto>()
 					.ToDictionary(x => x.Id);
 
@@ -333,8 +332,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 					attributeType.Name = name;
 					attributeType.Label = item.DisplayName;
 
-					// When a property has several mappings, the last one's flags win.
-					foreach (var mapping in item.Mappings)
+					// When a property has several _Attribute or Brand mappings, the last one's flags
+					// win; other mappings are skipped.
+					foreach (var mapping in item.Mappings.Where(p => p.MappedToIscField == Attribute || p.MappedToIscField == Brand))
 					{
 						attributeType.IsSearchable = mapping.AttributeIsSearchable;
 						attributeType.IsFilter = mapping.AttributeIsFilter;
@@ -424,6 +424,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			await PimDbDataAccess.DeleteEntities<AttributeValue>(attributeValuesInBatch, entityManager.UnitOfWork, context.Logger, batchSize, context.CancellationToken);
 			context.Logger.Info($"End Attribute type / Attribute value deletes, {stopWatch.ElapsedMilliseconds} ms");
 
+			// Translations of other parent tables are kept too, so only Property and PropertyValue
+			// translations not written in this run are deleted.
+			translationsDeleteInBatch.AddRange(await traslationsRepository.GetTable()
+				.Where(o => o.ParentTable != Property && o.ParentTable != PropertyValue)
+				.Select(o => o.Id)
+				.ToListAsync(context.CancellationToken));
 			context.Logger.Info("Start Translation deletes");
 			await PimDbDataAccess.DeleteEntities<TranslationProperty>(translationsDeleteInBatch, entityManager.UnitOfWork, context.Logger, batchSize, context.CancellationToken);
 			context.Logger.Info($"End Attribute type / Attribute value deletes, {stopWatch.ElapsedMilliseconds} ms");
@@ -490,10 +496,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 				{
 					for (int index = 0; index < batches; index++)
 					{
-						// Above the limit, names from the feed that have no stored specification
-						// are deleted in pages of batchSize over the same batch count as the
+						// Above the limit, stored names that are no longer in the feed are
+						// deleted in pages of batchSize over the same batch count as the
 						// properties.
-						var specificationsToDeleteInBatch = namesInProtoItem
+						var specificationsToDeleteInBatch = specTable.Keys
 							.Except(specificationInBatch)
 							.ToArray()
 							.Skip(index * batchSize).Take(batchSize);
@@ -507,7 +513,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			}
 			catch (SqlException exception)
 			{
-				context.Logger.Info(exception.ToString());
+				context.Logger.Error(exception.ToString());
 			}
 
 			await entityManager.UnitOfWork.SaveAsync(context.CancellationToken);
