@@ -86,6 +86,15 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void Refresh_outside_publishing_syncs_the_category_trees_also_when_a_category_has_no_taxonomy()
+    {
+        using var run = Start(Commerce(lookbackDays: "7"), Pim(taxonomy: false));
+        run.Execute("JalnotecPimRefresh", jobLogger);
+
+        Assert.Equal("Boot", Products(run).Single(o => o.ErpNumber == "P-100").ShortDescription);
+    }
+
+    [Fact]
     public void Publish_runs_only_in_the_publishing_environment()
     {
         using (var staging = Start(Commerce(), Pim()))
@@ -129,7 +138,7 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
-    public void A_job_stops_on_a_blank_connection_id_or_a_refused_call()
+    public void A_job_stops_on_a_blank_connection_id_or_a_refused_or_timed_out_call()
     {
         using (var blank = Start(Commerce(connectionId: " "), Pim()))
         {
@@ -145,6 +154,10 @@ public sealed class JobTests : IDisposable
         var refusal = Assert.ThrowsAny<Exception>(() => refused.Execute("JalnotecPimSync", jobLogger));
         Assert.Contains("Status Code: Unauthorized", refusal.Message);
         Assert.Empty(refused.Pim.Catalogue.SyncPushes);
+
+        using var unanswered = Start(Commerce(), Pim());
+        Assert.ThrowsAny<OperationCanceledException>(() => unanswered.Execute("JalnotecPimSync", jobLogger, o => o.Add<HttpConnectionHandler>(new UnansweredConnection())));
+        Assert.ThrowsAny<OperationCanceledException>(() => unanswered.Execute("JalnotecPimRefreshV2", jobLogger, o => o.Add<HttpConnectionHandler>(new UnansweredConnection())));
     }
 
     [Fact]
@@ -230,7 +243,7 @@ public sealed class JobTests : IDisposable
         },
     };
 
-    private static object Pim(bool rewrite = false, bool categories = true) => new
+    private static object Pim(bool rewrite = false, bool categories = true, bool taxonomy = true) => new
     {
         settings = new[] { new { name = "ACTIVE_PUBLISHING_ENVIRONMENT", storageValue = "Production" } },
         featureFlags = new Dictionary<string, bool> { ["commerce-performance-rewrite"] = rewrite },
@@ -245,7 +258,7 @@ public sealed class JobTests : IDisposable
             new { id = Guid.NewGuid(), name = "Color", mappings = new[] { new { mappedToIscField = "_Attribute" } }, values = new[] { new { id = Guid.NewGuid(), value = "Red", displaySequence = 1 }, new { id = Guid.NewGuid(), value = "Blue", displaySequence = 2 } } },
         },
         taxonomies = new[] { new { id = "e0000000-0000-4000-8000-000000000001", name = "Catalogue", websiteIds = new[] { PimWebsiteId } } },
-        categories = categories ? new[] { new { id = CategoryId, taxonomyId = "e0000000-0000-4000-8000-000000000001", name = "Outdoor", urlSegment = "outdoor" } } : [],
+        categories = categories ? new[] { new { id = CategoryId, taxonomyId = taxonomy ? "e0000000-0000-4000-8000-000000000001" : Guid.Empty.ToString(), name = "Outdoor", urlSegment = "outdoor" } } : [],
         products = new object[]
         {
             new { id = Guid.NewGuid(), productNumber = "P-100", productTitle = "Trail Boot", status = "APPROVED", categoryIds = categories ? new[] { CategoryId } : [], values = new { ShortDescription = "Boot", WarrantyYears = "1", InternalNote = "secret" }, assets = new[] { new { assetId = AssetId, sortOrder = 1 } }, translations = new Dictionary<string, object> { ["fr-ca"] = new { ShortDescription = "Botte" } } },
@@ -253,4 +266,14 @@ public sealed class JobTests : IDisposable
         },
         categoryTreeAudits = categories ? new[] { new { createdOn = "2024-05-01T10:05:00+00:00", categoryId = CategoryId } } : [],
     };
+
+    /// <summary>A PIM connection that never opens, so each call runs into the client's timeout while no cancellation is requested.</summary>
+    private sealed class UnansweredConnection : HttpConnectionHandler
+    {
+        internal override HttpClient GetHttpClient(IEndpointRequest syncEndpoint) => new(new SocketsHttpHandler { ConnectCallback = async (_, token) => { await Task.Delay(Timeout.Infinite, token); return null!; } })
+        {
+            BaseAddress = syncEndpoint.EndpointBase,
+            Timeout = TimeSpan.FromSeconds(1),
+        };
+    }
 }

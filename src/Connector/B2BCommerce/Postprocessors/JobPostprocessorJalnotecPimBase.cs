@@ -80,7 +80,7 @@ internal abstract class JobPostprocessorJalnotecPimBase : IJobPostprocessor, ITr
             // Blocks on the async job because the postprocessor interface is synchronous.
             ExecuteAsync(cancellationToken).GetAwaiter().GetResult();
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
         }
     }

@@ -816,10 +816,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                             }
 
                             row["ImageAltText"] = pimCategoryTree.SmallImageAsset?.AltText ?? string.Empty;
-                            // A missing taxonomy leaves the value null, and the NOT NULL column
-                            // then makes the bulk write fail. Guid.Empty is added to the id set in
-                            // that case.
-                            row["CategoryTaxonomyId"] = pimCategoryTree.CategoryTaxonomy?.Id;
+                            // A missing taxonomy is stored as Guid.Empty, the id also added to the
+                            // id set in that case; no taxonomy matches it, so the category joins
+                            // no website.
+                            row["CategoryTaxonomyId"] = pimCategoryTree.CategoryTaxonomy?.Id ?? Guid.Empty;
                             _ = websiteIds.Add(pimCategoryTree.CategoryTaxonomy?.Id ?? Guid.Empty);
                             table.Rows.Add(row);
                         }
@@ -1025,6 +1025,11 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                                     row["ParentTable"] = "attributeValue";
                                     row["Name"] = "value";
                                 }
+                                else
+                                {
+                                    row["ParentTable"] = pimTranslationProperty.ParentTable;
+                                    row["Name"] = pimTranslationProperty.Name;
+                                }
 
                                 row["ParentId"] = pimTranslationProperty.ParentId;
                                 row["LanguageCode"] = pimTranslationProperty.Language.LanguageCode;
@@ -1097,21 +1102,22 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                             bulkCopy.ColumnMappings.Add("PropertyName", "PropertyName");
                             bulkCopy.ColumnMappings.Add("Value", "Value");
 
-                            // A failed write of one attribute's inline values is swallowed, so the
-                            // job goes on with the next attribute. Those values are then missing
-                            // from the attribute value translation join.
+                            // A failed write of one attribute's inline values is logged as a
+                            // warning, and the job goes on with the next attribute. Those values
+                            // are then missing from the attribute value translation join.
                             try
                             {
                                 bulkCopy.WriteToServer(propertyValueTable);
                             }
-                            catch
+                            catch (Exception exception)
                             {
+                                this.jobLogger.Warning($"Unable to write the values of attribute {pimAttribute.Name}: {exception.Message}");
                             }
 
                             propertyValueTable.Rows.Clear();
 
                             // Extra value pages are fetched per attribute. A failure here is also
-                            // swallowed and ends only this attribute's paging.
+                            // logged as a warning and ends only this attribute's paging.
                             try
                             {
                                 foreach (
@@ -1134,8 +1140,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                                     propertyValueTable.Rows.Clear();
                                 }
                             }
-                            catch
+                            catch (Exception exception)
                             {
+                                this.jobLogger.Warning($"Unable to fetch or write the further values of attribute {pimAttribute.Name}: {exception.Message}");
                             }
                         }
 

@@ -106,7 +106,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                 // Products are synced on both paths, and always after the category data.
                 this.ProductSync(unitOfWork, page, pageSize, environment, productPublishStatus, earliestPublishedDate, cancellationToken);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
             }
 

@@ -182,9 +182,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 				var customPropertyTotalBatches = Math.Ceiling((decimal)customPropertyQuery.LongCount() / customPropertyBatchSize);
 				for (var i = 0; i < customPropertyTotalBatches; i++)
 				{
-					// Paging is ordered by CreatedOn. Rows with equal CreatedOn have no fixed
-					// order across pages.
-					var customPropertyQueryBatch = customPropertyQuery.OrderBy(x => x.CreatedOn).Skip(i * customPropertyBatchSize).Take(customPropertyBatchSize);
+					// Paging is ordered by CreatedOn, then by Id, so rows with equal CreatedOn
+					// keep one order across pages.
+					var customPropertyQueryBatch = customPropertyQuery.OrderBy(x => x.CreatedOn).ThenBy(x => x.Id).Skip(i * customPropertyBatchSize).Take(customPropertyBatchSize);
 					var result = customPropertyQueryBatch.Select(x => new { x.ParentId, x.Name, x.Value }).AsEnumerable();
 
 					foreach (var group in result.GroupBy(o => o.ParentId))
