@@ -179,6 +179,49 @@ public sealed class JobTests : IDisposable
         Assert.Contains(record.ProductImagePropertyTranslations, o => o.Language == "fr-ca" && o.Value == "Une botte");
     }
 
+    [Fact]
+    public void ProductConverter_keeps_every_row_of_a_kind_and_gives_new_categories_and_style_parents_their_ids()
+    {
+        var (image, manual, sheet, height, width, size, sizes, styleClass, styleTrait) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var commerce = JObject.FromObject(Commerce());
+        commerce["entities"]!["StyleClass"] = JArray.FromObject(new[] { new { Id = styleClass, Name = "P-100" } });
+        commerce["entities"]!["StyleTrait"] = JArray.FromObject(new[] { new { Id = styleTrait, StyleClassId = styleClass, Name = "Size" } });
+        var pim = JObject.FromObject(Pim());
+        pim.Merge(JObject.FromObject(new
+        {
+            assets = new[] { new { id = image, name = "boot2", assetType = "image" }, new { id = manual, name = "manual", assetType = "document" }, new { id = sheet, name = "sheet", assetType = "document" } },
+            properties = new object[] { new { id = height, name = "Height", mappings = new[] { new { mappedToIscField = "_Specification" } } }, new { id = width, name = "Width", mappings = new[] { new { mappedToIscField = "_Specification" } } }, new { id = size, name = "Size", displayName = "Size" } },
+            variantTypes = new[] { new { id = sizes, properties = new[] { new { propertyId = size, values = new[] { new { name = "S" }, new { name = "M" } } } } } },
+        }), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Concat });
+        pim["categories"]![0]!["properties"] = JArray.FromObject(new[] { new { propertyId = height }, new { propertyId = width } });
+        pim["products"] = JArray.FromObject(new object[]
+        {
+            new { productNumber = "P-100", categoryIds = new[] { CategoryId }, variantTypeId = sizes, values = new { WarrantyYears = "1", InternalNote = "secret", Height = "10", Width = "20" }, assets = new[] { Guid.Parse(AssetId), image, manual, sheet }.Select((o, i) => new { assetId = o, sortOrder = i }), relatedProducts = new[] { new { productNumber = "P-300", relationship = "Accessory" }, new { productNumber = "P-400", relationship = "Accessory" } } },
+            new { productNumber = "P-101", parent = "P-100", variantTypeId = sizes, values = new { Size = "S", Height = "", Width = "" } },
+            new { productNumber = "P-102", parent = "P-900" },
+        });
+        using var run = Start(commerce, pim);
+        var unitOfWork = run.UnitOfWorkFactory.GetUnitOfWork();
+        var context = new DataContextFactory().Create<ProductSyncContext>(unitOfWork, new EntityDefinitionProvider(run.UnitOfWorkFactory), new IntegrationConnectorSettings(), new EntityCacheRunnerHelper(run.UnitOfWorkFactory), jobLogger);
+        var json = new JalnotecPimApiService(new HttpConnectionHandler()).DoGetEntitiesForPublishingRequest(unitOfWork.GetRepository<IntegrationConnection>().Get(ConnectionId)!, "odata/products/getproductsforpublishing", "Staging", "APPROVED", "null", 10, 0);
+        var dataSet = JsonConvert.DeserializeObject<DataSet>((string)JObject.Parse(json)["value"]!)!;
+
+        var records = new ProductConverter().ConvertDataset(dataSet, context).ToDictionary(o => o.ErpNumber);
+
+        var (parent, child, orphan) = (records["P-100"], records["P-101"], records["P-102"].Product!);
+        var category = parent.Categories.Single();
+        Assert.NotEqual(Guid.Empty, category.Id);
+        Assert.Equal(["Height", "Width"], category.CategoryAttributeTypes.Select(o => o.AttributeType.Name));
+        Assert.Equal((2, 2, 2, 2), (parent.Product!.ProductImages.Count, parent.Product.Documents.Count, parent.Product.Specifications.Count, child.InactiveSpecifications.Count));
+        Assert.Equal(["InternalNote", "WarrantyYears"], parent.CustomProperties.Select(o => o.Name).Order());
+        Assert.Equal(["P-300", "P-400"], parent.ProductsForRelatedProducts.Select(o => o.ErpNumber));
+        Assert.Equal(["S", "M"], parent.AddStyleTraitValues.Select(o => o.Value));
+        Assert.Equal(styleTrait, child.Product!.StyleTraitValues.Single().StyleTraitId);
+        Assert.Equal((orphan.StyleParent!.Id, false), (orphan.StyleParentId!.Value, orphan.StyleParent.Id == Guid.Empty));
+        dataSet.Tables.Remove("Product");
+        Assert.Empty(new ProductConverter().ConvertDataset(dataSet, context));
+    }
+
     private static List<Product> Products(JobRun run) => Entities<Product>(run);
 
     private static List<T> Entities<T>(JobRun run)

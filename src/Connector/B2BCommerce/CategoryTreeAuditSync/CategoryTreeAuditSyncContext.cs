@@ -21,7 +21,7 @@ public class CategoryTreeAuditSyncContext : ISyncContext
 
 	public IUnitOfWork UnitOfWork { get; set; }
 
-	public IEntityDefinitionProvider EntityDefinitionProvider { get; }
+	public IEntityDefinitionProvider EntityDefinitionProvider { get; set; }
 	public IJobLogger JobLogger { get; set; } = VoidJobLogger.Default;
 }
 
@@ -39,8 +39,6 @@ public class CategoryTreeAuditSyncContextFactory : IDataContextFactory<CategoryT
 		var existingCatalogItems = catalogItems.Select(o => new { o.ErpNumber, o.Id })
 			.ToDictionary(o => o.ErpNumber, o => o.Id, StringComparer.OrdinalIgnoreCase);
 
-		// The logger keeps its default no-op value, because the jobLogger argument is not assigned
-		// here.
-		return new CategoryTreeAuditSyncContext { ExistingEntities = existingCatalogItems, UnitOfWork = unitOfWork };
+		return new CategoryTreeAuditSyncContext { ExistingEntities = existingCatalogItems, UnitOfWork = unitOfWork, EntityDefinitionProvider = entityDefinitionProvider, JobLogger = jobLogger };
 	}
 }

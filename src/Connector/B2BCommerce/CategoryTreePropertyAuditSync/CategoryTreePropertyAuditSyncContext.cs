@@ -22,7 +22,7 @@ public class CategoryTreePropertyAuditSyncContext : ISyncContext
 	
 	public IUnitOfWork UnitOfWork { get; set; }
 
-	public IEntityDefinitionProvider EntityDefinitionProvider { get; }
+	public IEntityDefinitionProvider EntityDefinitionProvider { get; set; }
 	public IJobLogger JobLogger { get; set; } = VoidJobLogger.Default;
 }
 
@@ -39,8 +39,6 @@ public class CategoryTreePropertyAuditSyncContextFactory : IDataContextFactory<C
 		var existingCatalogItems = catalogItems.Select(o => new { o.ErpNumber, o.Id })
 			.ToDictionary(o => o.ErpNumber, o => o.Id, StringComparer.OrdinalIgnoreCase);
 
-		// The logger keeps its default no-op value, because the jobLogger argument is not assigned
-		// here.
-		return new CategoryTreePropertyAuditSyncContext { ExistingEntities = existingCatalogItems, UnitOfWork = unitOfWork };
+		return new CategoryTreePropertyAuditSyncContext { ExistingEntities = existingCatalogItems, UnitOfWork = unitOfWork, EntityDefinitionProvider = entityDefinitionProvider, JobLogger = jobLogger };
 	}
 }

@@ -74,7 +74,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     "Product",
                     new List<string> { "ISC_Admin" });
 
-            var productRows = dataSet.Tables["Product"].AsEnumerable();
+            var productRows = dataSet.Tables["Product"]?.AsEnumerable() ?? Enumerable.Empty<DataRow>();
             var productPropertyDataTable = dataSet.Tables["ProductProperty"];
 
             foreach (var row in productRows)
@@ -174,9 +174,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 
                 categoryAttributeType.AttributeType = attributeType;
 
-                // The list is replaced on every row, so after the loop the category holds only the
-                // link from its last matching row.
-                category.CategoryAttributeTypes = new List<CategoryAttributeType> { categoryAttributeType };
+                category.CategoryAttributeTypes = category.CategoryAttributeTypes.Append(categoryAttributeType).ToList();
             }
         }
 
@@ -274,10 +272,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             {
                 var styleClass = new StyleClass { Name = record.Product.StyleParent.ErpNumber };
 
-                // The style class is looked up by this product's ERP number, not by the parent's,
-                // while the class name above uses the parent's number.
+                // The style class is named after the parent's ERP number and looked up by it.
                 var styleClassId = SyncContext.ExistingStyleClasses.FirstOrDefault(o =>
-                    o.Value.Equals(record.Product.ErpNumber, StringComparison.OrdinalIgnoreCase)).Key;
+                    o.Value.Equals(record.Product.StyleParent.ErpNumber, StringComparison.OrdinalIgnoreCase)).Key;
 
                 styleClass.Id = styleClassId;
 
@@ -386,14 +383,14 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                         if (!StyleTraitValues.Contains(traitValue))
                         {
                             StyleTraitValues.Add(traitValue);
-                            productSyncRecord.AddStyleTraitValues = new List<StyleTraitValue> { traitValue };
+                            productSyncRecord.AddStyleTraitValues = productSyncRecord.AddStyleTraitValues.Append(traitValue).ToList();
                         }
                     }
 
                     foreach (StyleTraitValue styleTraitValueDelete in StyleTraitValues.Where(o => !currentCollection.Contains(o)).ToList())
                     {
                         StyleTraitValues.Remove(styleTraitValueDelete);
-                        productSyncRecord.StyleTraitValuesToDelete = new List<Guid>() { styleTraitValueDelete.Id };
+                        productSyncRecord.StyleTraitValuesToDelete = productSyncRecord.StyleTraitValuesToDelete.Append(styleTraitValueDelete.Id).ToList();
                     }
                 }
             }
@@ -474,10 +471,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             dataTable.AcceptChanges();
 
             var rows = JalnotecPimHelper.DataRowsForProduct(dataTable, record.Product);
+            var documents = new List<Document>();
             foreach (var productDocumentDataRow in rows)
             {
-                var documents = new List<Document>();
-
                 var document = new Document
                 {
                     ParentId = record.Product.Id,
@@ -673,10 +669,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             dataSet.Tables["ProductImage"].AcceptChanges();
 
             var productImageRows = JalnotecPimHelper.DataRowsForProduct(productImageDataTable, record.Product);
+            var productImages = new List<ProductImage>();
             foreach (var productImageRow in productImageRows)
             {
-                var productImages = new List<ProductImage>();
-
                 var productImage = new ProductImage
                 {
                     ProductId = record.Product.Id,
@@ -739,7 +734,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                         ContentManagerId = Guid.NewGuid()
                     };
 
-                    productSyncRecord.ProductsForRelatedProducts = new List<Product> { relatedProduct };
+                    productSyncRecord.ProductsForRelatedProducts = productSyncRecord.ProductsForRelatedProducts.Append(relatedProduct).ToList();
 
                     relatedProductId = relatedProduct.Id;
                 }
@@ -805,7 +800,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 {
                     specification.IsActive = false;
                     specification.Id = specificationKeyValuePair.Key;
-                    record.InactiveSpecifications = new List<Specification> { specification };
+                    record.InactiveSpecifications = record.InactiveSpecifications.Append(specification).ToList();
                 }
                 else
                 {
@@ -827,7 +822,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     specification.ContentManager = contentManager;
                     specification.ContentManager.Contents = new List<Content> { content };
 
-                    record.Product.Specifications = new List<Specification> { specification };
+                    record.Product.Specifications = record.Product.Specifications.Append(specification).ToList();
                 }
             }
         }
@@ -923,7 +918,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 var styleParent = SyncContext.ExistingEntities.FirstOrDefault(o => o.Key == stlyeParentErpNumber);
 
                 // The parent stub uses its ERP number as name, URL segment and short description,
-                // so it can be created if it does not exist yet. Its Id is not set on the stub.
+                // so it can be created if it does not exist yet. It carries the parent's id, or a
+                // new one.
                 product.StyleParent = new Product
                 {
                     ErpNumber = stlyeParentErpNumber,
@@ -934,18 +930,17 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 
                 if (!string.IsNullOrEmpty(styleParent.Key))
                 {
-                    product.Id = styleParent.Value.Id;
+                    product.StyleParent.Id = styleParent.Value.Id;
                     product.StyleParentId = styleParent.Value.Id;
                 }
                 else
                 {
-                    product.Id = Guid.NewGuid();
-                    product.StyleParentId = product.Id;
+                    product.StyleParent.Id = Guid.NewGuid();
+                    product.StyleParentId = product.StyleParent.Id;
                 }
             }
 
-            // This lookup always decides the final product Id and overwrites whatever the
-            // style-parent branch assigned above. An existing product also keeps its content
+            // This lookup decides the product's Id. An existing product also keeps its content
             // manager id.
             var existingEntity = SyncContext.ExistingEntities.FirstOrDefault(o =>
                 o.Key.Equals(product.ErpNumber, StringComparison.OrdinalIgnoreCase));
@@ -1065,7 +1060,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 
                     customProperty.Id = customerPropertyKeyPair.Key;
 
-                    productSyncRecord.CustomProperties = new List<CustomProperty> { customProperty };
+                    productSyncRecord.CustomProperties = productSyncRecord.CustomProperties.Append(customProperty).ToList();
                 }
                 else
                 {
@@ -1425,7 +1420,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
         /// </summary>
         private KeyValuePair<Guid, CategoryKeys>? GetCategory(Guid? websiteId, Guid pimCategoryId) => websiteId is null
             ? null
-            : this.SyncContext.ExistingCategories.FirstOrDefault(o => o.Value.PimCategoryId == pimCategoryId && o.Value.WebsiteId == websiteId);
+            : this.SyncContext.ExistingCategories.Where(o => o.Value.PimCategoryId == pimCategoryId && o.Value.WebsiteId == websiteId)
+                .Cast<KeyValuePair<Guid, CategoryKeys>?>().FirstOrDefault();
 
         /// <summary>
         /// Top-level segments (parentId null), a missing website and empty names all return null. A
@@ -1439,10 +1435,11 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             websiteId is null || parentId is null || string.IsNullOrEmpty(currentCategoryName)
                 ? null
                 : this.SyncContext.ExistingCategories
-                    .FirstOrDefault(o =>
+                    .Where(o =>
                         o.Value.ParentId == parentId &&
                         o.Value.WebsiteId == websiteId &&
                         o.Value.Name.Equals(currentCategoryName,
-                            StringComparison.OrdinalIgnoreCase));
+                            StringComparison.OrdinalIgnoreCase))
+                    .Cast<KeyValuePair<Guid, CategoryKeys>?>().FirstOrDefault();
     }
 }

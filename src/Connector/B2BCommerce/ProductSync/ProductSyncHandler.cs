@@ -157,7 +157,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     }
                 }
 
-                if (key.Value.Product.StyleTraitValues.Any())
+                if (key.Value.Product.StyleTraitValues?.Any() == true)
                 {
                     styleTraitValues.AddRange(key.Value.Product.StyleTraitValues);
                 }

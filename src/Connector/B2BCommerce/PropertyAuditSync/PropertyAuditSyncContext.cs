@@ -16,7 +16,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.PropertyAuditSync
 	{
 		public IUnitOfWork UnitOfWork { get; set; }
 
-		public IEntityDefinitionProvider EntityDefinitionProvider { get; }
+		public IEntityDefinitionProvider EntityDefinitionProvider { get; set; }
 
 		/// <summary>
 		/// Maps ERP number to product id. Lookups ignore case.
@@ -51,7 +51,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.PropertyAuditSync
 			return new PropertyAuditSyncContext
 			{
 				ExistingEntities = existing,
-				UnitOfWork = unitOfWork
+				UnitOfWork = unitOfWork,
+				EntityDefinitionProvider = entityDefinitionProvider,
+				JobLogger = jobLogger
 			};
 		}
 	}
