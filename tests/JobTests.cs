@@ -76,6 +76,7 @@ public sealed class JobTests : IDisposable
     public void Refresh_pulls_audits_categories_and_products_into_the_catalogue_and_publishes_them()
     {
         using var run = Start(Commerce(), Pim());
+        run.Pim.Catalogue.Product("P-100")!.Translations["fr-ca"]["ProductContent"] = "<p>Une botte</p>";
         run.Execute("JalnotecPimRefresh", jobLogger);
 
         Assert.Equal("Boot", Products(run).Single(o => o.ErpNumber == "P-100").ShortDescription);
@@ -83,6 +84,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal("1", Entities<CustomProperty>(run).Single(o => o.Name == "WarrantyYears").Value);
         Assert.True(run.Pim.Catalogue.Product("P-100")!.Published);
         Assert.True(run.Pim.Catalogue.CategoryTreeAudits.Single().Published);
+        Assert.Equal(1, run.SqlServer.LoadedRows("#ProductContentTranslation"));
     }
 
     [Fact]

@@ -37,6 +37,9 @@ public sealed class SqlServerStandIn : IDisposable
     /// <summary>The rows a kept table holds now.</summary>
     public IReadOnlyList<IReadOnlyDictionary<string, string?>> Rows(string table) => tables.Rows(table);
 
+    /// <summary>How many rows bulk loads have sent to the table so far, by its last name part ("#Temp", "Product").</summary>
+    public long LoadedRows(string table) => tables.LoadedRows(table);
+
     /// <summary>Stops listening and closes every client connection.</summary>
     public void Dispose()
     {

@@ -1,7 +1,8 @@
 // Stand-in for SQL Server for the connector's runs and tests. This file keeps the rows of the tables
 // that the start hands the stand-in, every value as text, and answers two statement shapes on such a
 // table: "SELECT [col], ... FROM [schema].[table]" (no WHERE) with its rows, and
-// "DELETE FROM [schema].[table] WHERE [col] IN (@p0, @p1, ...)" by removing the matching rows.
+// "DELETE FROM [schema].[table] WHERE [col] IN (@p0, @p1, ...)" by removing the matching rows. It also
+// counts the rows that bulk loads send to any table.
 using System.Text.RegularExpressions;
 
 namespace StandIns.SqlServer;
@@ -13,6 +14,7 @@ internal sealed class StoredTables
     private static readonly Regex Delete = new($@"^\s*DELETE\s+FROM\s+{Table}\s+WHERE\s+(?<column>{TableShapes.Name})\s+IN\s*\(\s*(?<parameters>@\w+(?:\s*,\s*@\w+)*)\s*\)\s*;?\s*$", RegexOptions.IgnoreCase);
 
     private readonly Dictionary<string, List<Dictionary<string, string?>>> tables = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, long> loaded = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Copies the rows by table name ("schema.table"); column names are compared without case.</summary>
     public StoredTables(IDictionary<string, List<Dictionary<string, string?>>>? tables)
@@ -29,6 +31,25 @@ internal sealed class StoredTables
         lock (tables)
         {
             return tables.TryGetValue(table, out var rows) ? rows.Select(Copy).ToList() : [];
+        }
+    }
+
+    /// <summary>Adds a bulk load's row count to its destination's total and returns the count.</summary>
+    public long Loaded(string table, long rows)
+    {
+        lock (loaded)
+        {
+            loaded[table] = loaded.GetValueOrDefault(table) + rows;
+            return rows;
+        }
+    }
+
+    /// <summary>How many rows bulk loads have sent to the table, kept or not ("#Temp" by its name).</summary>
+    public long LoadedRows(string table)
+    {
+        lock (loaded)
+        {
+            return loaded.GetValueOrDefault(table);
         }
     }
 

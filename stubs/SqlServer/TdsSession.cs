@@ -2,7 +2,7 @@
 // for Microsoft.Data.SqlClient and EF Core's SqlServer provider. This file answers one connection:
 // pre-login without encryption, login, the SELECT batch and the DELETE through sp_executesql that
 // StoredTables.cs serves, other SQL batches and RPCs as done with no rows, transaction manager
-// requests, SqlBulkCopy's metadata query and bulk load, and attention.
+// requests, SqlBulkCopy's metadata query and bulk load (its rows counted by destination), and attention.
 using System.Buffers.Binary;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -19,12 +19,14 @@ internal sealed class TdsSession(Stream stream, StoredTables storedTables)
     private static readonly byte[] SysName = [0xE7, 0x00, 0x01, .. Collation];
     private static readonly byte[] Text = [0xE7, 0x40, 0x1F, .. Collation]; // nvarchar(4000)
     private static readonly Regex TableCollations = new(@"sp_tablecollations_\w+\s+N'((?:[^']|'')*)'", RegexOptions.IgnoreCase);
+    private static readonly Regex InsertBulk = new($@"^\s*insert\s+bulk\s+({TableShapes.Name}(?:\s*\.\s*{TableShapes.Name})*)", RegexOptions.IgnoreCase);
 
     private const int DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
 
     private readonly Dictionary<string, List<Column>> tables = new(StringComparer.OrdinalIgnoreCase);
     private int packetSize = 4096;
     private long transaction, lastTransaction;
+    private string bulkTable = "";
     private byte packetId;
 
     public void Run()
@@ -41,7 +43,7 @@ internal sealed class TdsSession(Stream stream, StoredTables storedTables)
                 case 0x01: Batch(Encoding.Unicode.GetString(body.AsSpan(SkipHeaders(body))), w); break;
                 case 0x03: Rpc(body, w); break;
                 case 0x0E: TransactionRequest(body, w); break;
-                case 0x07: w.Done(0xFD, DoneCount, CountBulkRows(body)); break;
+                case 0x07: w.Done(0xFD, DoneCount, storedTables.Loaded(bulkTable, CountBulkRows(body))); break;
                 case 0x06: w.Done(0xFD, DoneAttention, 0); break;
                 default: throw new InvalidDataException($"TDS packet type {type} is not handled.");
             }
@@ -115,6 +117,7 @@ internal sealed class TdsSession(Stream stream, StoredTables storedTables)
     private void Batch(string sql, TdsWriter w)
     {
         TableShapes.Learn(sql, tables);
+        if (InsertBulk.Match(sql) is { Success: true } bulk) bulkTable = TableShapes.LastPart(bulk.Groups[1].Value); // the next bulk load's destination
         if (storedTables.TrySelect(sql, out var names, out var rows))
         {
             w.ColMetadata(names.Select(o => new Column(o, Text)).ToList());

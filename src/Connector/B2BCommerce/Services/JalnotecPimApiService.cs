@@ -201,6 +201,9 @@ public class JalnotecPimApiService : IJalnotecPimApiService, IDependency
                 break;
             }
 
+            // The retried response is not read, so it is released before the next attempt.
+            response.Dispose();
+
             // This delay ignores the cancellation token, so a cancel takes effect only at the next
             // SendAsync.
             await Task.Delay(30000);
@@ -216,6 +219,8 @@ public class JalnotecPimApiService : IJalnotecPimApiService, IDependency
         // The body is read before the status check so the error message can include it, and so
         // callers can look for text such as " Status Code: NotFound. " in it.
         var responseContent = await response.Content.ReadAsStringAsync();
+        // Status code and reason phrase stay readable after the response is released.
+        response.Dispose();
         if (!response.IsSuccessStatusCode)
         {
             // The message layout "Status Code: X. Reason Phrase: ..." is relied on by the NotFound

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.Reflection;
@@ -32,7 +33,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         /// Caches the natural key properties per entity type so reflection runs once per type for
         /// the life of the process.
         /// </summary>
-        private static readonly Dictionary<Type, PropertyInfo[]> natuarlKeys = new Dictionary<Type, PropertyInfo[]>();
+        private static readonly ConcurrentDictionary<Type, PropertyInfo[]> natuarlKeys = new ConcurrentDictionary<Type, PropertyInfo[]>();
 
         private static readonly string[] separator = { ":" };
 
@@ -158,26 +159,23 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
         public ICollection<ProductAttributeValue> GetProductAttributeValuesByAttributeId(Guid attributeId)
         {
+            // Tracked and stored rows are both returned; a tracked row comes back from the query
+            // as the same instance, so Union lists it once.
             var productAttributeValues = this.UnitOfWork.GetRepository<ProductAttributeValue>()
                 .GetTableLocal().Where(o => o.AttributeValueId == attributeId).ToArray();
-            if (productAttributeValues.Length == 0)
-            {
-                productAttributeValues = this.UnitOfWork.GetRepository<ProductAttributeValue>()
-                    .GetTable().Where(o => o.AttributeValueId == attributeId).ToArray();
-            }
+            productAttributeValues = productAttributeValues.Union(this.UnitOfWork.GetRepository<ProductAttributeValue>()
+                .GetTable().Where(o => o.AttributeValueId == attributeId)).ToArray();
 
             return productAttributeValues;
         }
 
         public ICollection<Category> GetCategoriesByPimCategoryId(Guid pimCategoryId)
         {
+            // Tracked and stored categories are both returned, as for product attribute values.
             var categories = this.UnitOfWork.GetRepository<Category>()
                 .GetTableLocal().Where(o => o.PimCategoryId == pimCategoryId).ToArray();
-            if (categories.Length == 0)
-            {
-                categories = this.UnitOfWork.GetRepository<Category>()
-                    .GetTable().Where(o => o.PimCategoryId == pimCategoryId).ToArray();
-            }
+            categories = categories.Union(this.UnitOfWork.GetRepository<Category>()
+                .GetTable().Where(o => o.PimCategoryId == pimCategoryId)).ToArray();
 
             return categories;
         }
@@ -241,7 +239,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                 // or moved is found and re-parented rather than duplicated.
                 if (i == categoryNamePatch.Length - 1)
                 {
-                    parent = GetCategory(websiteId, pimCategoryId);
+                    // An empty PIM id (the two-argument overload) names no category, so the leaf
+                    // is then looked up by name only.
+                    parent = pimCategoryId == Guid.Empty ? null : GetCategory(websiteId, pimCategoryId);
                     parent ??= GetEntity<Category>(websiteId, parentId, name);
                     if (parent != null && temp != null)
                     {
@@ -263,8 +263,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                     parent.Parent = temp;
                 }
 
-                // Only the leaf carries the PIM id; intermediate levels keep theirs.
-                if (i == categoryNamePatch.Length - 1)
+                // Only the leaf carries the PIM id, when one is given; intermediate levels keep
+                // theirs.
+                if (i == categoryNamePatch.Length - 1 && pimCategoryId != Guid.Empty)
                 {
                     parent.PimCategoryId = pimCategoryId;
                 }
@@ -470,6 +471,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                         if (!translationDictionary.TryGetValue(dictionaryKey, out var foundDictionary))
                         {
                             foundDictionary = CreateEntity<TranslationDictionary>(property.Value.LanguageId, customSource, source);
+                            translationDictionary.Add(dictionaryKey, foundDictionary);
                         }
 
                         // Several properties can map to the same dictionary entry. Because the

@@ -501,9 +501,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 					new DataColumn("Value", typeof(string)) { AllowDBNull = true }
 				});
 
-				// Only ProductContent rows are staged as product-level content. The whole table is
-				// then copied again as specification content, keyed by specification name.
-				foreach (DataRow row in specificationTranslationTable.Rows)
+				// Only the ProductContent rows of the property translations are staged as
+				// product-level content. The whole specification table is then copied as
+				// specification content, keyed by specification name.
+				foreach (DataRow row in propertyTranslationTable.Rows)
 				{
 					if (!row.Field<string>("Name").EqualsIgnoreCase("ProductContent"))
 					{
@@ -1080,9 +1081,14 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 					continue;
 				}
 
-				// An unknown language code leaves language null, and the Id access then throws and
-				// stops the whole translation pass.
+				// A row in a language code the store does not know is skipped.
 				var language = jalnotecPimRefreshEntityManager.GetEntity<Language>(row.ParseColumnValue("Language", string.Empty));
+				if (language is null)
+				{
+					jobLogger?.Warning($"Could not find Language \"{row.ParseColumnValue("Language", string.Empty)}\" for PIM property \"{propertyName}\".");
+					continue;
+				}
+
 				var key = row.ParseColumnValue("Key", string.Empty);
 				if (key.EqualsIgnoreCase("displayname"))
 				{

@@ -102,6 +102,7 @@ internal class ProcessAttributeValueChangeHandler
                     }
                 }
 
+                attributeType.AttributeValues.Remove(realAttributeValue);
                 jalnotecPimRefreshEntityManager.DeleteEntity(realAttributeValue);
             }
         }
