@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using EPiServer.Turnstile.Contracts.Hmac;
 using Jalnotec.Data.Entities;
+using Jalnotec.Integration.WebService.Interfaces;
 using Jalnotec.Pim.Connector.B2BCommerce.Features.Http;
 using Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests;
 using Jalnotec.Pim.Connector.B2BCommerce.Services;
@@ -70,6 +71,24 @@ public sealed class HttpRulesTests : IDisposable
         Assert.Equal(5, received.Count);
     }
 
+    [Fact]
+    public async Task Concurrent_requests_for_two_client_ids_each_get_the_client_of_their_own_id()
+    {
+        var handler = new HttpConnectionHandler();
+        var key = Convert.ToBase64String(Key);
+        var other = "b" + Guid.NewGuid().ToString("N");
+        using var entered = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var first = Task.Factory.StartNew(() => handler.GetHttpClient(new ClientRequest("a" + Guid.NewGuid().ToString("N"), () => { entered.Set(); release.Wait(); return key; })), TaskCreationOptions.LongRunning);
+        entered.Wait();
+        var second = Task.Factory.StartNew(() => handler.GetHttpClient(new ClientRequest(other, () => key)), TaskCreationOptions.LongRunning);
+        second.Wait(500);
+        release.Set();
+        await Task.WhenAll(first, second);
+
+        Assert.Equal("b.test", handler.GetHttpClient(new ClientRequest(other, () => key)).BaseAddress!.Host);
+    }
+
     private async Task Serve()
     {
         while (listener.IsListening)
@@ -88,6 +107,24 @@ public sealed class HttpRulesTests : IDisposable
             await context.Response.OutputStream.WriteAsync(body);
             context.Response.Close();
         }
+    }
+
+    /// <summary>A request whose secret is read through the given function, so a test can hold it there.</summary>
+    private sealed record ClientRequest(string ClientId, Func<string> Secret) : IEndpointRequest
+    {
+        public HttpMethod HttpMethod => HttpMethod.Get;
+
+        public Uri EndpointBase => new($"http://{ClientId[..1]}.test/");
+
+        public string ClientSecret => Secret();
+
+        public CancellationToken CancellationToken => default;
+
+        public TimeSpan? RequestTimeout => null;
+
+        public IJobLogger Logger => null!;
+
+        public string GetEndpoint() => string.Empty;
     }
 
     private static int FreePort()

@@ -15,7 +15,7 @@ using StandIns.Pim;
 namespace Jalnotec.Pim.Connector.B2BCommerce.Tests;
 
 /// <summary>Each job run by name through the example host, against the stand-ins, on data made here.</summary>
-public sealed class JobTests : IDisposable
+public sealed partial class JobTests : IDisposable
 {
     private const string ConnectionId = "0c1d6c1e-0000-4000-8000-000000000001";
     private const string WebsiteId = "3eb00000-0000-4000-8000-000000000001";

@@ -75,7 +75,7 @@ public readonly struct EnvironmentVariableHelper(GetEnvironmentVariableByName? g
     public override int GetHashCode() => getEnvironmentVariableByName.GetHashCode();
 
     /// <inheritdoc cref="IEquatable{T}.Equals(T)"/>
-    public bool Equals(EnvironmentVariableHelper other) => GetHashCode() == other.GetHashCode();
+    public bool Equals(EnvironmentVariableHelper other) => Equals(fs, other.fs);
 
     /// <inheritdoc cref="EqualityComparer"/>
     public static bool operator ==(EnvironmentVariableHelper left,

@@ -41,8 +41,9 @@ public class EnvironmentVariableLoader(string environmentFilename = EnvironmentV
 
         // Rebuilding the path segment by segment visits the root first and the start directory
         // last. Files closer to the start directory therefore overwrite values from files nearer
-        // the root.
-        string[] segments = currentDirectory.FullName.Split(Path.DirectorySeparatorChar, StringSplitOptions.None);
+        // the root. A trailing separator is trimmed first, or its empty last segment would make
+        // the path rooted again and read the root's file last.
+        string[] segments = currentDirectory.FullName.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar, StringSplitOptions.None);
         string segmentPath = string.Empty;
         foreach(string s in segments)
         {

@@ -219,8 +219,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 			{
 				return;
 			}
-			using var cmd = BuildSQLCommand(pimProductIdToProductNumbers);
-			ExecuteSqlCommand(cmd);
+			// Each lookup takes two parameters, so a thousand lookups a command stay under the
+			// server's limit of 2100 parameters.
+			foreach (ProductLookup[] batch in pimProductIdToProductNumbers.Chunk(1000))
+			{
+				using var cmd = BuildSQLCommand(batch);
+				ExecuteSqlCommand(cmd);
+			}
         }
 
         public async Task<IdMap> SyncIdsForMappingType(IdMappingType idMapping, RefreshDataFromPim.DataContext context,

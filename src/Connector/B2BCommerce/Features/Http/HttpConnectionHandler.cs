@@ -34,6 +34,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http
 
 			private static HmacMessageHandler hmacMessageHandler;
 
+			/// <summary>
+			/// Guards the shared client and its ClientId, so that a request never gets the client
+			/// built for another ClientId.
+			/// </summary>
+			private static readonly object httpClientLock = new object();
+
 			internal static SyncClientCapabilities Capabilities = SyncClientCapabilities.HasCapabilities | SyncClientCapabilities.HasInitializeProductsForPublishing;
 
 			public HttpConnectionHandler() { }
@@ -134,32 +140,35 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http
 
 			internal virtual HttpClient GetHttpClient(IEndpointRequest syncEndpoint)
 			{
-				// One static client is shared by all instances and reused while the ClientId stays
-				// the same, so BaseAddress and Timeout come from the first request for that
-				// ClientId even when later requests carry different values.
-				if (httpClient is not null
-					&& previousClientId == syncEndpoint.ClientId)
+				lock (httpClientLock)
 				{
-					return httpClient;
+					// One static client is shared by all instances and reused while the ClientId stays
+					// the same, so BaseAddress and Timeout come from the first request for that
+					// ClientId even when later requests carry different values.
+					if (httpClient is not null
+						&& previousClientId == syncEndpoint.ClientId)
+					{
+						return httpClient;
+					}
+
+					previousClientId = syncEndpoint.ClientId;
+
+					// The stored secret is decrypted, then Base64-decoded into the SHA-256 HMAC key
+					// that signs each request under the ClientId.
+					hmacMessageHandler = new HmacMessageHandler(
+						new DefaultHmacDeclarationFactory(
+							new Sha256HmacAlgorithm(Convert.FromBase64String(DecryptSecret(syncEndpoint.ClientSecret)))), syncEndpoint.ClientId)
+					{
+						InnerHandler = new HttpClientHandler()
+					};
+
+					// Passing false leaves the HMAC handler undisposed when this client is disposed.
+					return httpClient = new HttpClient(hmacMessageHandler, false)
+					{
+						BaseAddress = syncEndpoint.EndpointBase,
+						Timeout = syncEndpoint.RequestTimeout ?? RequestTimeout,
+					};
 				}
-
-				previousClientId = syncEndpoint.ClientId;
-
-				// The stored secret is decrypted, then Base64-decoded into the SHA-256 HMAC key
-				// that signs each request under the ClientId.
-				hmacMessageHandler = new HmacMessageHandler(
-					new DefaultHmacDeclarationFactory(
-						new Sha256HmacAlgorithm(Convert.FromBase64String(DecryptSecret(syncEndpoint.ClientSecret)))), syncEndpoint.ClientId)
-				{
-					InnerHandler = new HttpClientHandler()
-				};
-
-				// Passing false leaves the HMAC handler undisposed when this client is disposed.
-				return httpClient = new HttpClient(hmacMessageHandler, false)
-				{
-					BaseAddress = syncEndpoint.EndpointBase,
-					Timeout = syncEndpoint.RequestTimeout ?? RequestTimeout,
-				};
 			}
 
 		internal static string DecryptSecret(string encryptedSecret)

@@ -381,8 +381,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
         }
 
         /// <summary>
-        /// Keeps only categories whose taxonomy is found in the website id map. The skip flag is
-        /// not consulted, so categories flagged to skip are still kept.
+        /// Keeps only categories whose taxonomy is found in the website id map. The map runs from
+        /// website id to taxonomy id, so a taxonomy id is found the reverse way; the flag that
+        /// TryGetValue gives back says only that, and the map has no skip flag.
         /// </summary>
         internal void PrepareFilteredCategories(IdMap websiteIdMap)
         {

@@ -162,7 +162,6 @@ internal static class ProcessCategoriesHandler
 
         var contentManagersTouched = new HashSet<(Guid ContentManagerId, Guid LanguageId)>(IdWithComplexKeyComparer.Default);
         var contentToDelete = new TableValueParameterFilter<Guid>();
-        var languagesToDelete = new TableValueParameterFilter<Guid>();
 
         foreach (var contentManager in contentsToUpdate)
         {
@@ -207,11 +206,9 @@ internal static class ProcessCategoriesHandler
             if (contentEvaluation.HasFlag(ContentEvaluationResult.NewEmpty) ||
                 contentEvaluation.HasFlag(ContentEvaluationResult.BothEmpty))
             {
-                // The content ID list and the language ID list are collected separately. The
-                // DELETE below matches any pairing of the two, so it can also remove rows for a
-                // content and language pair that was never marked here.
-                contentToDelete.Add(contentManager.ContentManagerId);
-                languagesToDelete.Add(contentManager.LanguageId);
+                // The latest revision's ID is collected. The DELETE below removes every row of
+                // its content manager and language pair, and no other pair.
+                contentToDelete.Add(contentManager.Id);
                 continue;
             }
 
@@ -280,9 +277,8 @@ internal static class ProcessCategoriesHandler
         // Runs straight away on the unit of work's connection, outside the change tracker, so rows
         // are removed before the final save.
         var deleteCommand = helper.CreateSqlCommandFromUnitOfWork(
-            $"DELETE FROM {UnitOfWorkHelper.GetTableNameForEntity<Content>()} WHERE {nameof(Content.LanguageId)} IN (SELECT id from @languages) AND {nameof(Content.ContentManagerId)} IN (SELECT id from @idList)");
+            $"DELETE c FROM {UnitOfWorkHelper.GetTableNameForEntity<Content>()} c INNER JOIN {UnitOfWorkHelper.GetTableNameForEntity<Content>()} marked ON marked.{nameof(Content.ContentManagerId)} = c.{nameof(Content.ContentManagerId)} AND marked.{nameof(Content.LanguageId)} = c.{nameof(Content.LanguageId)} WHERE marked.{nameof(Content.Id)} IN (SELECT id from @idList)");
         deleteCommand.Parameters.Add(contentToDelete.AsSqlParameter("idList"));
-        deleteCommand.Parameters.Add(languagesToDelete.AsSqlParameter("languages"));
         var totalDeleted = deleteCommand.ExecuteNonQuery();
 
         context.Logger.Info($"Deleted {totalDeleted} non default language contents");
@@ -326,9 +322,9 @@ internal static class ProcessCategoriesHandler
                 continue;
             }
 
-            // Keyed by source category ID, so later websites skip a category and property pair
-            // once any website has the link.
-            addedRelationships.Add((pimLookup, attributeTypeId));
+            // Keyed by store category ID, so each website's copy of a category keeps its own
+            // link.
+            addedRelationships.Add((categoryAttributeType.CategoryId, attributeTypeId));
             categoryAttributeType.IsActive = true;
             categoryAttributeType.SortOrder = properties.SortOrder;
         }
@@ -345,12 +341,12 @@ internal static class ProcessCategoriesHandler
                     // must also be scoped to a website ID.
                     // Originally Connector just had a single website
                     // Adding the website ID is not needed for the category ID, but needed for the lookups
-                    if (addedRelationships.Contains((eachCategory.Id, categoryProperty.PropertyId)))
+                    if (!categoryIdMap.TryGetValue((websiteId, eachCategory.Id), out var commerceCategoryId, out _))
                     {
                         continue;
                     }
 
-                    if (!categoryIdMap.TryGetValue((websiteId, eachCategory.Id), out var commerceCategoryId, out _))
+                    if (addedRelationships.Contains((commerceCategoryId, categoryProperty.PropertyId)))
                     {
                         continue;
                     }
@@ -369,7 +365,7 @@ internal static class ProcessCategoriesHandler
                     attributeType.SortOrder = categoryProperty.SortOrder;
                     categoryAttributeRepository.Insert(attributeType);
 
-                    addedRelationships.Add((eachCategory.Id, categoryProperty.PropertyId));
+                    addedRelationships.Add((commerceCategoryId, categoryProperty.PropertyId));
                 }
             }
         }
@@ -708,10 +704,10 @@ internal static class ProcessCategoriesHandler
 
         // We expect to have sub categories which rely on other parent categories.
         // The PIM has already sent all the categories. So we shouldn't need to loop more than once.
-        var currentIteration = new Dictionary<Guid, (CategoryProto, Category)>();
-        // Holds the categories resolved in the current pass. Its keys are source IDs, copied into
-        // currentIteration as the parent set for the next level.
-        var idsByParentHack = new Dictionary<Guid, (CategoryProto, Category)>();
+        var currentIteration = new Dictionary<(Guid WebsiteId, Guid PimCategoryId), (CategoryProto, Category)>();
+        // Holds the categories resolved in the current pass. Its keys are website and source IDs,
+        // copied into currentIteration as the parent set for the next level.
+        var idsByParentHack = new Dictionary<(Guid WebsiteId, Guid PimCategoryId), (CategoryProto, Category)>();
 
         // parent-child check loop... since for each iteration we need the parent created. we go down the tree level by level
         var levelSearch = 0;
@@ -754,7 +750,7 @@ internal static class ProcessCategoriesHandler
                     if (existingMappings.TryGetValue(hashId, out var commerceIdFromMap) &&
                         categories.TryGetValue(commerceIdFromMap, out var commerceProto))
                     {
-                        idsByParentHack[id] = (proto, commerceProto);
+                        idsByParentHack[hashId] = (proto, commerceProto);
 
                         mappingCollection[hashId] = commerceIdFromMap;
                         continue;
@@ -762,7 +758,7 @@ internal static class ProcessCategoriesHandler
 
                     if (commerceCategoriesByPimId.TryGetValue(hashId, out var commerceCategoryAlreadyTracked))
                     {
-                        idsByParentHack[id] = (proto, commerceCategoryAlreadyTracked);
+                        idsByParentHack[hashId] = (proto, commerceCategoryAlreadyTracked);
 
                         mappingCollection[hashId] = commerceCategoryAlreadyTracked.Id;
                         continue;
@@ -786,11 +782,11 @@ internal static class ProcessCategoriesHandler
 
                     // did not find a parentId for newly added record... needs to be skipped over
                     // check that the ParentId is in the proto received... if not we can only assume this is being done out of order
-                    if ((currentIteration.Count == 0 && ourParentId == Guid.Empty) || currentIteration.ContainsKey(ourParentId))
+                    if ((currentIteration.Count == 0 && ourParentId == Guid.Empty) || currentIteration.ContainsKey((websiteId, ourParentId)))
                     {
-                        // currentIteration is keyed by source ID. This swaps the source parent ID
-                        // for the store parent ID before the name lookup.
-                        if (currentIteration.TryGetValue(ourParentId, out var parentProto))
+                        // currentIteration is keyed by website and source ID. This swaps the source
+                        // parent ID for this website's store parent ID before the name lookup.
+                        if (currentIteration.TryGetValue((websiteId, ourParentId), out var parentProto))
                         {
                             ourParentId = parentProto.Item2.Id;
                         }
@@ -803,7 +799,7 @@ internal static class ProcessCategoriesHandler
                         if (commerceCategoriesByPimIdAndName.TryGetValue(lookupKey, out var newItem) ||
                             newlyAdded.TryGetValue(lookupKey, out newItem))
                         {
-                            idsByParentHack[id] = (proto, newItem);
+                            idsByParentHack[hashId] = (proto, newItem);
                             mappingCollection[hashId] = newItem.Id;
                             continue;
                         }
@@ -824,7 +820,7 @@ internal static class ProcessCategoriesHandler
 
                         categoryRepository.Insert(newItem);
 
-                        idsByParentHack[id] = (proto, newItem);
+                        idsByParentHack[hashId] = (proto, newItem);
                         mappingCollection[hashId] = newItem.Id;
                     }
                 }

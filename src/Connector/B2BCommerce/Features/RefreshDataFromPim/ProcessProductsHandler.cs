@@ -59,7 +59,7 @@ internal static class ProcessProductsHandler
             // For publish jobs the page number is never advanced, so every pass requests the same
             // page. The loop then ends only when the service returns an empty batch, a Total below
             // pageSize, or the job is cancelled.
-            var dbTransaction = unitOfWorkHelper.BeginTransaction(IsolationLevel.ReadUncommitted);
+            using var dbTransaction = unitOfWorkHelper.BeginTransaction(IsolationLevel.ReadUncommitted);
             var currentPage = page;
             if (!isPublishJob)
             {
@@ -68,7 +68,8 @@ internal static class ProcessProductsHandler
 
             var batch = await LoadPimProducts(baseRequest, httpConnectionHandler, currentPage, pageSize, filter);
 
-            // An empty batch ends the loop before anything in this pass is saved or committed.
+            // An empty batch ends the loop before anything in this pass is saved or committed; the
+            // pass's transaction is rolled back as it is disposed.
             if (batch.Items.Count == 0)
             {
                 break;
@@ -265,9 +266,9 @@ internal static class ProcessProductsHandler
                 newIdsMappings.Add(new IdMapping{CommerceId = commerceProduct.Id, PimId = pimEntity.Id});
             }
 
-            // This looks for a direct match, where the store product's Id is the PIM id (products
-            // created by this handler).
-            pimBatchItemsById.TryGetValue(commerceProduct.Id, out pimEntity);
+            // Without a product-number match, this looks for a direct match, where the store
+            // product's Id is the PIM id (products created by this handler).
+            pimEntity ??= pimBatchItemsById.GetValueOrDefault(commerceProduct.Id);
 
             // If there is no direct match, the saved mapping is used. Products with neither a
             // match nor a mapping are skipped.

@@ -311,10 +311,8 @@ internal static class ProcessPropertiesHandler {
             Guid languageId = existingTranslation.LanguageId;
             Guid parentId = existingTranslation.ParentId;
 
-            // Existing translations are looked up in context.AttributeValues by ParentId, which is
-            // a commerce ID, while the insert loop goes through idMap. Rows survive only where the
-            // two IDs are the same.
-            if (!context.AttributeValues.TryGetValue(parentId, out (PropertyValueProto, PropertyProto) attributeValues)) {
+            // ParentId is a commerce ID; idMap gives its PIM value ID, as in the insert loop below.
+            if (!idMap.TryGetValue(parentId, out Guid pimValueId, out bool _) || !context.AttributeValues.TryGetValue(pimValueId, out (PropertyValueProto, PropertyProto) attributeValues)) {
                 translationsToDelete.Add(existingTranslation.Id);
 
                 continue;
@@ -409,21 +407,21 @@ internal static class ProcessPropertiesHandler {
         string translationParentTable = UnitOfWorkHelper.GetTableNameForEntity<Brand>();
         Dictionary<(Guid LanguageId, Guid ParentId, string Name), TranslationProperty> brandTranslations = helper.GetDataWithoutRelationships(
             translationRepository.GetTable(),
-            brandIdMap.AsTableFilter(),
+            mappingIds,
             nameof(TranslationProperty.ParentId),
             $"{nameof(TranslationProperty.ParentTable)} = '{translationParentTable}'"
         ).ToDictionary(o => (o.LanguageId, o.ParentId, o.Name));
 
-        IReadOnlyDictionary<string, Guid> brandLookUpByUrlSegment = await helper.GetBrandsByUrlSegment(context.CancellationToken);
+        var brandLookUpByUrlSegment = new Dictionary<string, Guid>(await helper.GetBrandsByUrlSegment(context.CancellationToken), StringComparer.OrdinalIgnoreCase);
         
         var newMappings = new IdMappingCollection { CollectionMappingType = IdMappingType.Brand };
 
         foreach (PropertyValueProto pimBrand in pimMappedToBrand.PropertyValues) {
             Guid pimId = pimBrand.Id;
-            // Guid.Empty never matches a loaded brand, so an unmapped PIM brand always gets a new
-            // entity and a new mapping.
+            // An unmapped PIM brand is looked for under its PIM ID; if no brand has that ID, it
+            // gets a new entity and a new mapping.
             if (!brandIdMap.TryGetValue(pimId, out Guid brandId, out bool _)) {
-                brandId = Guid.Empty;
+                brandId = pimId;
             }
 
             if (!brandData.TryGetValue(brandId, out Brand? brand)) {
@@ -444,8 +442,8 @@ internal static class ProcessPropertiesHandler {
             string urlSegment = pimBrand.Value.ToFriendlyUrl();
             // The url segment gets -1, -2, ... appended until it is free or already belongs to
             // this brand. For example, "acme" owned by another brand becomes "acme-1", and if that
-            // is taken too, "acme-2". The lookup is loaded once, so two PIM brands in this run
-            // that produce the same segment are not checked against each other.
+            // is taken too, "acme-2". Each segment given out is added to the lookup, so two PIM
+            // brands in this run that produce the same segment are checked against each other.
             while (brandLookUpByUrlSegment.TryGetValue(urlSegment, out Guid existingBrandWithSameUrl) && brandId != existingBrandWithSameUrl) {
                 string tryUrlSegment = urlSegment + $"-{++counter}";
                 string log = $"Changing Brand UrlSegment {urlSegment} to {tryUrlSegment} for id {brandId}, it already exists for {existingBrandWithSameUrl}!";
@@ -454,6 +452,7 @@ internal static class ProcessPropertiesHandler {
                 urlSegment = tryUrlSegment;
             }
 
+            brandLookUpByUrlSegment[urlSegment] = brandId;
             brandsToKeep.Add(brand.Id);
             brand.Name = pimBrand.Value;
             brand.UrlSegment = urlSegment;

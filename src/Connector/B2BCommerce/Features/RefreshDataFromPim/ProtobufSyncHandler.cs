@@ -45,7 +45,7 @@ internal sealed class ProtobufSyncHandler : IProtobufSyncHandler, Core.Interface
 
 	/// <summary>
 	/// Properties, variant types and categories are applied in one transaction; any failure rolls
-	/// back, logs and rethrows.
+	/// back, puts the previous data provider configuration back, logs and rethrows.
 	/// </summary>
 	public async Task Handle(DataContext context, IEndpointRequest baseRequest)
 	{
@@ -67,6 +67,7 @@ internal sealed class ProtobufSyncHandler : IProtobufSyncHandler, Core.Interface
 		catch (Exception ex)
 		{
 			transaction.Rollback();
+			unitOfWork.DataProvider.SetConfiguration(previousConfig);
 			context.Logger.Error(ex.ToString());
 			// A bare throw keeps the original stack trace for the caller after the rollback.
 			throw;
