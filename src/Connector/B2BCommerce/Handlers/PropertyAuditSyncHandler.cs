@@ -10,8 +10,6 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Handlers
 		public SyncResult HandleSync(IReadOnlyDictionary<string, PropertyAuditSyncRecord> syncRecords,
 			PropertyAuditSyncContext syncContext)
 		{
-			var productIdsToCreate = syncRecords.Keys.Where(o => !syncContext.ExistingEntities.ContainsKey(o)).ToList();
-
 			return new SyncResult { IsSuccess = false };
 		}
 	}
