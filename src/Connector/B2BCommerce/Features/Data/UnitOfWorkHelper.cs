@@ -62,9 +62,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
             // Callers commit or roll back through DbTransaction, which leaves the context holding the
             // finished transaction; it is let go so that the next one can begin.
             commerceContext.Database.CurrentTransaction?.Dispose();
-            var transaction = commerceContext.Database.BeginTransaction(isolationLevel);
-
-            return this.DbTransaction = transaction.GetDbTransaction();
+            return this.DbTransaction = commerceContext.Database.BeginTransaction(isolationLevel).GetDbTransaction();
         }
 
         public virtual void Clear()
@@ -90,7 +88,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
         public virtual IDbCommand CreateSqlCommandFromUnitOfWork(string commandText)
         {
             var dbCommand = this.UnitOfWork.DataProvider.DbConnection.CreateCommand();
-            dbCommand.Transaction = (IDbTransaction?)this.DbTransaction;
+            dbCommand.Transaction = this.DbTransaction;
             dbCommand.CommandText = commandText;
             return dbCommand;
         }
@@ -201,7 +199,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
                 return this.commerceLanguages;
             }
 
-            var languages = await this.UnitOfWork.GetRepository<Language>().GetTableAsNoTracking()
+            return this.commerceLanguages = await this.UnitOfWork.GetRepository<Language>().GetTableAsNoTracking()
                 .Select(o => new
                 {
                     o.Id,
@@ -209,8 +207,6 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
                     o.IsDefault,
                 })
                 .ToDictionaryAsync(o => o.LanguageCode, o => (o.Id, o.IsDefault), StringComparer.OrdinalIgnoreCase, cancellationToken).ConfigureAwait(false);
-
-            return this.commerceLanguages = languages;
         }
 
         public virtual IEnumerable<TEntity> GetDataWithoutRelationships<TEntity>(IQueryable<TEntity> query, TableValueParameterFilter<Guid> idFilter, string columnToFilter = "Id", string additionFilter = "")
