@@ -147,8 +147,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 
             var tableName = GetTableNameForEntity<TEntity>();
 
-            string return_clause = deleteOperation == DeleteOperation.WhereMatches ? "IN" : "NOT IN";
-            IDbCommand deleteCommand = this.CreateSqlCommandFromUnitOfWork($"DELETE FROM {tableName} WHERE {QuoteIdentifier(columnName)} {return_clause} (select id from @idList)");
+            string matchOperator = deleteOperation == DeleteOperation.WhereMatches ? "IN" : "NOT IN";
+            IDbCommand deleteCommand = this.CreateSqlCommandFromUnitOfWork($"DELETE FROM {tableName} WHERE {QuoteIdentifier(columnName)} {matchOperator} (select id from @idList)");
             deleteCommand.Parameters.Add(itemIds.AsSqlParameter("idList"));
             return deleteCommand.ExecuteNonQuery();
         }
