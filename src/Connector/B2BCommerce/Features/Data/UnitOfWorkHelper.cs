@@ -341,16 +341,16 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
             // uniqueidentifier values by these last bytes first.
             byte[] guidArray = Guid.NewGuid().ToByteArray();
             DateTime dateTime = DateTime.UtcNow;
-            var daysArray = new TimeSpan(dateTime.Ticks - BaseDateTicks);
-            var milliSecondsArray = dateTime.TimeOfDay;
+            var days = new TimeSpan(dateTime.Ticks - BaseDateTicks);
+            var timeOfDay = dateTime.TimeOfDay;
 
             // Get the days and milliseconds which will be used to build
             // the byte string
-            byte[] daysArrayBinary = BitConverter.GetBytes(daysArray.Days);
+            byte[] daysArrayBinary = BitConverter.GetBytes(days.Days);
             // Time of day in SQL Server datetime ticks of 1/300 second, e.g. 12:00 UTC is
             // 43,200,000 ms / 3.333333 = 12,960,001 ticks.
-            var milliseconds = milliSecondsArray.TotalMilliseconds / 3.333333;
-            byte[] timeArray = BitConverter.GetBytes((long)milliseconds);
+            var timeTicks = timeOfDay.TotalMilliseconds / 3.333333;
+            byte[] timeArray = BitConverter.GetBytes((long)timeTicks);
 
             // Reverse the bytes to match SQL Servers ordering
             Array.Reverse(daysArrayBinary);
