@@ -83,9 +83,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
         {
             using var connection = new SqlConnection(connectionString);
 			connection.Open();
-			var query = new SqlCommand();
-			query.Connection = connection;
-			using var cmd = query;
+			using var cmd = new SqlCommand();
+			cmd.Connection = connection;
 			cmd.Parameters.AddWithValue("actionName", action.ToString());
 			cmd.CommandText = "SELECT count(*) FROM pimActions WHERE actionName = @actionName";
 			// count(*) comes back as an int. The pattern check also returns false for a null or
@@ -165,13 +164,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
         {
             // Only entities carrying a [Table] name can be checked. Without one, or with no ids,
             // an empty result is returned and the database is not queried.
-            string? tableNameAttribute = typeof(TEntity).GetCustomAttribute<TableAttribute>()?.Name;
+            string? tableName = typeof(TEntity).GetCustomAttribute<TableAttribute>()?.Name;
             if (possibleIds.Count == 0
-                || string.IsNullOrEmpty(tableNameAttribute))
+                || string.IsNullOrEmpty(tableName))
             {
                 return Array.Empty<Guid>();
             }
-            var tableName = tableNameAttribute!;
 
 			await using var sqlConnection = new SqlConnection(connectionString);
 			await sqlConnection.OpenAsync(cancellationToken);
@@ -547,8 +545,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
             using var connection = new SqlConnection(connectionString);
 			connection.Open();
 			cmd.Connection = connection;
-			int number = cmd.ExecuteNonQuery();
-			return number;
+			return cmd.ExecuteNonQuery();
         }
 
         private static string ConvertMappingTypeToCommerceTable(IdMappingType mappingType)
