@@ -249,7 +249,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 			// Orphaned mappings are deleted before the existing mappings are read. A commerce row
 			// that was removed then no longer counts as mapped, and its PIM item can be linked
 			// again below by natural key.
-			var (_, tableName, mappingType, parentMappingType) = existingIdQuery;
+			var (_, tableName, sqlReader, parentMappingType) = existingIdQuery;
 			// clean up any orphaned mappings.
 			await CleanInvalidMappings(idMapping, connection, tableName, cancellationToken);
 
@@ -268,7 +268,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 			// see if we have synced that item already and there isnt a mapping
 			string missingItemsQuery = existingIdQuery.queryStart + " " + tableName +
 				" WHERE Id NOT IN (SELECT Id from @idList)";
-			var itemsWithoutMappings = await GetItemsToMap(connection, missingItemsQuery, mappingType, excludeList, cancellationToken);
+			var itemsWithoutMappings = await GetItemsToMap(connection, missingItemsQuery, sqlReader, excludeList, cancellationToken);
 			if (itemsWithoutMappings.Count == 0)
 			{
 				var alreadyMappedIds = new IdMap(existingSyncedItems, idMapping);
