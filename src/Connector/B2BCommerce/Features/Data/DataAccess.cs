@@ -258,7 +258,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 			if (pimItemsByNaturalKeyWithMaybeParentId == null)
 			{
 				pimItemsByNaturalKeyWithMaybeParentId =
-					new Dictionary<(Guid pimId, string maybeParentPimId), Guid>(IdWithStringComplexKeyComparer.Default);
+					new Dictionary<(Guid PimId, string NaturalKey), Guid>(IdWithStringComplexKeyComparer.Default);
 			}
 			// get existing mappings for this mappingType
 			var existingSyncedItems = await GetMappedItemsForIdMappingType(connection, idMapping, cancellationToken);
@@ -290,19 +290,19 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 				parentIdMappings = new IdMap(await GetMappedItemsForIdMappingType(connection, parentMappingType, cancellationToken), parentMappingType);
 			}
 			
-			foreach (var (pimIdWithNaturalKey, commerceId) in itemsWithoutMappings)
+			foreach (var (parentIdWithNaturalKey, commerceId) in itemsWithoutMappings)
 			{
-				var (existingPimId, naturalKey) = pimIdWithNaturalKey;
+				var (parentId, naturalKey) = parentIdWithNaturalKey;
 
 				// The first part of the key is the parent id read from the commerce table. It is
 				// replaced by whatever parentIdMappings yields for it, and kept as is when nothing
 				// is found.
-				if (parentIdMappings.TryGetValue(existingPimId, out var newParentPimId, out _))
+				if (parentIdMappings.TryGetValue(parentId, out var newParentPimId, out _))
 				{
-					existingPimId = newParentPimId;
+					parentId = newParentPimId;
 				}
 
-				var newKey = (existingPimId, naturalKey);
+				var newKey = (parentId, naturalKey);
 				if (pimItemsByNaturalKeyWithMaybeParentId.TryGetValue(newKey, out var pimIdToSetMappingFor))
 				{
 					newMappedIds.Add(new IdMapping
@@ -390,12 +390,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Data
 				new[] { new SqlParameter("mappingType", mappingType.ToString()), pimIdsInBatch.AsSqlParameter("idList") });
         }
 
-        private static async Task<Dictionary<(Guid pimItemId, string naturalKey), Guid>> GetItemsToMap(SqlConnection connection, string missingItemsQuery,
-            DataReader reader, TableValueParameterFilter<Guid> alreadyConvertedPimIds, CancellationToken cancellationToken)
+        private static async Task<Dictionary<(Guid parentId, string naturalKey), Guid>> GetItemsToMap(SqlConnection connection, string missingItemsQuery,
+            DataReader reader, TableValueParameterFilter<Guid> mappedCommerceIds, CancellationToken cancellationToken)
         {
-            Dictionary<(Guid key, string originalValue), Guid> entitiesByNaturalKey = new Dictionary<(Guid pimItemId, string naturalKey), Guid>(IdWithStringComplexKeyComparer.Default);
+            Dictionary<(Guid parentId, string naturalKey), Guid> entitiesByNaturalKey = new Dictionary<(Guid parentId, string naturalKey), Guid>(IdWithStringComplexKeyComparer.Default);
 			await using var existingIdsQueryCommand = BuildSqlCommandForQueryAndParameters(missingItemsQuery,
-				new[] { alreadyConvertedPimIds.AsSqlParameter("idList") });
+				new[] { mappedCommerceIds.AsSqlParameter("idList") });
 			existingIdsQueryCommand.Connection = connection;
 			await using SqlDataReader dbReader = await existingIdsQueryCommand.ExecuteReaderAsync(cancellationToken);
 			if (!dbReader.HasRows)
