@@ -10,7 +10,7 @@ internal class FinalizeGetProductsForPublishingRequest : BaseRequest
     }
 
 
-    public FinalizeGetProductsForPublishingRequest(IEndpointRequest e) : base(e)
+    public FinalizeGetProductsForPublishingRequest(IEndpointRequest endpoint) : base(endpoint)
     {
     }
 

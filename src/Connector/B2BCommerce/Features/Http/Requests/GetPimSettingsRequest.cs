@@ -50,7 +50,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests
         }
 
 
-        public GetPimSettingsRequest(IEndpointRequest e) : base(e)
+        public GetPimSettingsRequest(IEndpointRequest endpoint) : base(endpoint)
         {
         }
 

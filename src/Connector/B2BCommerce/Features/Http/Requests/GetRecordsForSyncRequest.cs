@@ -18,7 +18,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests
         {
         }
 
-        public GetRecordsForSyncRequest(IEndpointRequest e) : base(e)
+        public GetRecordsForSyncRequest(IEndpointRequest endpoint) : base(endpoint)
         {
         }
         

@@ -13,7 +13,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests
         }
 
 
-        public InitializeGetProductsForPublishingRequest(IEndpointRequest e) : base(e)
+        public InitializeGetProductsForPublishingRequest(IEndpointRequest endpoint) : base(endpoint)
         {
         }
 

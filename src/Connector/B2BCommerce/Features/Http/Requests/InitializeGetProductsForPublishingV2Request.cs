@@ -18,7 +18,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests
             SessionId = sessionId;
         }
 
-        public InitializeGetProductsForPublishingV2Request(IEndpointRequest e, string sessionId) : base(e)
+        public InitializeGetProductsForPublishingV2Request(IEndpointRequest endpoint, string sessionId) : base(endpoint)
         {
             SessionId = sessionId;
         }
