@@ -12,13 +12,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests
     {
         internal const string PublishingEnvironmentSettingName = "ACTIVE_PUBLISHING_ENVIRONMENT";
 
-        private Dictionary<string, PimSetting> settingsByName_cache;
+        private Dictionary<string, PimSetting> settingsByNameCache;
 
         public PimSettingsResponse()
         {
             // Any change to the collection drops the cache, so the next lookup rebuilds it from
             // the current items.
-            CollectionChanged += (s, e) => settingsByName_cache = null;
+            CollectionChanged += (s, e) => settingsByNameCache = null;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.Http.Requests
         internal bool HasEnvironmentSetting() => GetSettings().ContainsKey(PublishingEnvironmentSettingName);
 
         [SuppressMessage("", "CA1506: Avoid excessive class coupling", Justification = "")]
-        private Dictionary<string, PimSetting> GetSettings() => settingsByName_cache
+        private Dictionary<string, PimSetting> GetSettings() => settingsByNameCache
                  ??= this.ToDictionarySkippingDuplicates(o => o.Name, o => o, false);
 
         internal class PimSetting
