@@ -24,9 +24,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.FileStorage
 			}
 		}
 
-		private static string GetSqlFromAssembly(System.Type assembyWithType, string resourceName)
+		private static string GetSqlFromAssembly(System.Type typeInAssembly, string resourceName)
 		{
-			var assembly = assembyWithType.Assembly;
+			var assembly = typeInAssembly.Assembly;
 			// The manifest name is the assembly name joined by a dot to the resource path, e.g.
 			// "Jalnotec.Pim.Connector.B2BCommerce" + "Sql.CreatePimProductLookup.sql".
 			var sqlFile = string.Join(".", assembly.GetName().Name, resourceName);
