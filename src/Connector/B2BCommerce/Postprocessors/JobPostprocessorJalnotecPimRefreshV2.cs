@@ -23,7 +23,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
     using Jalnotec.Plugins.Caching.EntityCacheRunners;
 
     [DependencyName("JalnotecPimRefreshV2")]
-    [IntegrationConnector(IntegrationConnectorType = (IntegrationConnectorType)5)]
+    [IntegrationConnector(IntegrationConnectorType = IntegrationConnectorType.JalnotecPim)]
     internal partial class JobPostprocessorJalnotecPimRefreshV2 : JobPostprocessorJalnotecPimBase
     {
         private const string ApprovedStatus = "APPROVED";
