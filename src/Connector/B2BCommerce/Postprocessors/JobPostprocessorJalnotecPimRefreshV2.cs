@@ -223,8 +223,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             this.JobLogger.Debug("CategoryTreeAuditSync Started.");
             var json = this.JalnotecPimApiService.DoGetEntitiesForPublishingRequest(this.JalnotecPimIntegrationConnection, GetCategoryTreeAuditsForPublishingApiPath, environment, pageSize, page);
             var dataSet = this.GetDataSetFromJsonResult(json);
-            var productPropertyAuditSyncRecords = this.dataConverter.ConvertDataSet<CategoryTreeAuditSyncRecord>(dataSet, context);
-            categoryTreeAuditSyncHandler.HandleSync(productPropertyAuditSyncRecords, context);
+            var categoryTreeAuditSyncRecords = this.dataConverter.ConvertDataSet<CategoryTreeAuditSyncRecord>(dataSet, context);
+            categoryTreeAuditSyncHandler.HandleSync(categoryTreeAuditSyncRecords, context);
         }
 
         /// <summary>
