@@ -45,7 +45,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
         /// <param name="jalnotecPimRefreshService">The jalnotec PIM refresh service to be used with this job.</param>
         /// <param name="jalnotecPimRefreshParameterProvider">Provider of <see cref="RefreshJobParameters"/> for the job being run.</param>
         /// <param name="integrationConnectorSettings">The integration connector settings.</param>
-        /// <param name="dataPimProductNumberLookup">The data pim product number lookup.</param>
+        /// <param name="pimDbDataAccess">The connector database access: data actions, id mappings and product lookups.</param>
         /// <param name="httpConnectionHandler">A service for communicating with connector's API</param>
         /// <param name="entityManager">A service for doing entity specific publish options</param>
         /// <param name="protobufSyncHandler">A service for publishing protobuf data</param>
@@ -56,7 +56,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             IJalnotecPimRefreshService jalnotecPimRefreshService,
             IRefreshParameterProvider jalnotecPimRefreshParameterProvider,
             IntegrationConnectorSettings integrationConnectorSettings,
-            IDataAccess dataPimProductNumberLookup,
+            IDataAccess pimDbDataAccess,
             HttpConnectionHandler httpConnectionHandler,
             IJalnotecPimRefreshEntityManager entityManager,
             IProtobufSyncHandler protobufSyncHandler,
@@ -65,7 +65,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
         {
             this.jalnotecPimRefreshService = jalnotecPimRefreshService;
             this.jalnotecPimRefreshParameterProvider = jalnotecPimRefreshParameterProvider;
-            pimDbDataAccess = dataPimProductNumberLookup;
+            this.pimDbDataAccess = pimDbDataAccess;
             connectionHandler = httpConnectionHandler;
             this.entityManager = entityManager;
             this.protobufSyncHandler = protobufSyncHandler;
@@ -277,7 +277,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             private readonly IJobLogger jobLogger;
             private readonly IJalnotecPimRefreshService refreshService;
             private readonly IntegrationConnection integrationConnection;
-            private readonly IDataAccess pimProduct;
+            private readonly IDataAccess pimDbDataAccess;
             private readonly HttpConnectionHandler httpConnectionHandler;
 
             public OldRefreshJob(
@@ -286,7 +286,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                 IJobLogger jobLogger,
                 IJalnotecPimRefreshService jalnotecPimRefreshService,
                 IntegrationConnection jalnotecPimIntegrationConnection,
-                IDataAccess dataPimProductLookup,
+                IDataAccess pimDbDataAccess,
                 HttpConnectionHandler httpConnectionHandler)
             {
                 this.unitOfWork = unitOfWork;
@@ -294,7 +294,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                 this.jobLogger = jobLogger;
                 this.refreshService = jalnotecPimRefreshService;
                 this.integrationConnection = jalnotecPimIntegrationConnection;
-                this.pimProduct = dataPimProductLookup;
+                this.pimDbDataAccess = pimDbDataAccess;
                 this.httpConnectionHandler = httpConnectionHandler;
             }
 

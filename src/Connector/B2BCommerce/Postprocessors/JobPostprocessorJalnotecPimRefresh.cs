@@ -20,8 +20,8 @@ internal class JobPostprocessorJalnotecPimRefresh : JobPostprocessorJalnotecPimD
 {
     internal const string DependencyName = "JalnotecPimRefresh";
 
-    public JobPostprocessorJalnotecPimRefresh(IUnitOfWorkFactory unitOfWorkFactory, IJalnotecPimApiService jalnotecPimApiService, IJalnotecPimRefreshService jalnotecPimRefreshService, IRefreshParameterProvider jalnotecPimRefreshParameterProvider, IntegrationConnectorSettings integrationConnectorSettings, IDataAccess dataPimProductNumberLookup, HttpConnectionHandler httpConnectionHandler, IJalnotecPimRefreshEntityManager entityManager, IProtobufSyncHandler protobufSyncHandler, DatabaseInitRunner databaseInitRunner)
-        : base(unitOfWorkFactory, jalnotecPimApiService, jalnotecPimRefreshService, jalnotecPimRefreshParameterProvider, integrationConnectorSettings, dataPimProductNumberLookup, httpConnectionHandler, entityManager, protobufSyncHandler, databaseInitRunner)
+    public JobPostprocessorJalnotecPimRefresh(IUnitOfWorkFactory unitOfWorkFactory, IJalnotecPimApiService jalnotecPimApiService, IJalnotecPimRefreshService jalnotecPimRefreshService, IRefreshParameterProvider jalnotecPimRefreshParameterProvider, IntegrationConnectorSettings integrationConnectorSettings, IDataAccess pimDbDataAccess, HttpConnectionHandler httpConnectionHandler, IJalnotecPimRefreshEntityManager entityManager, IProtobufSyncHandler protobufSyncHandler, DatabaseInitRunner databaseInitRunner)
+        : base(unitOfWorkFactory, jalnotecPimApiService, jalnotecPimRefreshService, jalnotecPimRefreshParameterProvider, integrationConnectorSettings, pimDbDataAccess, httpConnectionHandler, entityManager, protobufSyncHandler, databaseInitRunner)
     {
     }
 }

@@ -54,7 +54,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             IEntityDefinitionProvider entityDefinitionProvider,
             IEntityCacheRunnerHelper entityCacheRunnerHelper,
             IJalnotecPimRefreshService jalnotecPimRefreshService,
-            IDataAccess dataPimProductNumberLookup,
+            IDataAccess pimDbDataAccess,
             HttpConnectionHandler httpConnectionHandler,
             DatabaseInitRunner databaseInitRunner)
             : base(unitOfWorkFactory, jalnotecPimApiService, integrationConnectorSettings, databaseInitRunner)
@@ -65,7 +65,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             this.entityDefinitionProvider = entityDefinitionProvider;
             this.entityCacheRunnerHelper = entityCacheRunnerHelper;
             this.jalnotecPimRefreshService = jalnotecPimRefreshService;
-            this.pimDbDataAccess = dataPimProductNumberLookup;
+            this.pimDbDataAccess = pimDbDataAccess;
             this.connectionHandler = httpConnectionHandler;
         }
 
