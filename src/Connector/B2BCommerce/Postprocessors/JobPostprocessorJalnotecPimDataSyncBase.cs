@@ -773,9 +773,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                     });
 
                 {
-                    // Despite its name, this set gathers category taxonomy ids. They are used
+                    // This set gathers category taxonomy ids. They are used
                     // later to fetch taxonomies in groups of 50.
-                    var websiteIds = new HashSet<Guid>();
+                    var categoryTaxonomyIds = new HashSet<Guid>();
                     foreach (var batch in this.apiService.GetPimCategories(this.integrationConnection, cancellationToken))
                     {
                         foreach (var pimCategoryTree in batch)
@@ -820,7 +820,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                             // id set in that case; no taxonomy matches it, so the category joins
                             // no website.
                             row["CategoryTaxonomyId"] = pimCategoryTree.CategoryTaxonomy?.Id ?? Guid.Empty;
-                            _ = websiteIds.Add(pimCategoryTree.CategoryTaxonomy?.Id ?? Guid.Empty);
+                            _ = categoryTaxonomyIds.Add(pimCategoryTree.CategoryTaxonomy?.Id ?? Guid.Empty);
                             table.Rows.Add(row);
                         }
 
@@ -846,7 +846,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                     var allPimWebsiteIds = new HashSet<Guid>();
 
                     // Taxonomies are requested 50 ids at a time.
-                    foreach (var batch in websiteIds.Batch(50))
+                    foreach (var batch in categoryTaxonomyIds.Batch(50))
                     {
                         foreach (var batch2 in this.apiService.GetPimCategoryTaxonomies(batch, this.integrationConnection, cancellationToken))
                         {
