@@ -848,9 +848,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                     // Taxonomies are requested 50 ids at a time.
                     foreach (var batch in categoryTaxonomyIds.Batch(50))
                     {
-                        foreach (var batch2 in this.apiService.GetPimCategoryTaxonomies(batch, this.integrationConnection, cancellationToken))
+                        foreach (var pimCategoryTaxonomies in this.apiService.GetPimCategoryTaxonomies(batch, this.integrationConnection, cancellationToken))
                         {
-                            foreach (var pimCategoryTaxonomy in batch2)
+                            foreach (var pimCategoryTaxonomy in pimCategoryTaxonomies)
                             {
                                 // Website links come from both the inline taxonomy websites and
                                 // the separate taxonomy website pages. A pair that appears in both
@@ -1121,13 +1121,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
                             try
                             {
                                 foreach (
-                                    var batch2 in
+                                    var propertyValueBatch in
                                     this.apiService.GetPimAttributeValues(
                                         pimAttribute,
                                         this.integrationConnection,
                                         cancellationToken))
                                 {
-                                    foreach (var propertyValue in batch2)
+                                    foreach (var propertyValue in propertyValueBatch)
                                     {
                                         row = propertyValueTable.NewRow();
                                         row["Id"] = propertyValue.Id;
