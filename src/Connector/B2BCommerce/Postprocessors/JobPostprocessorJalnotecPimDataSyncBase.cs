@@ -451,8 +451,6 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
             {
                 var environment = refreshJobParameters.Environment;
                 var pageSize = refreshJobParameters.PageSize;
-                var status = refreshJobParameters.Status;
-                var earliestPublishedDate = refreshJobParameters.EarliestPublishedDate;
                 var ct = refreshJobParameters.CancellationToken;
 
                 this.jobLogger.Debug("RefreshAndPublishCategoryTreePropertyAudits Started.");
