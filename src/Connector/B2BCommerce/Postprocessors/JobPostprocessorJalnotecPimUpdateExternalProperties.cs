@@ -87,9 +87,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 			// For example, 1,201 products with a batch size of 500 give 3 batches.
 			decimal totalBatches = Math.Ceiling((decimal)totalProducts / batchSize);
 			this.JobLogger.Debug($"Total products to process: {totalProducts}");
-			var currentBatch = 0;
+			var batchStart = 0;
 			var currentBatchNumber = 1;
-			while (currentBatch < totalProducts)
+			while (batchStart < totalProducts)
 			{
 				// Cancellation is checked only between batches; a batch already started runs to
 				// the end.
@@ -100,7 +100,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 				}
 
 				this.JobLogger.Debug($"Processing batch {currentBatchNumber} of {totalBatches}.");
-				var productErpNumberQuery = productQuery.Skip(currentBatch).Take(batchSize).Select(o => o.ErpNumber);
+				var productErpNumberQuery = productQuery.Skip(batchStart).Take(batchSize).Select(o => o.ErpNumber);
 
 				var productData = this.FetchProductData(productErpNumberQuery, propertyDefinitionsToSync, customPropertyDefinitionsToSync, startDatetime);
 				if (productData.Count != 0)
@@ -108,7 +108,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 					this.SendProductDataToPim(productData);
 				}
 
-				currentBatch += batchSize;
+				batchStart += batchSize;
 				currentBatchNumber++;
 			}
 		}
