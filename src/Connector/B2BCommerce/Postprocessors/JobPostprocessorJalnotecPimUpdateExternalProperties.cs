@@ -137,14 +137,14 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 
 				var productProperties = productData[product.ErpNumber];
 
-				foreach (var allowedPropertyName in basePropertiesToSync)
+				foreach (var propertyDefinition in basePropertiesToSync)
 				{
 					// Need to handle this since a row exists for it in Product table, but we want to take the BrandId->Brand.Name
-					if (allowedPropertyName.Name.EqualsIgnoreCase(nameof(Product.Brand)))
+					if (propertyDefinition.Name.EqualsIgnoreCase(nameof(Product.Brand)))
 					{
-						if (!productProperties.ContainsKey(allowedPropertyName.Name))
+						if (!productProperties.ContainsKey(propertyDefinition.Name))
 						{
-							productProperties.Add(allowedPropertyName.Name, product.Brand?.Name); // Only sending the Brand Name value
+							productProperties.Add(propertyDefinition.Name, product.Brand?.Name); // Only sending the Brand Name value
 						}
 
 						continue;
@@ -152,15 +152,15 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 
 					// Only value-type and string columns are sent. Navigations, collections and
 					// names not found on Product are skipped.
-					var propertyInfo = typeof(Product).GetProperty(allowedPropertyName.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+					var propertyInfo = typeof(Product).GetProperty(propertyDefinition.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
 					if ((propertyInfo?.PropertyType.IsValueType != true) && (propertyInfo?.PropertyType != typeof(string)))
 					{
 						continue;
 					}
 
-					if (!productProperties.ContainsKey(allowedPropertyName.Name))
+					if (!productProperties.ContainsKey(propertyDefinition.Name))
 					{
-						productProperties.Add(allowedPropertyName.Name, propertyInfo?.GetValue(product));
+						productProperties.Add(propertyDefinition.Name, propertyInfo?.GetValue(product));
 					}
 				}
 			}
