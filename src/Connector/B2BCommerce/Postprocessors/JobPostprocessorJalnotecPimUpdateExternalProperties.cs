@@ -198,19 +198,19 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 							productData.Add(currentProductErpNumber, new Dictionary<string, object>());
 						}
 
-						var depotProductProperties = productData[currentProductErpNumber];
+						var productProperties = productData[currentProductErpNumber];
 
 						foreach (var customPropertyResult in group)
 						{
 							// When names clash, the base property wins and the custom value is
 							// dropped with a warning.
-							if (depotProductProperties.ContainsKey(customPropertyResult.Name))
+							if (productProperties.ContainsKey(customPropertyResult.Name))
 							{
 								this.JobLogger.Warning($"Product {group.Key} already has base property named {customPropertyResult.Name}. Skipping custom property with same name.");
 							}
 							else
 							{
-								depotProductProperties.Add(customPropertyResult.Name, customPropertyResult.Value);
+								productProperties.Add(customPropertyResult.Name, customPropertyResult.Value);
 							}
 						}
 					}
