@@ -24,7 +24,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 	[IntegrationConnector(IntegrationConnectorType = IntegrationConnectorType.JalnotecPim)]
 	internal class JobPostprocessorJalnotecPimSync : JobPostprocessorJalnotecPimBase
 	{
-		private const string SyncProductRelationshipsApiPath = $"odata/productrelationships/syncisc/";
+		private const string SyncProductRelationshipsApiPath = "odata/productrelationships/syncisc/";
 		private const string SyncLanguagesApiPath = "odata/languages/syncisc/";
 		private const string SyncWebsitesApiPath = "odata/websites/syncisc/";
 		private const string SyncIscProductDictionariesApiPath = "odata/iscproductdictionaries/syncisc/";
