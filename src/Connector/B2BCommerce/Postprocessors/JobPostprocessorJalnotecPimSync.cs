@@ -43,7 +43,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Postprocessors
 			this.validationValueReader = validationValueReader;
 		}
 
-		#region Overrides of JobPostprocessorBase
+		#region Overrides of JobPostprocessorJalnotecPimBase
 
 		/// <summary>
 		/// Runs the four syncs one after another, synchronously; an exception in one stops the ones
