@@ -567,22 +567,22 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 // directly rather than defaulting to an empty string.
                 if (row.Field<string>("Name").EqualsIgnoreCase("ProductContent"))
                 {
-                    var imageContentTranslation = new ProductContentTranslation
+                    var productContentTranslation = new ProductContentTranslation
                     {
                         ProductNumber = JalnotecPimHelper.ParseColumnValue(row, "ProductNumber", string.Empty),
                         Language = JalnotecPimHelper.ParseColumnValue(row, "Language", string.Empty),
                         Value = JalnotecPimHelper.ParseColumnValue(row, "Value", string.Empty)
                     };
-                    if (!productContentTranslations.Contains(imageContentTranslation))
+                    if (!productContentTranslations.Contains(productContentTranslation))
                     {
-                        productContentTranslations = productContentTranslations.Append(imageContentTranslation).ToArray();
+                        productContentTranslations = productContentTranslations.Append(productContentTranslation).ToArray();
                     }
                 }
             }
 
             foreach (DataRow row in productImageTranslationTable.Rows)
             {
-                var productImage = new ProductImagePropertyTranslation
+                var imageTranslation = new ProductImagePropertyTranslation
                 {
                     ProductNumber = JalnotecPimHelper.ParseColumnValue(row, "ProductNumber", string.Empty),
                     Language = JalnotecPimHelper.ParseColumnValue(row, "Language", string.Empty),
@@ -591,9 +591,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     Value = JalnotecPimHelper.ParseColumnValue(row, "Value", string.Empty),
                 };
 
-                if (!productImageTranslations.Contains(productImage))
+                if (!productImageTranslations.Contains(imageTranslation))
                 {
-                    productImageTranslations = productImageTranslations.Append(productImage).ToArray();
+                    productImageTranslations = productImageTranslations.Append(imageTranslation).ToArray();
                 }
             }
 
