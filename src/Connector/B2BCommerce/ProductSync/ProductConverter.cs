@@ -834,15 +834,15 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             // product.
             RemoveEmptyProductAttributeValues(dataSet);
 
-            var productRows = dataSet?.Tables["ProductAttribute"];
-            if (productRows == null)
+            var productAttributeDataTable = dataSet?.Tables["ProductAttribute"];
+            if (productAttributeDataTable == null)
             {
                 return;
             }
 
             var attributeValues = new List<AttributeValue>();
 
-            var dataRows = JalnotecPimHelper.DataRowsForProduct(productRows, record.Product);
+            var dataRows = JalnotecPimHelper.DataRowsForProduct(productAttributeDataTable, record.Product);
             foreach (var row in dataRows)
             {
                 // Depending on the connector setting, the attribute is identified by either its
