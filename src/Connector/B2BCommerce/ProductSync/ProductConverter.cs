@@ -1054,11 +1054,11 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 
                     // A custom property is identified by name (ignoring case) and product. With no
                     // match its id stays Guid.Empty.
-                    var customerPropertyKeyPair = SyncContext.ExistingCustomProperties.FirstOrDefault(o =>
+                    var customPropertyKeyValuePair = SyncContext.ExistingCustomProperties.FirstOrDefault(o =>
                                                     o.Value.Name.Equals(propertyName, StringComparison.OrdinalIgnoreCase) &&
                                                     o.Value.ParentId == productSyncRecord.Product.Id);
 
-                    customProperty.Id = customerPropertyKeyPair.Key;
+                    customProperty.Id = customPropertyKeyValuePair.Key;
 
                     productSyncRecord.CustomProperties = productSyncRecord.CustomProperties.Append(customProperty).ToList();
                 }
