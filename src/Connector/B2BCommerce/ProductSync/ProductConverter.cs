@@ -376,20 +376,20 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 foreach (KeyValuePair<StyleTrait, List<StyleTraitValue>> valuePair in styleTraitValueByStyleTraits)
                 {
                     var currentCollection = valuePair.Value;
-                    var StyleTraitValues = valuePair.Key.StyleTraitValues;
+                    var styleTraitValues = valuePair.Key.StyleTraitValues;
 
                     foreach (var traitValue in currentCollection)
                     {
-                        if (!StyleTraitValues.Contains(traitValue))
+                        if (!styleTraitValues.Contains(traitValue))
                         {
-                            StyleTraitValues.Add(traitValue);
+                            styleTraitValues.Add(traitValue);
                             productSyncRecord.AddStyleTraitValues = productSyncRecord.AddStyleTraitValues.Append(traitValue).ToList();
                         }
                     }
 
-                    foreach (StyleTraitValue styleTraitValueDelete in StyleTraitValues.Where(o => !currentCollection.Contains(o)).ToList())
+                    foreach (StyleTraitValue styleTraitValueDelete in styleTraitValues.Where(o => !currentCollection.Contains(o)).ToList())
                     {
-                        StyleTraitValues.Remove(styleTraitValueDelete);
+                        styleTraitValues.Remove(styleTraitValueDelete);
                         productSyncRecord.StyleTraitValuesToDelete = productSyncRecord.StyleTraitValuesToDelete.Append(styleTraitValueDelete.Id).ToList();
                     }
                 }
@@ -709,7 +709,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 return;
             }
 
-            var proprelatedproducts = new List<ProductRelatedProduct>();
+            var productRelatedProducts = new List<ProductRelatedProduct>();
             var relatedProductsDataRows = JalnotecPimHelper.DataRowsForProduct(dataTable, record.Product);
             foreach (var relatedProductRow in relatedProductsDataRows)
             {
@@ -741,13 +741,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 
                 // Relationship kinds are values of the system list named "ProductRelationship". An
                 // unknown kind leaves SystemListValueId as Guid.Empty.
-                var systemlistId = SyncContext.ExistingSystemLists.FirstOrDefault(o =>
+                var systemListId = SyncContext.ExistingSystemLists.FirstOrDefault(o =>
                     o.Value.Equals("ProductRelationship", StringComparison.OrdinalIgnoreCase)).Key;
 
                 var systemListValueName = JalnotecPimHelper.ParseColumnValue(relatedProductRow, "Name", string.Empty);
 
                 var systemListValueId = SyncContext.ExistingSystemListValues.FirstOrDefault(o =>
-                    o.Value.SystemListId == systemlistId &&
+                    o.Value.SystemListId == systemListId &&
                     o.Value.Name.Equals(systemListValueName, StringComparison.OrdinalIgnoreCase)).Key;
 
                 // An existing link is reused only when the product, the related product and the
@@ -765,10 +765,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     SystemListValueId = systemListValueId
                 };
 
-                proprelatedproducts.Add(relatedProductMapping);
+                productRelatedProducts.Add(relatedProductMapping);
             }
 
-            record.Product.ProductRelatedProducts = proprelatedproducts;
+            record.Product.ProductRelatedProducts = productRelatedProducts;
         }
 
         private void MapProductSpecificationDataTable(ProductSyncRecord record, DataSet dataSet)
@@ -1319,12 +1319,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 {
                     // A website counts as a match if either its id or its name (ignoring case)
                     // matches the pair from the row.
-                    Guid? webSiteId = this.SyncContext.ExistingWebsites.FirstOrDefault(
+                    Guid? websiteId = this.SyncContext.ExistingWebsites.FirstOrDefault(
                         o =>
                             o.Key == websiteMap.Key || o.Value.Equals(websiteMap.Value, StringComparison.OrdinalIgnoreCase)).Key;
 
 
-                    yield return GetOrCreateCategory(webSiteId, categoryName, pimCategoryId);
+                    yield return GetOrCreateCategory(websiteId, categoryName, pimCategoryId);
                 }
             }
         }
