@@ -904,10 +904,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 ModifiedOn = DateTime.Now,
             };
 
-            var stlyeParentErpNumber = JalnotecPimHelper.ParseColumnValue(row, "Parent", string.Empty);
+            var styleParentErpNumber = JalnotecPimHelper.ParseColumnValue(row, "Parent", string.Empty);
             // A blank value or the literal text "null" (any case) means the product has no style
             // parent. Both spellings must stay covered, because the export uses either one.
-            if (stlyeParentErpNumber.IsBlank() || stlyeParentErpNumber.EqualsIgnoreCase(NullValue))
+            if (styleParentErpNumber.IsBlank() || styleParentErpNumber.EqualsIgnoreCase(NullValue))
             {
                 product.StyleParentId = null;
             }
@@ -915,17 +915,17 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             {
                 // The parent is looked up by exact key here, while the product's own lookup below
                 // ignores case.
-                var styleParent = SyncContext.ExistingEntities.FirstOrDefault(o => o.Key == stlyeParentErpNumber);
+                var styleParent = SyncContext.ExistingEntities.FirstOrDefault(o => o.Key == styleParentErpNumber);
 
                 // The parent stub uses its ERP number as name, URL segment and short description,
                 // so it can be created if it does not exist yet. It carries the parent's id, or a
                 // new one.
                 product.StyleParent = new Product
                 {
-                    ErpNumber = stlyeParentErpNumber,
-                    Name = stlyeParentErpNumber,
-                    UrlSegment = stlyeParentErpNumber,
-                    ShortDescription = stlyeParentErpNumber,
+                    ErpNumber = styleParentErpNumber,
+                    Name = styleParentErpNumber,
+                    UrlSegment = styleParentErpNumber,
+                    ShortDescription = styleParentErpNumber,
                 };
 
                 if (!string.IsNullOrEmpty(styleParent.Key))
