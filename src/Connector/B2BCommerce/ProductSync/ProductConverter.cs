@@ -681,7 +681,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     MediumImagePath = JalnotecPimHelper.ParseColumnValue(productImageRow, "UrlMedium", string.Empty),
                     LargeImagePath = JalnotecPimHelper.ParseColumnValue(productImageRow, "UrlLarge", string.Empty),
                     AltText = JalnotecPimHelper.ParseColumnValue(productImageRow, "AltText", string.Empty),
-                    ImageType = JalnotecPimHelper.ParseColumnValue(productImageRow, "AssetType", string.Empty).ToString().Equals("image",StringComparison.InvariantCultureIgnoreCase) ? ImageTypeStatic : ImageType360,
+                    ImageType = JalnotecPimHelper.ParseColumnValue(productImageRow, "AssetType", string.Empty).Equals("image",StringComparison.InvariantCultureIgnoreCase) ? ImageTypeStatic : ImageType360,
                     ModifiedBy = AdminContext.Current?.UserProfile?.Id.ToString() ?? "PIM",
                     ModifiedOn = DateTime.Now,
                 };
