@@ -103,7 +103,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 
             // Holds the links between categories and attribute types, keyed by the link row's own
             // Id. To find one by category and attribute type, search the values.
-            var catergoryAttributeTypes = categoryAttributeTypeRepository.Select(o => new
+            var categoryAttributeTypes = categoryAttributeTypeRepository.Select(o => new
                              {
                                  o.Id,
                                  o.CategoryId,
@@ -267,7 +267,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                            ExistingCategories = categories,
                            ExistingAttributeTypes = attributeTypes,
                            ExistingDocuments = documents,
-                           ExistingCategoryAttributeTypes = catergoryAttributeTypes,
+                           ExistingCategoryAttributeTypes = categoryAttributeTypes,
                            ExistingSpecifications = specifications,
                            ExistingSystemLists = systemLists,
                            ExistingSystemListValues = systemListValues,
