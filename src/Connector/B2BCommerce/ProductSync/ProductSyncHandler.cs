@@ -19,8 +19,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             syncContext.EntityCacheRunnerHelper.GetDataProvider();
 
             var categories = new List<Category>();
-            var categoryAttributeValues = new List<CategoryAttributeType>();
-            var categoryAttributeType = new List<AttributeType>();
+            var categoryAttributeTypes = new List<CategoryAttributeType>();
+            var categoryAttributeTypesAttributeTypes = new List<AttributeType>();
             var attributesValues = new List<AttributeValue>();
             var attributeValuesAttributeType = new List<AttributeType>();
             var styleClasses = new List<StyleClass>();
@@ -30,12 +30,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             var styleTraitValues = new List<StyleTraitValue>();
             var addStyleTraitValues = new List<StyleTraitValue>();
             var systemLists = new List<SystemList>();
-            var specification = new List<Specification>();
-            var inactiveSpecification = new List<Specification>();
-            var product = new List<Product>();
+            var specifications = new List<Specification>();
+            var inactiveSpecifications = new List<Specification>();
+            var products = new List<Product>();
             var productRelatedProducts = new List<ProductRelatedProduct>();
             var productPropertyValue = new List<Product>();
-            var productForProductLine = new List<Product>();
+            var productsForRelatedProducts = new List<Product>();
             var vendors = new List<Vendor>();
             var brands = new List<Brand>();
             var productLines = new List<ProductLine>();
@@ -63,10 +63,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 categories.AddRange(key.Value.Categories);
                 foreach (var category in key.Value.Categories)
                 {
-                    categoryAttributeValues.AddRange(category.CategoryAttributeTypes);
-                    foreach (var value in category.CategoryAttributeTypes)
+                    categoryAttributeTypes.AddRange(category.CategoryAttributeTypes);
+                    foreach (var categoryAttributeType in category.CategoryAttributeTypes)
                     {
-                        categoryAttributeType.Add(value.AttributeType);
+                        categoryAttributeTypesAttributeTypes.Add(categoryAttributeType.AttributeType);
                     }
                 }
 
@@ -76,12 +76,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     attributeValuesAttributeType.Add(value.AttributeType);
                 }
 
-                inactiveSpecification.AddRange(key.Value.InactiveSpecifications);
+                inactiveSpecifications.AddRange(key.Value.InactiveSpecifications);
                 // The count check only skips an empty AddRange. The loop further down walks the
                 // same Specifications collection either way.
                 if (key.Value.Product.Specifications.Count > 0)
                 {
-                    specification.AddRange(key.Value.Product.Specifications);
+                    specifications.AddRange(key.Value.Product.Specifications);
                 }
 
                 // Vendor, Brand and ProductLine are optional on a product. Null references are
@@ -107,12 +107,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 // Specifications without a ContentManager add nothing to contentManagers or
                 // specificationContent. For those that have one, its Contents are assumed
                 // non-null.
-                foreach (var specific in key.Value.Product.Specifications)
+                foreach (var specification in key.Value.Product.Specifications)
                 {
-                    if (specific.ContentManager != null)
+                    if (specification.ContentManager != null)
                     {
-                        contentManagers.Add(specific.ContentManager);
-                        foreach (var content in specific.ContentManager.Contents)
+                        contentManagers.Add(specification.ContentManager);
+                        foreach (var content in specification.ContentManager.Contents)
                         {
                             specificationContent.Add(content);
                         }
@@ -143,14 +143,14 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                 }
 
                 productPropertyValue.AddRange(key.Value.ProductPropertyValue);
-                product.Add(key.Value.Product);
+                products.Add(key.Value.Product);
                 systemLists.AddRange(key.Value.SystemLists);
-                productForProductLine.AddRange(key.Value.ProductsForRelatedProducts);
-                // A style parent goes into productForProductLine next to the related products. Its
-                // StyleClass is added only when set.
+                productsForRelatedProducts.AddRange(key.Value.ProductsForRelatedProducts);
+                // A style parent goes into productsForRelatedProducts next to the related products.
+                // Its StyleClass is added only when set.
                 if (key.Value.Product.StyleParent != null)
                 {
-                    productForProductLine.Add(key.Value.Product.StyleParent);
+                    productsForRelatedProducts.Add(key.Value.Product.StyleParent);
                     if (key.Value.Product.StyleParent.StyleClass != null)
                     {
                         styleTraitValueStyleClasses.Add(key.Value.Product.StyleParent.StyleClass);
