@@ -55,13 +55,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
             var productContentChanges = new List<ProductContentTranslation>();
             // Each entry is a key/value pair, and only the value (the sync record) is read. The
             // record key plays no part in what gets collected.
-            foreach (var key in syncRecords)
+            foreach (var entry in syncRecords)
             {
                 // Category collections on the record, product, attribute and style lists are
                 // dereferenced without null checks. A record must therefore supply them, even if
                 // empty.
-                categories.AddRange(key.Value.Categories);
-                foreach (var category in key.Value.Categories)
+                categories.AddRange(entry.Value.Categories);
+                foreach (var category in entry.Value.Categories)
                 {
                     categoryAttributeTypes.AddRange(category.CategoryAttributeTypes);
                     foreach (var categoryAttributeType in category.CategoryAttributeTypes)
@@ -70,44 +70,44 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     }
                 }
 
-                attributesValues.AddRange(key.Value.Product.AttributeValues);
-                foreach (var value in key.Value.Product.AttributeValues)
+                attributesValues.AddRange(entry.Value.Product.AttributeValues);
+                foreach (var value in entry.Value.Product.AttributeValues)
                 {
                     attributeValuesAttributeType.Add(value.AttributeType);
                 }
 
-                inactiveSpecifications.AddRange(key.Value.InactiveSpecifications);
+                inactiveSpecifications.AddRange(entry.Value.InactiveSpecifications);
                 // The count check only skips an empty AddRange. The loop further down walks the
                 // same Specifications collection either way.
-                if (key.Value.Product.Specifications.Count > 0)
+                if (entry.Value.Product.Specifications.Count > 0)
                 {
-                    specifications.AddRange(key.Value.Product.Specifications);
+                    specifications.AddRange(entry.Value.Product.Specifications);
                 }
 
                 // Vendor, Brand and ProductLine are optional on a product. Null references are
                 // kept out of their lists.
-                if (key.Value.Product.Vendor != null)
+                if (entry.Value.Product.Vendor != null)
                 {
-                    vendors.Add(key.Value.Product.Vendor);
+                    vendors.Add(entry.Value.Product.Vendor);
                 }
 
-                if (key.Value.Product.Brand != null)
+                if (entry.Value.Product.Brand != null)
                 {
-                    brands.Add(key.Value.Product.Brand);
+                    brands.Add(entry.Value.Product.Brand);
                 }
 
-                if (key.Value.Product.ProductLine != null)
+                if (entry.Value.Product.ProductLine != null)
                 {
-                    productLines.Add(key.Value.Product.ProductLine);
+                    productLines.Add(entry.Value.Product.ProductLine);
                 }
 
-                contentsToRemove.AddRange(key.Value.ContentsToDelete);
-                styleTraitValuesToRemove.AddRange(key.Value.StyleTraitValuesToDelete);
-                customProperties.AddRange(key.Value.CustomProperties);
+                contentsToRemove.AddRange(entry.Value.ContentsToDelete);
+                styleTraitValuesToRemove.AddRange(entry.Value.StyleTraitValuesToDelete);
+                customProperties.AddRange(entry.Value.CustomProperties);
                 // Specifications without a ContentManager add nothing to contentManagers or
                 // specificationContent. For those that have one, its Contents are assumed
                 // non-null.
-                foreach (var specification in key.Value.Product.Specifications)
+                foreach (var specification in entry.Value.Product.Specifications)
                 {
                     if (specification.ContentManager != null)
                     {
@@ -121,12 +121,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
 
                 // The product's own ContentManager joins the same list as the specification ones.
                 // Its Contents are gathered separately, further down.
-                if (key.Value.Product.ContentManager != null)
+                if (entry.Value.Product.ContentManager != null)
                 {
-                    contentManagers.Add(key.Value.Product.ContentManager);
+                    contentManagers.Add(entry.Value.Product.ContentManager);
                 }
 
-                foreach (var relatedProduct in key.Value.ProductsForRelatedProducts)
+                foreach (var relatedProduct in entry.Value.ProductsForRelatedProducts)
                 {
                     // A related product with no ContentManagerId gets a new random Guid, so each
                     // call produces a different id for it. One ContentManager is added per related
@@ -134,74 +134,74 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.ProductSync
                     contentManagers.Add(new ContentManager { Id = relatedProduct.ContentManagerId ?? Guid.NewGuid() });
                 }
 
-                styleTraitValueStyleClasses.AddRange(key.Value.StyleTraitValueStyleClasses);
-                styleTraits.AddRange(key.Value.StyleTraits);
-                addStyleTraitValues.AddRange(key.Value.AddStyleTraitValues);
-                if (key.Value.Product.StyleTraitValues != null)
+                styleTraitValueStyleClasses.AddRange(entry.Value.StyleTraitValueStyleClasses);
+                styleTraits.AddRange(entry.Value.StyleTraits);
+                addStyleTraitValues.AddRange(entry.Value.AddStyleTraitValues);
+                if (entry.Value.Product.StyleTraitValues != null)
                 {
-                    styleTraitValues.AddRange(key.Value.Product.StyleTraitValues);
+                    styleTraitValues.AddRange(entry.Value.Product.StyleTraitValues);
                 }
 
-                productPropertyValue.AddRange(key.Value.ProductPropertyValue);
-                products.Add(key.Value.Product);
-                systemLists.AddRange(key.Value.SystemLists);
-                productsForRelatedProducts.AddRange(key.Value.ProductsForRelatedProducts);
+                productPropertyValue.AddRange(entry.Value.ProductPropertyValue);
+                products.Add(entry.Value.Product);
+                systemLists.AddRange(entry.Value.SystemLists);
+                productsForRelatedProducts.AddRange(entry.Value.ProductsForRelatedProducts);
                 // A style parent goes into productsForRelatedProducts next to the related products.
                 // Its StyleClass is added only when set.
-                if (key.Value.Product.StyleParent != null)
+                if (entry.Value.Product.StyleParent != null)
                 {
-                    productsForRelatedProducts.Add(key.Value.Product.StyleParent);
-                    if (key.Value.Product.StyleParent.StyleClass != null)
+                    productsForRelatedProducts.Add(entry.Value.Product.StyleParent);
+                    if (entry.Value.Product.StyleParent.StyleClass != null)
                     {
-                        styleTraitValueStyleClasses.Add(key.Value.Product.StyleParent.StyleClass);
+                        styleTraitValueStyleClasses.Add(entry.Value.Product.StyleParent.StyleClass);
                     }
                 }
 
-                if (key.Value.Product.StyleTraitValues?.Any() == true)
+                if (entry.Value.Product.StyleTraitValues?.Any() == true)
                 {
-                    styleTraitValues.AddRange(key.Value.Product.StyleTraitValues);
+                    styleTraitValues.AddRange(entry.Value.Product.StyleTraitValues);
                 }
 
-                if (key.Value.Product.ProductRelatedProducts.Any())
+                if (entry.Value.Product.ProductRelatedProducts.Any())
                 {
-                    productRelatedProducts.AddRange(key.Value.Product.ProductRelatedProducts);
+                    productRelatedProducts.AddRange(entry.Value.Product.ProductRelatedProducts);
                 }
 
-                if (key.Value.Product.ProductImages.Any())
+                if (entry.Value.Product.ProductImages.Any())
                 {
-                    productImages.AddRange(key.Value.Product.ProductImages);
+                    productImages.AddRange(entry.Value.Product.ProductImages);
                 }
 
-                if (key.Value.Product.Documents.Any())
+                if (entry.Value.Product.Documents.Any())
                 {
-                    documents.AddRange(key.Value.Product.Documents);
+                    documents.AddRange(entry.Value.Product.Documents);
                 }
 
-                styleClasses.AddRange(key.Value.StyleClasses);
+                styleClasses.AddRange(entry.Value.StyleClasses);
                 // Traits are gathered from every style class of the record, in addition to the
                 // record's own StyleTraits list.
-                foreach (var styleClass in key.Value.StyleClasses)
+                foreach (var styleClass in entry.Value.StyleClasses)
                 {
                     styleTraitValuesStyleTraits.AddRange(styleClass.StyleTraits);
                 }
 
                 // Both the ContentManager and its Contents may be null here. Either case leaves
                 // contents unchanged for this record.
-                if (key.Value.Product.ContentManager != null && key.Value.Product.ContentManager.Contents != null)
+                if (entry.Value.Product.ContentManager != null && entry.Value.Product.ContentManager.Contents != null)
                 {
-                    contents.AddRange(key.Value.Product.ContentManager.Contents);
+                    contents.AddRange(entry.Value.Product.ContentManager.Contents);
                 }
 
-                categoryProduct.AddRange(key.Value.Product.Categories);
+                categoryProduct.AddRange(entry.Value.Product.Categories);
                 // Translation changes of each kind are appended per record without merging. The
                 // same property can therefore appear more than once across the batch.
-                productChanges.AddRange(key.Value.ProductPropertyTranslations);
-                productImageChanges.AddRange(key.Value.ProductImagePropertyTranslations);
-                productSpecificationContentChanges.AddRange(key.Value.ProductSpecificationContentTranslations);
-                productSpecificationPropertyChanges.AddRange(key.Value.ProductSpecificationPropertyTranslations);
-                productContentChanges.AddRange(key.Value.ProductContentTranslations);
-                contentsToRemove.AddRange(key.Value.ContentsToDelete);
-                styleTraitValuesToRemove.AddRange(key.Value.StyleTraitValuesToDelete);
+                productChanges.AddRange(entry.Value.ProductPropertyTranslations);
+                productImageChanges.AddRange(entry.Value.ProductImagePropertyTranslations);
+                productSpecificationContentChanges.AddRange(entry.Value.ProductSpecificationContentTranslations);
+                productSpecificationPropertyChanges.AddRange(entry.Value.ProductSpecificationPropertyTranslations);
+                productContentChanges.AddRange(entry.Value.ProductContentTranslations);
+                contentsToRemove.AddRange(entry.Value.ContentsToDelete);
+                styleTraitValuesToRemove.AddRange(entry.Value.StyleTraitValuesToDelete);
             }
 
             // This returns success for every input, including an empty dictionary. Nothing
