@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
 using Jalnotec.Pim.Connector.B2BCommerce.Models;
 
@@ -10,10 +9,6 @@ internal class CategoryTreeAuditSyncHandler : IDataSyncHandler<CategoryTreeAudit
 	public SyncResult HandleSync(IReadOnlyDictionary<string, CategoryTreeAuditSyncRecord> syncRecords,
 		CategoryTreeAuditSyncContext syncContext)
 	{
-		// Lookups go through the dictionary's own comparer, which is case-insensitive when the
-		// context comes from the factory.
-		var productIdsToCreate = syncRecords.Keys.Where(o => !syncContext.ExistingEntities.ContainsKey(o)).ToList();
-
 		// This always reports failure, and nothing is written for any input.
 		return new SyncResult { IsSuccess = false };
 	}

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Jalnotec.Pim.Connector.B2BCommerce.Interfaces;
 using Jalnotec.Pim.Connector.B2BCommerce.Models;
 
@@ -10,9 +9,6 @@ internal class CategoryTreePropertyAuditSyncHandler : IDataSyncHandler<CategoryT
 	public SyncResult HandleSync(IReadOnlyDictionary<string, CategoryTreePropertyAuditSyncRecord> syncRecords,
 		CategoryTreePropertyAuditSyncContext syncContext)
 	{
-		// Lookups use the existing-entities dictionary's comparer.
-		var productIdsToCreate = syncRecords.Keys.Where(o => !syncContext.ExistingEntities.ContainsKey(o)).ToList();
-
 		// This always reports failure, whatever records are passed in.
 		return new SyncResult { IsSuccess = false };
 	}
