@@ -11,7 +11,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Interfaces
     public interface IDataPimProductLookUp : IDependency
     {
         DataSet GetProductLookupDictionary();
-        void SaveProductLookup(List<ProductLookup> objPim);
+        void SaveProductLookup(List<ProductLookup> productLookups);
 
         void EnsurePimProductLookUpTable();
     }

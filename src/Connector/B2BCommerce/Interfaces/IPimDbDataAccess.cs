@@ -25,5 +25,5 @@ public interface IPimDbDataAccess : IDependency
 	/// <summary>
 	/// Saves the given product lookup rows.
 	/// </summary>
-	void SaveProductLookup(ICollection<ProductLookup> objPim);
+	void SaveProductLookup(ICollection<ProductLookup> productLookups);
 }
