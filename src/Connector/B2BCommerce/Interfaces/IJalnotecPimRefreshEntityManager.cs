@@ -57,7 +57,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Interfaces
 		/// <summary>
 		/// Products can be matched by ERP number, PIM id or an existing product number.
 		/// </summary>
-		Product? GetOrCreateProduct(string erpNumber, Guid? pimId, string? exitingProductNumber);
+		Product? GetOrCreateProduct(string erpNumber, Guid? pimId, string? existingProductNumber);
 
 		Product? GetOrCreateProduct(string erpNumber);
 
