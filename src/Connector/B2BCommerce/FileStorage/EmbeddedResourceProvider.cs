@@ -16,9 +16,9 @@ public class EmbeddedResourceProvider : IEmbeddedResourceProvider
     /// "Sql.CreatePimProductLookup.sql" becomes
     /// "&lt;AssemblyName&gt;.Sql.CreatePimProductLookup.sql".
     /// </summary>
-    public string GetSqlFromAssembly(Type assembyWithType, string resourceName)
+    public string GetSqlFromAssembly(Type assemblyWithType, string resourceName)
     {
-        var assembly = assembyWithType.Assembly;
+        var assembly = assemblyWithType.Assembly;
         var loadingResourceName = string.Join(".", assembly.GetName().Name, resourceName);
         var resourceStream = assembly.GetManifestResourceStream(loadingResourceName);
 

@@ -7,5 +7,5 @@ public interface IEmbeddedResourceProvider
 	/// <summary>
 	/// Returns the text of a named resource embedded in the assembly that contains the given type.
 	/// </summary>
-	string GetSqlFromAssembly(Type assembyWithType, string resourceName);
+	string GetSqlFromAssembly(Type assemblyWithType, string resourceName);
 }
