@@ -20,7 +20,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce
     /// </summary>
     internal static class CompatibilityExtensions
     {
-        private static readonly char[] keepCharacters = "[,# _~./\\\\]".ToCharArray();
+        private static readonly char[] separatorCharacters = "[,# _~./\\\\]".ToCharArray();
 
         /// <summary>
         /// Despite the name this is a whole-string, case-insensitive equality check, not a
@@ -62,7 +62,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce
                 var c = urlValue[i];
                 // Separator characters map to a hyphen; every other character outside ASCII
                 // letters and digits is removed, so accented letters vanish.
-                if (keepCharacters.Contains(c))
+                if (separatorCharacters.Contains(c))
                 {
                     sb.Add('-');
                 }
