@@ -55,7 +55,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce
         {
             urlValue = HttpUtility.UrlDecode(urlValue.Trim().Replace("&", "And"));
 
-            var sb = new System.Collections.Generic.List<char>(urlValue.Length);
+            var urlCharacters = new List<char>(urlValue.Length);
 
             for (var i = 0; i < urlValue.Length; i++)
             {
@@ -64,15 +64,15 @@ namespace Jalnotec.Pim.Connector.B2BCommerce
                 // letters and digits is removed, so accented letters vanish.
                 if (separatorCharacters.Contains(c))
                 {
-                    sb.Add('-');
+                    urlCharacters.Add('-');
                 }
                 else if (('0' <= c && c <= '9') || ('a' <= c && c <= 'z') || ('A' <= c && c <= 'Z'))
                 {
-                    sb.Add(c);
+                    urlCharacters.Add(c);
                 }
             }
 
-            urlValue = new string(sb.ToArray());
+            urlValue = new string(urlCharacters.ToArray());
             // Collapses hyphen runs, for example "a - b" becomes "a---b" and then "a-b". Leading
             // and trailing hyphens remain.
             while (urlValue.Contains("--"))
