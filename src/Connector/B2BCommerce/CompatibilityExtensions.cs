@@ -31,14 +31,14 @@ namespace Jalnotec.Pim.Connector.B2BCommerce
             return string.Equals(s ?? string.Empty, value, StringComparison.OrdinalIgnoreCase);
         }
 
-        public static DataTable? GetDataTable(this DataSet dc, string tableName)
+        public static DataTable? GetDataTable(this DataSet dataSet, string tableName)
         {
-            return dc.Tables[tableName] ?? null;
+            return dataSet.Tables[tableName] ?? null;
         }
 
-        public static DataTable GetRequiredDataTable(this DataSet dc, string tableName)
+        public static DataTable GetRequiredDataTable(this DataSet dataSet, string tableName)
         {
-            return dc.Tables[tableName] ?? throw new InvalidDataException($"Cannot find {tableName} in given data set");
+            return dataSet.Tables[tableName] ?? throw new InvalidDataException($"Cannot find {tableName} in given data set");
         }
 
         public static string GetRowValueOrEmpty(this DataRow row, string column)
