@@ -33,7 +33,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce
 
         public static DataTable? GetDataTable(this DataSet dataSet, string tableName)
         {
-            return dataSet.Tables[tableName] ?? null;
+            return dataSet.Tables[tableName];
         }
 
         public static DataTable GetRequiredDataTable(this DataSet dataSet, string tableName)
