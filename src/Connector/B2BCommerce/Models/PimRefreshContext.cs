@@ -20,7 +20,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Models
         /// Keys compare ignoring case, so product numbers that differ only in case share one entry
         /// and the later row wins.
         /// </summary>
-        private readonly Dictionary<string, Guid> pimProductProductIds = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Guid> storedPimProductIds = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Guid> productIds = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
 
         public IReadOnlyDictionary<string, Guid> CurrentProductIdsByProductNumber
@@ -28,9 +28,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Models
             get => this.productIds;
         }
 
-        public IReadOnlyDictionary<string, Guid> PimProductIdToProductNumberMapping
+        public IReadOnlyDictionary<string, Guid> StoredPimProductIdsByProductNumber
         {
-            get => this.pimProductProductIds;
+            get => this.storedPimProductIds;
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Models
         {
             // Cleared first so that a null or empty dataset leaves an empty lookup rather than
             // stale entries.
-            this.pimProductProductIds.Clear();
+            this.storedPimProductIds.Clear();
             if (this.productLookupData == null || this.productLookupData.Tables.Count == 0)
             {
                 return;
@@ -91,7 +91,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Models
                     throw new InvalidDataException("Product Number or PIM ID is Empty");
                 }
 
-                this.pimProductProductIds[productName] = pimProductId;
+                this.storedPimProductIds[productName] = pimProductId;
             }
         }
 

@@ -916,7 +916,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			if (pimRefreshContext != null && pimRefreshContext.CurrentProductIdsByProductNumber != null)
 			{
 				var productNumbersWithPimId = pimRefreshContext.CurrentProductIdsByProductNumber;
-				var pimLookupTable = pimRefreshContext.PimProductIdToProductNumberMapping;
+				var pimLookupTable = pimRefreshContext.StoredPimProductIdsByProductNumber;
 				var pimProductTable = pimRefreshContext.CurrentDataset.Tables["Product"] ?? new DataTable();
 
 				foreach (var productNumberWithPimId in productNumbersWithPimId)
