@@ -52,7 +52,6 @@ public class ProductSyncFilter : IRecordSyncFilter
     /// </summary>
     public string GetObjectAsUrlEncodedString(Func<object, string> jsonSerializer)
     {
-        var jsonFilter = jsonSerializer(this);
-        return CommonExtensions.Base64UrlEncoder.Encode(jsonFilter);
+        return CommonExtensions.Base64UrlEncoder.Encode(jsonSerializer(this));
     }
 }
