@@ -2,12 +2,12 @@ namespace Jalnotec.Pim.Features.EnvironmentVariables;
 
 public readonly struct EnvironmentVariableHelper(GetEnvironmentVariableByName? getter = null) : IEquatable<EnvironmentVariableHelper>
 {
-    private readonly GetEnvironmentVariableByName? fs = getter;
+    private readonly GetEnvironmentVariableByName? environmentVariableGetter = getter;
 
     /// <summary>
     /// A default-constructed struct has no getter and falls back to the real process environment.
     /// </summary>
-    private GetEnvironmentVariableByName getEnvironmentVariableByName => fs ?? Environment.GetEnvironmentVariable;
+    private GetEnvironmentVariableByName getEnvironmentVariableByName => environmentVariableGetter ?? Environment.GetEnvironmentVariable;
 
     /// <remarks>
     /// <para>note, <see cref="bool.TryParse"/> ignores leading and trailing whitespace when parsing value</para>
@@ -75,7 +75,7 @@ public readonly struct EnvironmentVariableHelper(GetEnvironmentVariableByName? g
     public override int GetHashCode() => getEnvironmentVariableByName.GetHashCode();
 
     /// <inheritdoc cref="IEquatable{T}.Equals(T)"/>
-    public bool Equals(EnvironmentVariableHelper other) => Equals(fs, other.fs);
+    public bool Equals(EnvironmentVariableHelper other) => Equals(environmentVariableGetter, other.environmentVariableGetter);
 
     /// <inheritdoc cref="EqualityComparer"/>
     public static bool operator ==(EnvironmentVariableHelper left,
