@@ -48,12 +48,12 @@ public class EnvironmentVariableLoader(string environmentFilename = EnvironmentV
         foreach(string s in segments)
         {
             segmentPath = Path.Combine(segmentPath, $"{s}{Path.DirectorySeparatorChar}");
-            var secret = new FileInfo(Path.Combine(segmentPath, EnvironmentFilename));
+            var environmentFile = new FileInfo(Path.Combine(segmentPath, EnvironmentFilename));
 
-            if(!secret.Exists)
+            if(!environmentFile.Exists)
                 continue;
 
-            using var fileStream = secret.OpenRead();
+            using var fileStream = environmentFile.OpenRead();
             using var reader     = new StreamReader(fileStream);
             while(!reader.EndOfStream)
             {
