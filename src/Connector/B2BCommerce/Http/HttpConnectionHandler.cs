@@ -116,10 +116,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Http
         {
             // The stored secret is AES-encrypted base64; after decryption its bytes become the
             // HMAC-SHA256 key.
-            var secretSalt = Convert.FromBase64String(EncryptionHelper.DecryptAes(syncEndpoint.ClientSecret));
+            var secretKey = Convert.FromBase64String(EncryptionHelper.DecryptAes(syncEndpoint.ClientSecret));
             // A new signing handler is built for every request so each one uses that request's own
             // client id and key.
-            using var hmacMessageHandler = new HmacMessageHandler(new EPiHmacUtilities.DefaultHmacDeclarationFactory(new EPiHmacUtilities.Sha256HmacAlgorithm(secretSalt)), syncEndpoint.ClientId)
+            using var hmacMessageHandler = new HmacMessageHandler(new EPiHmacUtilities.DefaultHmacDeclarationFactory(new EPiHmacUtilities.Sha256HmacAlgorithm(secretKey)), syncEndpoint.ClientId)
             {
                 InnerHandler = new HttpClientHandler(),
             };
