@@ -57,13 +57,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Models
             set
             {
                 this.productLookupData = value;
-                this.PopulatePimLookUpId();
+                this.PopulateStoredPimProductIds();
             }
         }
 
         public DataContext JobContext { get; set; } = DataContext.Default;
 
-        private void PopulatePimLookUpId()
+        private void PopulateStoredPimProductIds()
         {
             // Cleared first so that a null or empty dataset leaves an empty lookup rather than
             // stale entries.
