@@ -59,7 +59,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
 
         private readonly Dictionary<Guid, (PropertyProto Property, PropertyMappingProto Mapping)> pimAttributes = new Dictionary<Guid, (PropertyProto, PropertyMappingProto)>();
 
-        private readonly Dictionary<string, (PropertyProto Property, PropertyMappingProto Mapping, Type EntityType)> pimCoreProductPropeties = new Dictionary<string, (PropertyProto, PropertyMappingProto, Type)>();
+        private readonly Dictionary<string, (PropertyProto Property, PropertyMappingProto Mapping, Type EntityType)> pimCoreProductProperties = new Dictionary<string, (PropertyProto, PropertyMappingProto, Type)>();
 
         private readonly Dictionary<string, PropertyProto> pimPropertiesByName = new Dictionary<string, PropertyProto>(StringComparer.OrdinalIgnoreCase);
 
@@ -216,9 +216,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
             this.LogPropertyDebugInfo();
         }
 
-        public bool TryGetMappeProductClassProperty(string name, out PropertyProto property)
+        public bool TryGetMappedProductClassProperty(string name, out PropertyProto property)
         {
-            if (this.pimCoreProductPropeties.TryGetValue(name, out var matching))
+            if (this.pimCoreProductProperties.TryGetValue(name, out var matching))
             {
                 property = matching.Property;
 
@@ -298,7 +298,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
             sb.AppendLine($"{this.pimAttributes.Count} properties mapped to Attributes");
             sb.AppendLine($"{this.pimSpecifications.Count} properties mapped to Specifications");
 
-            foreach (var propertyToMappedFieldName in this.pimCoreProductPropeties)
+            foreach (var propertyToMappedFieldName in this.pimCoreProductProperties)
             {
                 sb.AppendLine($"{propertyToMappedFieldName.Key} is mapped to PIM property name: {propertyToMappedFieldName.Value.Property.Name}");
             }
@@ -362,7 +362,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
                     // field, the one read last wins.
                     if (productClassProperties.TryGetValue(mapping.MappedToIscField, out var type))
                     {
-                        this.pimCoreProductPropeties[mapping.MappedToIscField] = (property.Value, mapping, type);
+                        this.pimCoreProductProperties[mapping.MappedToIscField] = (property.Value, mapping, type);
 
                         continue;
                     }

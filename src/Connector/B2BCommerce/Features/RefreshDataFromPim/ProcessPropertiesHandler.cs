@@ -379,7 +379,7 @@ internal static class ProcessPropertiesHandler {
     private static async Task ProcessBrands(DataContext context, UnitOfWorkHelper helper, IDataAccess dbAccess) {
         // Brands come only from the PIM property mapped to "Brand". If there is no such property,
         // or it has no values, brand syncing and brand deletion are both skipped.
-        if (!context.TryGetMappeProductClassProperty("Brand", out PropertyProto? pimMappedToBrand) || pimMappedToBrand.PropertyValues.Count == 0) {
+        if (!context.TryGetMappedProductClassProperty("Brand", out PropertyProto? pimMappedToBrand) || pimMappedToBrand.PropertyValues.Count == 0) {
             return;
         }
 
