@@ -383,23 +383,23 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
         /// <summary>
         /// Keeps only categories whose taxonomy is found in the website id map. The map runs from
         /// website id to taxonomy id, so a taxonomy id is found the reverse way; the flag that
-        /// TryGetValue gives back says only that, and the map has no skip flag.
+        /// TryGetValue gives back says only that.
         /// </summary>
         internal void PrepareFilteredCategories(IdMap websiteIdMap)
         {
-            var taxonomyCategoryMapping = new Dictionary<Guid, CategoryProto>(this.PimAllCategories.Entities.Count);
+            var filteredCategories = new Dictionary<Guid, CategoryProto>(this.PimAllCategories.Entities.Count);
 
             foreach (var category in this.PimAllCategories.Entities)
             {
-                if (websiteIdMap.TryGetValue(category.Value.TaxonomyId, out _, out bool shouldSkip))
+                if (websiteIdMap.TryGetValue(category.Value.TaxonomyId, out _, out bool isReverse))
                 {
-                    taxonomyCategoryMapping[category.Key] = category.Value;
+                    filteredCategories[category.Key] = category.Value;
                 }
             }
 
             // The dictionary is replaced rather than merged, so each call reflects only the given
             // map.
-            this.PimFilteredCategories = taxonomyCategoryMapping;
+            this.PimFilteredCategories = filteredCategories;
         }
     }
 }
