@@ -46,31 +46,31 @@ internal static class ProcessCategoriesHandler
         var stopWatch = Stopwatch.StartNew();
         context.Logger.Info("Start Category sync");
 
-        var commerceWebsiteToPimCategoryMap = new Dictionary<Guid, Guid>();
+        var commerceWebsiteToPimTaxonomyMap = new Dictionary<Guid, Guid>();
 
         var webSiteDictionary = await unitOfWorkHelper.GetWebsites(context.CancellationToken);
         {
             // Builds a map from store website ID to source taxonomy ID. A taxonomy is only linked
             // to websites whose names the store knows.
-            foreach (var (categoryPimId, protoValue) in context.PimAllCategories.Context.Taxonomies)
+            foreach (var (taxonomyPimId, taxonomy) in context.PimAllCategories.Context.Taxonomies)
             {
-                if (protoValue.Websites.Count == 0)
+                if (taxonomy.Websites.Count == 0)
                 {
                     continue;
                 }
 
-                foreach (var dependency in protoValue.Websites)
+                foreach (var website in taxonomy.Websites)
                 {
-                    if (webSiteDictionary.TryGetValue(dependency.Name, out var commerceItemId))
+                    if (webSiteDictionary.TryGetValue(website.Name, out var commerceWebsiteId))
                     {
                         // If two taxonomies name the same website, the one iterated last wins, so
                         // each website maps to at most one taxonomy.
-                        commerceWebsiteToPimCategoryMap[commerceItemId] = categoryPimId;
+                        commerceWebsiteToPimTaxonomyMap[commerceWebsiteId] = taxonomyPimId;
                     }
                 }
             }
         }
-        var websiteIdMap = new IdMap(commerceWebsiteToPimCategoryMap, IdMappingType.NotSet);
+        var websiteIdMap = new IdMap(commerceWebsiteToPimTaxonomyMap, IdMappingType.NotSet);
 
         // Must run before the steps below, which all read PimFilteredCategories scoped by this
         // website map.
