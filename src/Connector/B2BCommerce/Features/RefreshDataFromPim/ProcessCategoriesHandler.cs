@@ -154,18 +154,18 @@ internal static class ProcessCategoriesHandler
 
         var defaultPersonaId = helper.UnitOfWork.GetTypedRepository<IPersonaRepository>().GetCachedDefault().Id;
 
-        var contentManagersRepository = helper.UnitOfWork.GetRepository<Content>();
+        var contentRepository = helper.UnitOfWork.GetRepository<Content>();
         var contentsToUpdate = ContentManagerHelper.GetContentLatestRevisionsFor(
-            contentManagersRepository,
+            contentRepository,
             helper,
             contentManagersToPimIds.AsTableFilter(IdMapTableFilterConversion.Keys));
 
-        var contentManagersTouched = new HashSet<(Guid ContentManagerId, Guid LanguageId)>(IdWithComplexKeyComparer.Default);
+        var contentManagersTouched = new HashSet<(Guid PimCategoryId, Guid LanguageId)>(IdWithComplexKeyComparer.Default);
         var contentToDelete = new TableValueParameterFilter<Guid>();
 
-        foreach (var contentManager in contentsToUpdate)
+        foreach (var latestRevision in contentsToUpdate)
         {
-            if (!contentManagersToPimIds.TryGetValue(contentManager.ContentManagerId, out var pimLookup, out var _))
+            if (!contentManagersToPimIds.TryGetValue(latestRevision.ContentManagerId, out var pimLookup, out var _))
             {
                 continue;
             }
@@ -175,7 +175,7 @@ internal static class ProcessCategoriesHandler
                 continue;
             }
 
-            if (!languagesIdCollection.TryGetValue(contentManager.LanguageId, out var languageCode))
+            if (!languagesIdCollection.TryGetValue(latestRevision.LanguageId, out var languageCode))
             {
                 // An unknown language falls back to the untranslated base description.
                 languageCode = null;
@@ -190,9 +190,9 @@ internal static class ProcessCategoriesHandler
 
             // Recorded before the evaluation, so languages that match, get deleted or get a new
             // revision are all skipped by the creation loop below.
-            contentManagersTouched.Add((pimLookup, contentManager.LanguageId));
+            contentManagersTouched.Add((pimLookup, latestRevision.LanguageId));
 
-            var contentEvaluation = ContentManagerHelper.EvaluateAgainst(contentManager, sourceDescription);
+            var contentEvaluation = ContentManagerHelper.EvaluateAgainst(latestRevision, sourceDescription);
 
             // a match means there is no need to do any updates
             if (!contentEvaluation.HasFlag(ContentEvaluationResult.NewEmpty) &&
@@ -208,17 +208,17 @@ internal static class ProcessCategoriesHandler
             {
                 // The latest revision's ID is collected. The DELETE below removes every row of
                 // its content manager and language pair, and no other pair.
-                contentToDelete.Add(contentManager.Id);
+                contentToDelete.Add(latestRevision.Id);
                 continue;
             }
 
             ContentManagerHelper.CreateContentRevision(
-                contentManagersRepository,
-                contentManager.LanguageId,
+                contentRepository,
+                latestRevision.LanguageId,
                 defaultPersonaId,
-                contentManager.ContentManagerId,
+                latestRevision.ContentManagerId,
                 sourceDescription,
-                contentManager.Revision);
+                latestRevision.Revision);
         }
 
         // Creates content for category and language pairs that had no existing revision. Languages
@@ -239,32 +239,32 @@ internal static class ProcessCategoriesHandler
                     continue;
                 }
 
-                var englishDescription = eachCategory.Description;
+                var sourceDescription = eachCategory.Description;
                 if (languageCode is { Length: > 0 } &&
                     eachCategory.Translations.TryGetValue(languageCode, out var translation))
                 {
-                    englishDescription = translation.Description;
+                    sourceDescription = translation.Description;
                 }
 
-                if (englishDescription is not { Length: > 0 })
+                if (sourceDescription is not { Length: > 0 })
                 {
                     continue;
                 }
 
                 // Looks up by source category ID in a map keyed by content manager ID. A miss logs
                 // a warning and skips that language.
-                if (!contentManagersToPimIds.TryGetValue(pimCategoryId, out var eachContentManagerId, out var _))
+                if (!contentManagersToPimIds.TryGetValue(pimCategoryId, out var contentManagerId, out var _))
                 {
                     context.Logger.Warning($"Unable to determine content manager ID for PIM category {pimCategoryId} and language {languageCode}");
                     continue;
                 }
 
                 ContentManagerHelper.CreateContentRevision(
-                    contentManagersRepository,
+                    contentRepository,
                     languageId,
                     defaultPersonaId,
-                    eachContentManagerId,
-                    englishDescription);
+                    contentManagerId,
+                    sourceDescription);
             }
         }
 
