@@ -315,8 +315,8 @@ internal static class ProcessCategoriesHandler
 
             // A link is dropped when its attribute type no longer maps, or when the category no
             // longer has that property.
-            if (!attributeTypeMap.TryGetValue(categoryAttributeType.AttributeTypeId, out var attributeTypeId, out var _) ||
-                !proto.PropertiesByPropertyId.TryGetValue(attributeTypeId, out var properties))
+            if (!attributeTypeMap.TryGetValue(categoryAttributeType.AttributeTypeId, out var pimPropertyId, out var _) ||
+                !proto.PropertiesByPropertyId.TryGetValue(pimPropertyId, out var categoryProperty))
             {
                 toDelete.Add(categoryAttributeType.Id);
                 continue;
@@ -324,9 +324,9 @@ internal static class ProcessCategoriesHandler
 
             // Keyed by store category ID, so each website's copy of a category keeps its own
             // link.
-            addedRelationships.Add((categoryAttributeType.CategoryId, attributeTypeId));
+            addedRelationships.Add((categoryAttributeType.CategoryId, pimPropertyId));
             categoryAttributeType.IsActive = true;
-            categoryAttributeType.SortOrder = properties.SortOrder;
+            categoryAttributeType.SortOrder = categoryProperty.SortOrder;
         }
 
         foreach (var eachCategory in context.PimFilteredCategories.Values)
