@@ -405,7 +405,7 @@ internal static class ProcessCategoriesHandler
         // Keyed by store category ID, language ID and store name, so the insert loop below does
         // not duplicate a row updated here.
         var existingTranslations = new HashSet<(Guid Id, Guid LanguageId, string Name)>(IdWithParentIdWithStringComplexKeyComparer.Default);
-        var propertyName = string.Empty;
+        var translatedValue = string.Empty;
 
         // Every category translation row is scanned, not just mapped ones. Rows for unmapped
         // categories, unfiltered categories or unknown languages are marked for deletion.
@@ -414,7 +414,7 @@ internal static class ProcessCategoriesHandler
             var languageId = translation.LanguageId;
             var parentId = translation.ParentId;
 
-            if (!categoryIdMap.TryGetValue(parentId, out var pimParentId, out var unused))
+            if (!categoryIdMap.TryGetValue(parentId, out var pimParentId, out _))
             {
                 deleteTranslations.Add(translation.Id);
                 continue;
@@ -437,12 +437,12 @@ internal static class ProcessCategoriesHandler
             var isImage = translation.Name.GetHashCodeForString(StringComparison.OrdinalIgnoreCase) == ImageTranslationHashCode;
             if (isImage)
             {
-                propertyName = GetAssetTranslationForCategory(pimProtoCategory, context, languageCode);
+                translatedValue = GetAssetTranslationForCategory(pimProtoCategory, context, languageCode);
             }
 
             if (isImage)
             {
-                if (propertyName is not { Length: > 0 })
+                if (translatedValue is not { Length: > 0 })
                 {
                     deleteTranslations.Add(translation.Id);
                     continue;
@@ -451,7 +451,7 @@ internal static class ProcessCategoriesHandler
 
             if (isImage)
             {
-                translation.TranslatedValue = propertyName;
+                translation.TranslatedValue = translatedValue;
                 existingTranslations.Add((parentId, translation.LanguageId, translation.Name));
                 continue;
             }
@@ -464,24 +464,24 @@ internal static class ProcessCategoriesHandler
 
             // Store names are converted to source names before the lookup, so a "ShortDescription"
             // row reads the source "Name" value.
-            propertyName = translations.GetTranslationValueFor(GetCorrectedTranslationName(translation.Name));
-            if (propertyName is not { Length: > 0 })
+            translatedValue = translations.GetTranslationValueFor(GetCorrectedTranslationName(translation.Name));
+            if (translatedValue is not { Length: > 0 })
             {
                 deleteTranslations.Add(translation.Id);
                 continue;
             }
 
-            translation.TranslatedValue = propertyName;
+            translation.TranslatedValue = translatedValue;
             existingTranslations.Add((parentId, translation.LanguageId, translation.Name));
         }
 
         // Add new translations
-        foreach (var (tabId, tabProto) in context.PimFilteredCategories)
+        foreach (var (pimCategoryId, pimCategory) in context.PimFilteredCategories)
         {
             // There's no reason to filter by website ID here because we're iterating through website IDs. Each entry in websiteIdMap is W+C
             foreach (var (websiteId, taxonomyId) in websiteIdMap)
             {
-                var lookupIds = (websiteId, tabProto.Id);
+                var lookupIds = (websiteId, pimCategory.Id);
 
                 if (!categoryIdMap.TryGetValue(lookupIds, out var commerceParentId, out _))
                 {
@@ -489,9 +489,9 @@ internal static class ProcessCategoriesHandler
                 }
 
                 // Images AND Properties need to be saved
-                var iamgeId = tabProto.ImageSmallId ?? tabProto.ImageLargeId;
-                if (iamgeId != null &&
-                    context.PimAllCategories.Context.Assets.TryGetValue(iamgeId.Value, out var asset))
+                var imageId = pimCategory.ImageSmallId ?? pimCategory.ImageLargeId;
+                if (imageId != null &&
+                    context.PimAllCategories.Context.Assets.TryGetValue(imageId.Value, out var asset))
                 {
                     foreach (var (languageCode, assetTranslation) in asset.Translations)
                     {
@@ -501,7 +501,7 @@ internal static class ProcessCategoriesHandler
                             continue;
                         }
 
-                        var translationText = GetAssetTranslationForCategory(tabProto, context, languageCode);
+                        var translationText = GetAssetTranslationForCategory(pimCategory, context, languageCode);
                         if (translationText is not { Length: > 0 })
                         {
                             continue;
@@ -517,7 +517,7 @@ internal static class ProcessCategoriesHandler
                     }
                 }
 
-                foreach (var (languageCode, languageTranslation) in tabProto.Translations)
+                foreach (var (languageCode, languageTranslation) in pimCategory.Translations)
                 {
                     if (!commerceLanguages.TryGetValue(languageCode, out var languageSet))
                     {
