@@ -575,7 +575,6 @@ internal static class ProcessCategoriesHandler
         var categoryRepository = helper.UnitOfWork.GetRepository<Category>();
         var categories = helper.GetDataWithoutRelationships(categoryRepository.GetTable(), idMap.AsTableFilter(IdMapTableFilterConversion.Values));
 
-        var touched = new HashSet<Guid>();
         var assets = context.PimAllCategories.Context.Assets;
         foreach (var category in categories)
         {
@@ -590,8 +589,6 @@ internal static class ProcessCategoriesHandler
             {
                 continue;
             }
-
-            touched.Add(pimId);
 
             // Find parent
             var parentId = category.ParentId ?? Guid.Empty;
