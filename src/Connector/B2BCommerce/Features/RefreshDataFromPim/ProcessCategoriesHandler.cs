@@ -704,7 +704,7 @@ internal static class ProcessCategoriesHandler
         var currentIteration = new Dictionary<(Guid WebsiteId, Guid PimCategoryId), (CategoryProto, Category)>();
         // Holds the categories resolved in the current pass. Its keys are website and source IDs,
         // copied into currentIteration as the parent set for the next level.
-        var idsByParentHack = new Dictionary<(Guid WebsiteId, Guid PimCategoryId), (CategoryProto, Category)>();
+        var nextIteration = new Dictionary<(Guid WebsiteId, Guid PimCategoryId), (CategoryProto, Category)>();
 
         // parent-child check loop... since for each iteration we need the parent created. we go down the tree level by level
         var levelSearch = 0;
@@ -715,10 +715,10 @@ internal static class ProcessCategoriesHandler
 
         var categoryRepository = unitOfWork.GetRepository<Category>();
 
-        var newlyAdded = new Dictionary<(Guid WebsiteId, Guid pimParentId, string Name), Category>((int)context.PimAllCategories.Total, IdWithParentIdWithStringComplexKeyComparer.Default);
+        var newlyAdded = new Dictionary<(Guid WebsiteId, Guid ParentId, string Name), Category>((int)context.PimAllCategories.Total, IdWithParentIdWithStringComplexKeyComparer.Default);
         while (levelSearch <= biggestSearchCount)
         {
-            idsByParentHack.Clear();
+            nextIteration.Clear();
             foreach (var kvp in context.PimAllCategories.Entities)
             {
                 var id = kvp.Key;
@@ -745,9 +745,9 @@ internal static class ProcessCategoriesHandler
                     // Match order: an existing stored mapping, then the store row's source ID,
                     // then an earlier pass, then parent and name, and only then a new row.
                     if (existingMappings.TryGetValue(hashId, out var commerceIdFromMap) &&
-                        categories.TryGetValue(commerceIdFromMap, out var commerceProto))
+                        categories.TryGetValue(commerceIdFromMap, out var commerceCategory))
                     {
-                        idsByParentHack[hashId] = (proto, commerceProto);
+                        nextIteration[hashId] = (proto, commerceCategory);
 
                         mappingCollection[hashId] = commerceIdFromMap;
                         continue;
@@ -755,7 +755,7 @@ internal static class ProcessCategoriesHandler
 
                     if (commerceCategoriesByPimId.TryGetValue(hashId, out var commerceCategoryAlreadyTracked))
                     {
-                        idsByParentHack[hashId] = (proto, commerceCategoryAlreadyTracked);
+                        nextIteration[hashId] = (proto, commerceCategoryAlreadyTracked);
 
                         mappingCollection[hashId] = commerceCategoryAlreadyTracked.Id;
                         continue;
@@ -796,7 +796,7 @@ internal static class ProcessCategoriesHandler
                         if (commerceCategoriesByPimIdAndName.TryGetValue(lookupKey, out var newItem) ||
                             newlyAdded.TryGetValue(lookupKey, out newItem))
                         {
-                            idsByParentHack[hashId] = (proto, newItem);
+                            nextIteration[hashId] = (proto, newItem);
                             mappingCollection[hashId] = newItem.Id;
                             continue;
                         }
@@ -817,7 +817,7 @@ internal static class ProcessCategoriesHandler
 
                         categoryRepository.Insert(newItem);
 
-                        idsByParentHack[hashId] = (proto, newItem);
+                        nextIteration[hashId] = (proto, newItem);
                         mappingCollection[hashId] = newItem.Id;
                     }
                 }
@@ -827,9 +827,9 @@ internal static class ProcessCategoriesHandler
 
             currentIteration.Clear();
             // Only the previous level's matches become parents for the next pass.
-            foreach (var kvpIntProtoDatabase in idsByParentHack)
+            foreach (var kvp in nextIteration)
             {
-                currentIteration[kvpIntProtoDatabase.Key] = kvpIntProtoDatabase.Value;
+                currentIteration[kvp.Key] = kvp.Value;
             }
         }
 
@@ -880,9 +880,9 @@ internal static class ProcessCategoriesHandler
                     continue;
                 }
 
-                if (commerceCategoriesByPimId.TryGetValue(hashId, out var commerceProto))
+                if (commerceCategoriesByPimId.TryGetValue(hashId, out var commerceCategory))
                 {
-                    categoriesToDelete.Add(commerceProto.Id);
+                    categoriesToDelete.Add(commerceCategory.Id);
                 }
             }
         }
@@ -892,12 +892,12 @@ internal static class ProcessCategoriesHandler
 
         // update search data
         // the calling function is not committing any of the changes to the database yet. They are just tracked in-memory (important for later settings)
-        var answer = new IdMap(mappingCollection, IdMappingType.Category);
-        context.SetIdMap(answer);
+        var categoryIdMap = new IdMap(mappingCollection, IdMappingType.Category);
+        context.SetIdMap(categoryIdMap);
 
         if (context.RefreshJobParameters.DisableDataDeletes)
         {
-            return answer;
+            return categoryIdMap;
         }
 
         // Remove any categories where the category ID mapping is not in the PIM source
@@ -907,7 +907,7 @@ internal static class ProcessCategoriesHandler
         }
 
         // find categories which were supposed to be deleted in the PIM but are still hanging around
-        foreach (var kvp in categories.Where(o => o.Value.PimCategoryId.HasValue && !context.PimAllCategories.Entities.ContainsKey(o.Value.PimCategoryId!.Value)))
+        foreach (var kvp in categories.Where(o => o.Value.PimCategoryId.HasValue && !context.PimAllCategories.Entities.ContainsKey(o.Value.PimCategoryId.Value)))
         {
             categoriesToDelete.Add(kvp.Key);
         }
@@ -918,6 +918,6 @@ internal static class ProcessCategoriesHandler
             context.Logger.Info($"Deleted {numberOfRowsDeleted} categories!");
         }
 
-        return answer;
+        return categoryIdMap;
     }
 }
