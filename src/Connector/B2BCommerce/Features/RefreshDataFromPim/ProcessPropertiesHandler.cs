@@ -142,7 +142,7 @@ internal static class ProcessPropertiesHandler {
     }
 
     private static async Task ProcessAttributeTypeTranslations(DataContext context, UnitOfWorkHelper h, IdMap idMap) {
-        IReadOnlyDictionary<string, (Guid LanguageId, bool FourLetterName)> languages = await h.GetCommerceLanguages(context.CancellationToken);
+        IReadOnlyDictionary<string, (Guid LanguageId, bool IsDefault)> languages = await h.GetCommerceLanguages(context.CancellationToken);
         Dictionary<Guid, string> reverseMapped = languages.ToDictionary(o => o.Value.LanguageId, o => o.Key);
 
         IRepository<TranslationProperty> translationRepo = h.UnitOfWork.GetRepository<TranslationProperty>();
@@ -174,7 +174,7 @@ internal static class ProcessPropertiesHandler {
 
             // If the language is unknown in commerce or PIM sends no entry for it, the existing
             // translation is kept as it is. It is neither updated nor deleted.
-            if (!reverseMapped.TryGetValue(languageId, out string? languageUrlSegment) || !property.Translations.TryGetValue(languageUrlSegment, out PropertyTranslationProto translation)) {
+            if (!reverseMapped.TryGetValue(languageId, out string? languageCode) || !property.Translations.TryGetValue(languageCode, out PropertyTranslationProto translation)) {
                 continue;
             }
 
@@ -199,7 +199,7 @@ internal static class ProcessPropertiesHandler {
             }
 
             foreach (KeyValuePair<string, PropertyTranslationProto> translation in attribute.Translations) {
-                if (translation.Value.DisplayName == null || !languages.TryGetValue(translation.Key, out (Guid LanguageId, bool FourLetterName) language)) {
+                if (translation.Value.DisplayName == null || !languages.TryGetValue(translation.Key, out (Guid LanguageId, bool IsDefault) language)) {
                     continue;
                 }
 
@@ -297,7 +297,7 @@ internal static class ProcessPropertiesHandler {
     }
 
     private static async Task ProcessAttributeValueTranslations(DataContext context, UnitOfWorkHelper h, IdMap idMap) {
-        IReadOnlyDictionary<string, (Guid LanguageId, bool FourLetterName)> languages = await h.GetCommerceLanguages(context.CancellationToken);
+        IReadOnlyDictionary<string, (Guid LanguageId, bool IsDefault)> languages = await h.GetCommerceLanguages(context.CancellationToken);
         Dictionary<Guid, string> reverseMapped = languages.ToDictionary(o => o.Value.LanguageId, o => o.Key);
 
         IRepository<TranslationProperty> translationRepo = h.UnitOfWork.GetRepository<TranslationProperty>();
@@ -320,7 +320,7 @@ internal static class ProcessPropertiesHandler {
 
             PropertyValueProto attributeValue = attributeValues.Item1;
 
-            if (!reverseMapped.TryGetValue(languageId, out string? languageUrlSegment) || !attributeValue.Translations.TryGetValue(languageUrlSegment, out PropertyValueTranslationProto translation)) {
+            if (!reverseMapped.TryGetValue(languageId, out string? languageCode) || !attributeValue.Translations.TryGetValue(languageCode, out PropertyValueTranslationProto translation)) {
                 continue;
             }
 
@@ -343,7 +343,7 @@ internal static class ProcessPropertiesHandler {
             }
 
             foreach (KeyValuePair<string, PropertyValueTranslationProto> translation in attributeValue.Translations) {
-                if (translation.Value.Value == null || !languages.TryGetValue(translation.Key, out (Guid LanguageId, bool FourLetterName) language)) {
+                if (translation.Value.Value == null || !languages.TryGetValue(translation.Key, out (Guid LanguageId, bool IsDefault) language)) {
                     continue;
                 }
 
@@ -390,7 +390,7 @@ internal static class ProcessPropertiesHandler {
 
         IdMap brandIdMap = await dbAccess.SyncIdsForMappingType(IdMappingType.Brand, context, pimBrandIds);
 
-        IReadOnlyDictionary<string, (Guid LanguageId, bool FourLetterName)> commerceLanguages = await helper.GetCommerceLanguages(context.CancellationToken);
+        IReadOnlyDictionary<string, (Guid LanguageId, bool IsDefault)> commerceLanguages = await helper.GetCommerceLanguages(context.CancellationToken);
 
         IRepository<Brand> brandRepository = helper.UnitOfWork.GetRepository<Brand>();
         IRepository<TranslationProperty> translationRepository = helper.UnitOfWork.GetRepository<TranslationProperty>();
@@ -462,7 +462,7 @@ internal static class ProcessPropertiesHandler {
             // would add duplicate translations.
             var lookupUrlSegment = brand.Name.ToLowerInvariant();
             foreach (KeyValuePair<string, PropertyValueTranslationProto> translation in pimBrand.Translations) {
-                if (!commerceLanguages.TryGetValue(translation.Key, out (Guid LanguageId, bool FourLetterName) value)) {
+                if (!commerceLanguages.TryGetValue(translation.Key, out (Guid LanguageId, bool IsDefault) value)) {
                     continue;
                 }
 
