@@ -250,11 +250,11 @@ internal static class ProcessPropertiesHandler {
                 pimId = value.Id;
             }
 
-            if (!context.TryGetAttributeByAttributeValueId(pimId, out PropertyValueProto? property)) {
+            if (!context.TryGetAttributeByAttributeValueId(pimId, out PropertyValueProto? propertyValue)) {
                 throw new InvalidDataException($"Unable to find a PIM Property for PIM Property Value ID {pimId}");
             }
 
-            SetAttributeValues(value, property, valuesTracked);
+            SetAttributeValues(value, propertyValue, valuesTracked);
         }
 
         var attributeValueIdMappingsToBeSaved = new IdMappingCollection { CollectionMappingType = IdMappingType.AttributeTypeValue };
@@ -446,8 +446,7 @@ internal static class ProcessPropertiesHandler {
             // brands in this run that produce the same segment are checked against each other.
             while (brandLookUpByUrlSegment.TryGetValue(urlSegment, out Guid existingBrandWithSameUrl) && brandId != existingBrandWithSameUrl) {
                 string tryUrlSegment = urlSegment + $"-{++counter}";
-                string log = $"Changing Brand UrlSegment {urlSegment} to {tryUrlSegment} for id {brandId}, it already exists for {existingBrandWithSameUrl}!";
-                context.Logger.Warning(log);
+                context.Logger.Warning($"Changing Brand UrlSegment {urlSegment} to {tryUrlSegment} for id {brandId}, it already exists for {existingBrandWithSameUrl}!");
 
                 urlSegment = tryUrlSegment;
             }
@@ -460,27 +459,27 @@ internal static class ProcessPropertiesHandler {
             // The lower-cased brand name serves as the translation Name key, both when looking up
             // existing rows and when creating new ones. The two must stay in step, or every run
             // would add duplicate translations.
-            var lookupUrlSegment = brand.Name.ToLowerInvariant();
+            var translationName = brand.Name.ToLowerInvariant();
             foreach (KeyValuePair<string, PropertyValueTranslationProto> translation in pimBrand.Translations) {
-                if (!commerceLanguages.TryGetValue(translation.Key, out (Guid LanguageId, bool IsDefault) value)) {
+                if (!commerceLanguages.TryGetValue(translation.Key, out (Guid LanguageId, bool IsDefault) language)) {
                     continue;
                 }
 
-                Guid languageId = value.LanguageId;
+                Guid languageId = language.LanguageId;
 
                 bool hasTranslation = !string.IsNullOrEmpty(translation.Value.Value);
 
                 // A language with no existing row and an empty PIM value needs no work. An
                 // existing row paired with an empty value falls through and is queued for deletion
                 // below.
-                if (!brandTranslations.TryGetValue((languageId, brand.Id, lookupUrlSegment), out TranslationProperty? brandTranslation) && !hasTranslation) {
+                if (!brandTranslations.TryGetValue((languageId, brand.Id, translationName), out TranslationProperty? brandTranslation) && !hasTranslation) {
                     continue;
                 }
 
                 if (brandTranslation == null) {
                     brandTranslation = helper.CreateEntity<TranslationProperty>();
 
-                    brandTranslation.Name = lookupUrlSegment;
+                    brandTranslation.Name = translationName;
                     brandTranslation.ParentId = brand.Id;
                     brandTranslation.ParentTable = translationParentTable;
                     brandTranslation.LanguageId = languageId;
