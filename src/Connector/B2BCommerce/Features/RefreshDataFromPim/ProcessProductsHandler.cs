@@ -200,9 +200,9 @@ internal static class ProcessProductsHandler
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var contentAttributeValueRepository = u.UnitOfWork.GetRepository<ProductAttributeValue>();
+        var productAttributeValueRepository = u.UnitOfWork.GetRepository<ProductAttributeValue>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductAttributeValue>(contentAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductAttributeValue>(productAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -217,9 +217,9 @@ internal static class ProcessProductsHandler
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var contentAttributeValueRepository = u.UnitOfWork.GetRepository<CategoryProduct>();
+        var categoryProductRepository = u.UnitOfWork.GetRepository<CategoryProduct>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<CategoryProduct>(contentAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<CategoryProduct>(categoryProductRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -398,8 +398,8 @@ internal static class ProcessProductsHandler
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var contentAttributeValueRepository = u.UnitOfWork.GetRepository<Document>();
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<Document>(contentAttributeValueRepository.GetTable(), ids, "ParentId").ToArray();
+        var documentRepository = u.UnitOfWork.GetRepository<Document>();
+        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<Document>(documentRepository.GetTable(), ids, "ParentId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -414,9 +414,9 @@ internal static class ProcessProductsHandler
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var contentAttributeValueRepository = u.UnitOfWork.GetRepository<ProductImage>();
+        var productImageRepository = u.UnitOfWork.GetRepository<ProductImage>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductImage>(contentAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductImage>(productImageRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -431,9 +431,9 @@ internal static class ProcessProductsHandler
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var contentAttributeValueRepository = u.UnitOfWork.GetRepository<ProductRelatedProduct>();
+        var relatedProductRepository = u.UnitOfWork.GetRepository<ProductRelatedProduct>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductRelatedProduct>(contentAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductRelatedProduct>(relatedProductRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -448,9 +448,9 @@ internal static class ProcessProductsHandler
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var contentAttributeValueRepository = u.UnitOfWork.GetRepository<Specification>();
+        var specificationRepository = u.UnitOfWork.GetRepository<Specification>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<Specification>(contentAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<Specification>(specificationRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
