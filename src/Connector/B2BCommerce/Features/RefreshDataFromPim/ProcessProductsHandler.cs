@@ -195,14 +195,14 @@ internal static class ProcessProductsHandler
     }
 
     private static void ProcessAttributes(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var productAttributeValueRepository = u.UnitOfWork.GetRepository<ProductAttributeValue>();
+        var productAttributeValueRepository = unitOfWorkHelper.UnitOfWork.GetRepository<ProductAttributeValue>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductAttributeValue>(productAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<ProductAttributeValue>(productAttributeValueRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -212,14 +212,14 @@ internal static class ProcessProductsHandler
     }
 
     private static void ProcessCategories(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var categoryProductRepository = u.UnitOfWork.GetRepository<CategoryProduct>();
+        var categoryProductRepository = unitOfWorkHelper.UnitOfWork.GetRepository<CategoryProduct>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<CategoryProduct>(categoryProductRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<CategoryProduct>(categoryProductRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -316,16 +316,16 @@ internal static class ProcessProductsHandler
     }
 
     private static void ProcessCustomAndSpecialProperties(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap,
         Dictionary<string, PropertyDefinitionDto> definitionProperties,
         Dictionary<Guid, Guid> productIdToContentManagerMap)
     {
-        var productCustomPropertyRepository = u.UnitOfWork.GetRepository<CustomProperty>();
+        var productCustomPropertyRepository = unitOfWorkHelper.UnitOfWork.GetRepository<CustomProperty>();
 
-        var queriedProducts = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<CustomProperty>(productCustomPropertyRepository.GetTable(), ids, nameof(CustomProperty.ParentId), $"{nameof(CustomProperty.ParentTable)} = 'Product'");
+        var queriedProducts = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<CustomProperty>(productCustomPropertyRepository.GetTable(), ids, nameof(CustomProperty.ParentId), $"{nameof(CustomProperty.ParentTable)} = 'Product'");
 
         // Existing custom properties are keyed by (product id, property name), using the comparer
         // shown. Two rows with the same key would make ToDictionary throw.
@@ -333,9 +333,9 @@ internal static class ProcessProductsHandler
 
         var touchedCustomPropertyValues = new HashSet<Guid>();
 
-        var contentRepository = u.UnitOfWork.GetRepository<Content>();
+        var contentRepository = unitOfWorkHelper.UnitOfWork.GetRepository<Content>();
 
-        _ = productIdToContentManagerMap.Count == 0 ? [] : u.GetDataWithoutRelationships<Content>(contentRepository.GetTable(), new TableValueParameterFilter<Guid>(productIdToContentManagerMap.Select(o => o.Value)), "ContentManagerId").ToArray();
+        _ = productIdToContentManagerMap.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<Content>(contentRepository.GetTable(), new TableValueParameterFilter<Guid>(productIdToContentManagerMap.Select(o => o.Value)), "ContentManagerId").ToArray();
 
         foreach (var proto in batch.Items)
         {
@@ -389,17 +389,17 @@ internal static class ProcessProductsHandler
         // C, then B is removed.
         var idsNotInTouchedCustomPropertyValues = new TableValueParameterFilter<Guid>(customPropertiesToUpdate.Select(o => o.Value.Id).Except(touchedCustomPropertyValues));
 
-        u.DeleteEntities<CustomProperty>(idsNotInTouchedCustomPropertyValues, nameof(Jalnotec.Data.Entities.Specification.Id), DeleteOperation.WhereMatches);
+        unitOfWorkHelper.DeleteEntities<CustomProperty>(idsNotInTouchedCustomPropertyValues, nameof(Jalnotec.Data.Entities.Specification.Id), DeleteOperation.WhereMatches);
     }
 
     private static void ProcessDocuments(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var documentRepository = u.UnitOfWork.GetRepository<Document>();
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<Document>(documentRepository.GetTable(), ids, "ParentId").ToArray();
+        var documentRepository = unitOfWorkHelper.UnitOfWork.GetRepository<Document>();
+        _ = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<Document>(documentRepository.GetTable(), ids, "ParentId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -409,14 +409,14 @@ internal static class ProcessProductsHandler
     }
 
     private static void ProcessImages(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var productImageRepository = u.UnitOfWork.GetRepository<ProductImage>();
+        var productImageRepository = unitOfWorkHelper.UnitOfWork.GetRepository<ProductImage>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductImage>(productImageRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<ProductImage>(productImageRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -426,14 +426,14 @@ internal static class ProcessProductsHandler
     }
 
     private static void ProcessRelatedProducts(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var relatedProductRepository = u.UnitOfWork.GetRepository<ProductRelatedProduct>();
+        var relatedProductRepository = unitOfWorkHelper.UnitOfWork.GetRepository<ProductRelatedProduct>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<ProductRelatedProduct>(relatedProductRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<ProductRelatedProduct>(relatedProductRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -443,14 +443,14 @@ internal static class ProcessProductsHandler
     }
 
     private static void ProcessSpecifications(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var specificationRepository = u.UnitOfWork.GetRepository<Specification>();
+        var specificationRepository = unitOfWorkHelper.UnitOfWork.GetRepository<Specification>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<Specification>(specificationRepository.GetTable(), ids, "ProductId").ToArray();
+        _ = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<Specification>(specificationRepository.GetTable(), ids, "ProductId").ToArray();
 
         foreach (var item in batch.Items)
         {
@@ -460,14 +460,14 @@ internal static class ProcessProductsHandler
     }
 
     private static void ProcessTranslations(
-        UnitOfWorkHelper u,
+        UnitOfWorkHelper unitOfWorkHelper,
         ResultSetWithContextProto<ProductProto, ProductSyncContextProto> batch,
         TableValueParameterFilter<Guid> ids,
         IdMap idMap)
     {
-        var translationRepository = u.UnitOfWork.GetRepository<TranslationProperty>();
+        var translationRepository = unitOfWorkHelper.UnitOfWork.GetRepository<TranslationProperty>();
 
-        _ = ids.Count == 0 ? [] : u.GetDataWithoutRelationships<TranslationProperty>(translationRepository.GetTable(), ids, "ParentId").ToArray();
+        _ = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<TranslationProperty>(translationRepository.GetTable(), ids, "ParentId").ToArray();
 
         foreach (var item in batch.Items)
         {
