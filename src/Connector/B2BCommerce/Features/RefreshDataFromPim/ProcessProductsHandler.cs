@@ -95,13 +95,13 @@ internal static class ProcessProductsHandler
 
             var productRepository = unitOfWork.GetRepository<Product>();
 
-            var existingProductIdsAndcreatedCommerceEntityId = await pimDbDataAccess.GetExistingSyncedItems(IdMappingType.Product, batchPimIds, context.CancellationToken);
-            var idMap = new IdMap(existingProductIdsAndcreatedCommerceEntityId, IdMappingType.Product);
+            var existingMappings = await pimDbDataAccess.GetExistingSyncedItems(IdMappingType.Product, batchPimIds, context.CancellationToken);
+            var idMap = new IdMap(existingMappings, IdMappingType.Product);
 
             // The candidate commerce ids are the mapped commerce ids plus the raw PIM ids.
             // Products created by this handler take the PIM id as their own Id, so a raw PIM id
             // can already be a Product row.
-            var possibleIdsInBatch = new TableValueParameterFilter<Guid>(existingProductIdsAndcreatedCommerceEntityId.Values);
+            var possibleIdsInBatch = new TableValueParameterFilter<Guid>(existingMappings.Values);
             possibleIdsInBatch.UnionWith(batchPimIds);
 
             // This finds store products whose ErpNumber equals a product number in the batch. It
@@ -325,11 +325,11 @@ internal static class ProcessProductsHandler
     {
         var productCustomPropertyRepository = unitOfWorkHelper.UnitOfWork.GetRepository<CustomProperty>();
 
-        var queriedProducts = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<CustomProperty>(productCustomPropertyRepository.GetTable(), ids, nameof(CustomProperty.ParentId), $"{nameof(CustomProperty.ParentTable)} = 'Product'");
+        var queriedCustomProperties = ids.Count == 0 ? [] : unitOfWorkHelper.GetDataWithoutRelationships<CustomProperty>(productCustomPropertyRepository.GetTable(), ids, nameof(CustomProperty.ParentId), $"{nameof(CustomProperty.ParentTable)} = 'Product'");
 
         // Existing custom properties are keyed by (product id, property name), using the comparer
         // shown. Two rows with the same key would make ToDictionary throw.
-        var customPropertiesToUpdate = queriedProducts.ToDictionary(o => (o.ParentId, o.Name), IdWithStringComplexKeyComparer.Default);
+        var customPropertiesToUpdate = queriedCustomProperties.ToDictionary(o => (o.ParentId, o.Name), IdWithStringComplexKeyComparer.Default);
 
         var touchedCustomPropertyValues = new HashSet<Guid>();
 
@@ -342,9 +342,9 @@ internal static class ProcessProductsHandler
             var targetCommerceId = proto.Id;
             // A mapped commerce id takes priority. Without a mapping, the PIM id is used,
             // following the rule that created products keep the PIM id.
-            if (idMap.TryGetValue(proto.Id, out var pimProductId, out _))
+            if (idMap.TryGetValue(proto.Id, out var mappedCommerceId, out _))
             {
-                targetCommerceId = pimProductId;
+                targetCommerceId = mappedCommerceId;
             }
 
             foreach (var (key, mappedProperty) in proto.PropertyBag)
@@ -389,7 +389,7 @@ internal static class ProcessProductsHandler
         // C, then B is removed.
         var idsNotInTouchedCustomPropertyValues = new TableValueParameterFilter<Guid>(customPropertiesToUpdate.Select(o => o.Value.Id).Except(touchedCustomPropertyValues));
 
-        unitOfWorkHelper.DeleteEntities<CustomProperty>(idsNotInTouchedCustomPropertyValues, nameof(Jalnotec.Data.Entities.Specification.Id), DeleteOperation.WhereMatches);
+        unitOfWorkHelper.DeleteEntities<CustomProperty>(idsNotInTouchedCustomPropertyValues, nameof(CustomProperty.Id), DeleteOperation.WhereMatches);
     }
 
     private static void ProcessDocuments(
