@@ -206,7 +206,6 @@ internal static class ProcessProductsHandler
 
         foreach (var item in batch.Items)
         {
-            var pimProductId = item.Id;
             _ = idMap.TryGetValue(item.Id, out _, out _);
         }
     }
@@ -223,7 +222,6 @@ internal static class ProcessProductsHandler
 
         foreach (var item in batch.Items)
         {
-            var pimProductId = item.Id;
             _ = idMap.TryGetValue(item.Id, out _, out _);
         }
     }
@@ -403,7 +401,6 @@ internal static class ProcessProductsHandler
 
         foreach (var item in batch.Items)
         {
-            var pimProductId = item.Id;
             _ = idMap.TryGetValue(item.Id, out _, out _);
         }
     }
@@ -420,7 +417,6 @@ internal static class ProcessProductsHandler
 
         foreach (var item in batch.Items)
         {
-            var pimProductId = item.Id;
             _ = idMap.TryGetValue(item.Id, out _, out _);
         }
     }
@@ -437,7 +433,6 @@ internal static class ProcessProductsHandler
 
         foreach (var item in batch.Items)
         {
-            var pimProductId = item.Id;
             _ = idMap.TryGetValue(item.Id, out _, out _);
         }
     }
@@ -454,7 +449,6 @@ internal static class ProcessProductsHandler
 
         foreach (var item in batch.Items)
         {
-            var pimProductId = item.Id;
             _ = idMap.TryGetValue(item.Id, out _, out _);
         }
     }
@@ -471,7 +465,6 @@ internal static class ProcessProductsHandler
 
         foreach (var item in batch.Items)
         {
-            var pimProductId = item.Id;
             _ = idMap.TryGetValue(item.Id, out _, out _);
         }
     }
