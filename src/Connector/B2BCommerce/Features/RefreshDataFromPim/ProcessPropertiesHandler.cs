@@ -141,11 +141,11 @@ internal static class ProcessPropertiesHandler {
         context.Logger.Info($"Deleted {deletedAttributes} attributes.");
     }
 
-    private static async Task ProcessAttributeTypeTranslations(DataContext context, UnitOfWorkHelper h, IdMap idMap) {
-        IReadOnlyDictionary<string, (Guid LanguageId, bool IsDefault)> languages = await h.GetCommerceLanguages(context.CancellationToken);
+    private static async Task ProcessAttributeTypeTranslations(DataContext context, UnitOfWorkHelper helper, IdMap idMap) {
+        IReadOnlyDictionary<string, (Guid LanguageId, bool IsDefault)> languages = await helper.GetCommerceLanguages(context.CancellationToken);
         Dictionary<Guid, string> reverseMapped = languages.ToDictionary(o => o.Value.LanguageId, o => o.Key);
 
-        IRepository<TranslationProperty> translationRepo = h.UnitOfWork.GetRepository<TranslationProperty>();
+        IRepository<TranslationProperty> translationRepo = helper.UnitOfWork.GetRepository<TranslationProperty>();
 
         var translationsToDelete = new TableValueParameterFilter<Guid>();
         string translationParentTable = UnitOfWorkHelper.GetTableNameForEntity<AttributeType>();
@@ -211,7 +211,7 @@ internal static class ProcessPropertiesHandler {
                     continue;
                 }
 
-                TranslationProperty newTranslation = h.CreateEntity<TranslationProperty>();
+                TranslationProperty newTranslation = helper.CreateEntity<TranslationProperty>();
                 newTranslation.LanguageId = languageId;
                 newTranslation.ParentId = commerceAttributeId;
                 newTranslation.ParentTable = translationParentTable;
@@ -222,13 +222,13 @@ internal static class ProcessPropertiesHandler {
             }
         }
 
-        await h.UnitOfWork.SaveAsync(context.CancellationToken);
+        await helper.UnitOfWork.SaveAsync(context.CancellationToken);
 
         if (translationsToDelete.Count == 0 || context.RefreshJobParameters.DisableDataDeletes) {
             return;
         }
 
-        int deletedTranslations = h.DeleteEntities<TranslationProperty>(translationsToDelete, nameof(TranslationProperty.Id), DeleteOperation.WhereMatches);
+        int deletedTranslations = helper.DeleteEntities<TranslationProperty>(translationsToDelete, nameof(TranslationProperty.Id), DeleteOperation.WhereMatches);
 
         context.Logger.Info($"Deleted {deletedTranslations} attribute type translations.");
     }
@@ -296,11 +296,11 @@ internal static class ProcessPropertiesHandler {
         await ProcessAttributeValueTranslations(context, helper, attributeValueIdMap);
     }
 
-    private static async Task ProcessAttributeValueTranslations(DataContext context, UnitOfWorkHelper h, IdMap idMap) {
-        IReadOnlyDictionary<string, (Guid LanguageId, bool IsDefault)> languages = await h.GetCommerceLanguages(context.CancellationToken);
+    private static async Task ProcessAttributeValueTranslations(DataContext context, UnitOfWorkHelper helper, IdMap idMap) {
+        IReadOnlyDictionary<string, (Guid LanguageId, bool IsDefault)> languages = await helper.GetCommerceLanguages(context.CancellationToken);
         Dictionary<Guid, string> reverseMapped = languages.ToDictionary(o => o.Value.LanguageId, o => o.Key);
 
-        IRepository<TranslationProperty> translationRepo = h.UnitOfWork.GetRepository<TranslationProperty>();
+        IRepository<TranslationProperty> translationRepo = helper.UnitOfWork.GetRepository<TranslationProperty>();
 
         var translationsToDelete = new TableValueParameterFilter<Guid>();
         string translationParentTable = UnitOfWorkHelper.GetTableNameForEntity<AttributeValue>();
@@ -353,7 +353,7 @@ internal static class ProcessPropertiesHandler {
                     continue;
                 }
 
-                TranslationProperty newTranslation = h.CreateEntity<TranslationProperty>();
+                TranslationProperty newTranslation = helper.CreateEntity<TranslationProperty>();
                 newTranslation.LanguageId = languageId;
                 newTranslation.ParentId = commerceAttributeId;
                 newTranslation.ParentTable = translationParentTable;
@@ -371,7 +371,7 @@ internal static class ProcessPropertiesHandler {
             return;
         }
 
-        int deletedTranslations = h.DeleteEntities<TranslationProperty>(translationsToDelete, nameof(TranslationProperty.Id), DeleteOperation.WhereMatches);
+        int deletedTranslations = helper.DeleteEntities<TranslationProperty>(translationsToDelete, nameof(TranslationProperty.Id), DeleteOperation.WhereMatches);
 
         context.Logger.Info($"Deleted {deletedTranslations} attribute value translations.");
     }
@@ -587,9 +587,9 @@ internal static class ProcessPropertiesHandler {
     /// This stores the new mappings, merges them into the map, and registers the result in the
     /// context so later steps see the new commerce IDs.
     /// </summary>
-    private static IdMap UpdateMappings(DataContext context, IDataAccess dbAccess, IdMap map, IdMappingCollection c) {
-        dbAccess.SaveIdMappings(c);
-        IdMap updatedMap = map.CreateNewWith(c);
+    private static IdMap UpdateMappings(DataContext context, IDataAccess dbAccess, IdMap map, IdMappingCollection newMappings) {
+        dbAccess.SaveIdMappings(newMappings);
+        IdMap updatedMap = map.CreateNewWith(newMappings);
         context.SetIdMap(updatedMap);
 
         return updatedMap;
