@@ -41,7 +41,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
 				EarliestPublishedDate = GetEarliestPublishedDate(parameters),
 				DisableDataDeletes = GetBooleanParameterIsTrue(parameters, "DisableDataDeletes"),
 				PageSize = GetPageSize(integrationJob),
-				Status = GetStatus(parameters, "APPROVED"),
+				Status = GetStatus(parameters, RefreshJobParameters.ApprovedStatus),
 				EnableFeaturePreview = GetBooleanParameterIsTrue(parameters, "FeaturePreview"),
 				ForceRefresh = GetBooleanParameterIsTrue(parameters, "ForceRefresh"),
 				IntegrationJob = integration
@@ -100,11 +100,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Features.RefreshDataFromPim
 		internal static string GetStatus(Dictionary<string, IntegrationJobParameter> parameters, string defaultStatus)
 		{
 			// A missing, empty or whitespace-only Status falls back to the supplied default.
-			string status = parameters.TryGetValue("Status", out IntegrationJobParameter statusParameter) && !string.IsNullOrWhiteSpace(statusParameter.Value)
+			return parameters.TryGetValue("Status", out IntegrationJobParameter statusParameter) && !string.IsNullOrWhiteSpace(statusParameter.Value)
 				? statusParameter.Value
 				: defaultStatus;
-
-			return status;
 		}
 
 		internal static bool GetBooleanParameterIsTrue(Dictionary<string, IntegrationJobParameter> parameters, string parameterName)
