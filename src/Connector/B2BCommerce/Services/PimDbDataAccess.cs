@@ -21,7 +21,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
     {
         private readonly IEmbeddedResourceProvider embeddedResourceProvider;
         private readonly string connectionString = ConnectionStringProvider.Current.ConnectionString;
-        private readonly string dbCreationCOnnectionString = PrivateConnectionStringProvider.Current.AdminConnectionString;
+        private readonly string dbCreationConnectionString = PrivateConnectionStringProvider.Current.AdminConnectionString;
 
         public PimDbDataAccess(EmbeddedResourceProvider embeddedResourceProvider)
         {
@@ -121,7 +121,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             {
                 // Single quotes are doubled so a name such as O'Brien stays inside its string
                 // literal.
-                var productName = productIdToProductNumber.ProductName?.ToString().Replace("'", "''");
+                var productName = productIdToProductNumber.ProductName?.Replace("'", "''");
                 // IsNewMapping chooses between INSERT and UPDATE; an update for a missing row
                 // changes nothing.
                 if (productIdToProductNumber.IsNewMapping)
@@ -181,7 +181,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         /// </summary>
         private int ExecuteAdminSqlCommand(string sql)
         {
-            using var connection = new SqlConnection(this.dbCreationCOnnectionString);
+            using var connection = new SqlConnection(this.dbCreationConnectionString);
             connection.Open();
             var cmd = connection.CreateCommand();
             cmd.CommandText = sql;
