@@ -15,9 +15,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         private readonly IEmbeddedResourceProvider embeddedResourceProvider;
         private IJobLogger jobLogger = VoidJobLogger.Default;
 
-        public PimDataLookUp(EmbeddedResourceProvider _embeddedResourceProvider)
+        public PimDataLookUp(EmbeddedResourceProvider embeddedResourceProvider)
         {
-            this.embeddedResourceProvider = _embeddedResourceProvider;
+            this.embeddedResourceProvider = embeddedResourceProvider;
         }
 
         /// <summary>
@@ -36,20 +36,20 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             }
         }
 
-        public void SaveProductLookup(List<ProductLookup> objPim)
+        public void SaveProductLookup(List<ProductLookup> productLookups)
         {
             // An empty list opens no connection.
-            if (objPim.Count > 0)
+            if (productLookups.Count > 0)
             {
                 using (var connection = new SqlConnection(ConnectionStringProvider.Current.ConnectionString))
                 {
                     var cmd = new SqlCommand {CommandType = CommandType.Text, Connection = connection};
                     connection.Open();
-                    foreach (var pim in objPim)
+                    foreach (var productLookup in productLookups)
                     {
                         // The flag alone picks insert or update; an update for an id not in the
                         // table changes no row and raises no error.
-                        if (pim.IsNewMapping)
+                        if (productLookup.IsNewMapping)
                             cmd.CommandText =
                                 "INSERT INTO pimProductLookup  (pimProductId, ProductName) VALUES (@pimProductId, @productName); ";
                         else
@@ -57,8 +57,8 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                                 "Update pimProductLookup Set   ProductName = @productName WHERE pimProductId = @pimProductId; ";
 
                         // A null id or name is stored as an empty string, not a database null.
-                        cmd.Parameters.AddWithValue("@pimProductId", (object) pim.PimProductId ?? string.Empty);
-                        cmd.Parameters.AddWithValue("@productName", (object) pim.ProductName ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@pimProductId", (object) productLookup.PimProductId ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@productName", productLookup.ProductName ?? string.Empty);
                         cmd.ExecuteNonQuery();
                         // Parameters must be cleared each pass, since the same command is reused
                         // and re-adding a name would fail.
