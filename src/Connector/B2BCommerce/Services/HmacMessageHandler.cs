@@ -43,8 +43,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             // A request with no content is signed over an empty body instead of failing on null.
             var body = request.Content == null ?
                 new byte[] { } : await request.Content.ReadAsByteArrayAsync();
-            var hmacMessageBuilder = new DefaultHmacMessageBuilder();
-            return hmacMessageBuilder
+            return new DefaultHmacMessageBuilder()
                 .AddApplicationKey(this.appKey)
                 .AddTarget(request.RequestUri)
                 .AddMethod(request.Method.ToString())
