@@ -26,18 +26,18 @@ internal class ProcessAttributeValueChangeHandler
         // A null deserialization result is treated as an empty change list.
         var changeSets = PropertyValueChange.GetConsolidatedList(JsonConvert.DeserializeObject<List<PropertyValueChange>>(stringValueBagChanges) ?? []);
 
-        for (int i = changeSets.Count, j = 0; j < i; j++)
+        for (int count = changeSets.Count, index = 0; index < count; index++)
         {
-            var changeSet = changeSets[j];
+            var changeSet = changeSets[index];
 
             // Deletes match the old value case-insensitively; no match is ignored.
             if (changeSet.IsDelete)
             {
-                var eventAttributeValue = attributeType.AttributeValues.FirstOrDefault(o => o.Value.EqualsInsensitive(changeSet.OldValue));
-                if (eventAttributeValue != null)
+                var existingAttributeValue = attributeType.AttributeValues.FirstOrDefault(o => o.Value.EqualsInsensitive(changeSet.OldValue));
+                if (existingAttributeValue != null)
                 {
-                    attributeType.AttributeValues.Remove(eventAttributeValue);
-                    jalnotecPimRefreshEntityManager.DeleteEntity(eventAttributeValue);
+                    attributeType.AttributeValues.Remove(existingAttributeValue);
+                    jalnotecPimRefreshEntityManager.DeleteEntity(existingAttributeValue);
                 }
 
                 continue;
@@ -45,14 +45,14 @@ internal class ProcessAttributeValueChangeHandler
 
             if (changeSet.IsAdd)
             {
-                var eventAttributeValue = attributeType.AttributeValues.FirstOrDefault(o => o.Value.EqualsInsensitive(changeSet.NewValue));
+                var existingAttributeValue = attributeType.AttributeValues.FirstOrDefault(o => o.Value.EqualsInsensitive(changeSet.NewValue));
                 // An added value that already exists is reactivated and takes the new casing and
                 // sort order instead of becoming a duplicate.
-                if (eventAttributeValue != null)
+                if (existingAttributeValue != null)
                 {
-                    eventAttributeValue.Value = changeSet.NewValue;
-                    eventAttributeValue.SortOrder = changeSet.SortOrder;
-                    eventAttributeValue.IsActive = true;
+                    existingAttributeValue.Value = changeSet.NewValue;
+                    existingAttributeValue.SortOrder = changeSet.SortOrder;
+                    existingAttributeValue.IsActive = true;
                     continue;
                 }
 
@@ -65,14 +65,14 @@ internal class ProcessAttributeValueChangeHandler
                 continue;
             }
 
-            var realAttributeValue = attributeType.AttributeValues.FirstOrDefault(o => o.Value.EqualsInsensitive(changeSet.OldValue));
+            var oldAttributeValue = attributeType.AttributeValues.FirstOrDefault(o => o.Value.EqualsInsensitive(changeSet.OldValue));
             // When old and new differ only by case, the existing entity is renamed in place so its
             // product links stay intact.
-            if (realAttributeValue is not null && changeSet.OldValue!.EqualsIgnoreCase(changeSet.NewValue))
+            if (oldAttributeValue is not null && changeSet.OldValue!.EqualsIgnoreCase(changeSet.NewValue))
             {
                 // update in place
-                realAttributeValue.Value = changeSet.NewValue;
-                realAttributeValue.SortOrder = changeSet.SortOrder;
+                oldAttributeValue.Value = changeSet.NewValue;
+                oldAttributeValue.SortOrder = changeSet.SortOrder;
                 continue;
             }
 
@@ -91,9 +91,9 @@ internal class ProcessAttributeValueChangeHandler
 
             // Product links move to the target value before the old value is deleted, so no
             // product is left pointing at a removed entity.
-            if (realAttributeValue != null)
+            if (oldAttributeValue != null)
             {
-                var productAttributeValues = jalnotecPimRefreshEntityManager.GetProductAttributeValuesByAttributeId(realAttributeValue.Id);
+                var productAttributeValues = jalnotecPimRefreshEntityManager.GetProductAttributeValuesByAttributeId(oldAttributeValue.Id);
                 if (productAttributeValues != null)
                 {
                     foreach (var productAttributeValue in productAttributeValues)
@@ -102,8 +102,8 @@ internal class ProcessAttributeValueChangeHandler
                     }
                 }
 
-                attributeType.AttributeValues.Remove(realAttributeValue);
-                jalnotecPimRefreshEntityManager.DeleteEntity(realAttributeValue);
+                attributeType.AttributeValues.Remove(oldAttributeValue);
+                jalnotecPimRefreshEntityManager.DeleteEntity(oldAttributeValue);
             }
         }
     }
