@@ -42,12 +42,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			IJalnotecPimRefreshEntityManager jalnotecPimRefreshEntityManager,
 			IntegrationConnectorSettings integrationConnectorSettings,
 			IUnitOfWorkFactory unitOfWorkFactory,
-			IDataAccess pimProductLookup)
+			IDataAccess pimDbDataAccess)
 		{
 			this.jalnotecPimRefreshEntityManager = jalnotecPimRefreshEntityManager;
 			this.integrationConnectorSettings = integrationConnectorSettings;
 			this.unitOfWorkFactory = unitOfWorkFactory;
-			pimDbDataAccess = pimProductLookup;
+			this.pimDbDataAccess = pimDbDataAccess;
 		}
 
 		public void ProcessPropertyAuditDataSet(DataSet dataSet)
