@@ -1164,7 +1164,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 		}
 
 		// ReSharper disable once InconsistentNaming
-		private static void CreateTranslationProperty(string parentTable, string name, Guid attributeTypeId, Guid languageId, DataRow propertyTranslationRow,
+		private static void CreateTranslationProperty(string parentTable, string name, Guid parentId, Guid languageId, DataRow propertyTranslationRow,
 			List<TranslationProperty> translationProperties)
 		{
 			const string createdAndModifiedBy = "PIM";
@@ -1174,7 +1174,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			var translationProperty = new TranslationProperty
 			{
 				ParentTable = parentTable,
-				ParentId = attributeTypeId,
+				ParentId = parentId,
 				Name = name,
 				TranslatedValue = propertyTranslationRow.ParseColumnValue("Value", string.Empty),
 				LanguageId = languageId,
