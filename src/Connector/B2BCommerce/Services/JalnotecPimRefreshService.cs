@@ -1208,9 +1208,9 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			return Enumerable.Range(0, websiteIds.ToList().Count).Select(i => new KeyValuePair<Guid, string>(websiteIds[i], websiteNames[i]));
 		}
 
-		internal static readonly char[] separator = { ',' };
+		internal static readonly char[] websiteIdSeparator = { ',' };
 
-		internal static readonly char[] separatorArray = { '~' };
+		internal static readonly char[] websiteNameSeparator = { '~' };
 		internal static EnumerableRowCollection<DataRow> DataRowsForProduct(DataTable dataTable, Product product)
 		{
 			return dataTable.AsEnumerable().Where(o => product.ErpNumber.EqualsIgnoreCase(o.ParseColumnValue("ProductNumber", string.Empty)));
@@ -1222,11 +1222,11 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 		{
 			// Website ids are split on commas and parsed strictly, so a malformed Guid throws. The
 			// names use "~" as their separator instead.
-			return dataRow.ParseColumnValue("Websites", string.Empty).Split(separator, StringSplitOptions.RemoveEmptyEntries).Select(o => Guid.Parse(o)).ToArray();
+			return dataRow.ParseColumnValue("Websites", string.Empty).Split(websiteIdSeparator, StringSplitOptions.RemoveEmptyEntries).Select(o => Guid.Parse(o)).ToArray();
 		}
 		private static string[] ParseWebsiteNames(DataRow dataRow)
 		{
-			return dataRow.ParseColumnValue("WebsiteNames", string.Empty).Split(separatorArray, StringSplitOptions.RemoveEmptyEntries);
+			return dataRow.ParseColumnValue("WebsiteNames", string.Empty).Split(websiteNameSeparator, StringSplitOptions.RemoveEmptyEntries);
 		}
 		private static string GetPropertyName(DataRow productPropertyDataRow)
 		{
