@@ -1205,7 +1205,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
 		private static IEnumerable<KeyValuePair<Guid, string>> GetWebsiteKeyValuePairs(Guid[] websiteIds, string[] websiteNames)
 		{
-			return Enumerable.Range(0, websiteIds.ToList().Count).Select(i => new KeyValuePair<Guid, string>(websiteIds[i], websiteNames[i]));
+			return Enumerable.Range(0, websiteIds.Length).Select(i => new KeyValuePair<Guid, string>(websiteIds[i], websiteNames[i]));
 		}
 
 		internal static readonly char[] websiteIdSeparator = { ',' };
