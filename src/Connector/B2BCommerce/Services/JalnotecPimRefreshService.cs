@@ -928,12 +928,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
 					// The productNumbersWithPimId CANNOT be used for deleting IDs, but its the easiest way to get
 					// the number from the ID since commerce expects the .ErpNumber to be the ProductNumber
-					if (!pimLookupTable.TryGetValue(productName, out var productIdInCommerce))
+					if (!pimLookupTable.TryGetValue(productName, out _))
 					{
-						var productNameWithDifferentPimId = pimLookupTable.FirstOrDefault(o => o.Value.Equals(productIdInPim));
+						var lookupWithSamePimId = pimLookupTable.FirstOrDefault(o => o.Value.Equals(productIdInPim));
 
-						isNewMapping = productNameWithDifferentPimId.Value.Equals(Guid.Empty);
-						productNameToDelete = productNameWithDifferentPimId.Key;
+						isNewMapping = lookupWithSamePimId.Value.Equals(Guid.Empty);
+						productNameToDelete = lookupWithSamePimId.Key;
 					}
 
 					updatedPimLookupTracking.Add(new ProductLookup
