@@ -33,7 +33,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         /// Caches the natural key properties per entity type so reflection runs once per type for
         /// the life of the process.
         /// </summary>
-        private static readonly ConcurrentDictionary<Type, PropertyInfo[]> natuarlKeys = new ConcurrentDictionary<Type, PropertyInfo[]>();
+        private static readonly ConcurrentDictionary<Type, PropertyInfo[]> naturalKeyProperties = new ConcurrentDictionary<Type, PropertyInfo[]>();
 
         private static readonly string[] separator = { ":" };
 
@@ -568,10 +568,10 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         {
             var type = typeof(T);
 
-            if (!natuarlKeys.TryGetValue(type, out PropertyInfo[] properties))
+            if (!naturalKeyProperties.TryGetValue(type, out PropertyInfo[] properties))
             {
                 properties = typeof(T).NaturalKeys().ToArray();
-                natuarlKeys[type] = properties;
+                naturalKeyProperties[type] = properties;
             }
 
             for (var i = 0; i < properties.Length; i++)
