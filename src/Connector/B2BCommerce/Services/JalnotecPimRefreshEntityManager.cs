@@ -333,12 +333,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                 return brand;
             }
 
-            var contentManger = CreateContentManager<Brand>();
+            var contentManager = CreateContentManager<Brand>();
             brand = repository.Create();
 
             brand.Name = name;
             brand.UrlSegment = name;
-            brand.ContentManagerId = contentManger.Id;
+            brand.ContentManagerId = contentManager.Id;
 
             repository.InsertAsBusinessObject(brand);
 
