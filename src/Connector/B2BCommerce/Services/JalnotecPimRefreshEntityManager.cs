@@ -35,7 +35,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         /// </summary>
         private static readonly ConcurrentDictionary<Type, PropertyInfo[]> naturalKeyProperties = new ConcurrentDictionary<Type, PropertyInfo[]>();
 
-        private static readonly string[] separator = { ":" };
+        private static readonly string[] categoryPathSeparator = { ":" };
 
         private readonly IEntityDefinitionProvider entityDefinitionProvider;
 
@@ -229,23 +229,23 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         public Category GetOrCreateCategory(Guid websiteId, string categoryName, Guid pimCategoryId)
         {
             Category parent = null;
-            var categoryNamePatch = categoryName.Split(separator, StringSplitOptions.RemoveEmptyEntries);
-            for (var i = 0; i < categoryNamePatch.Length; i++)
+            var categoryNameSegments = categoryName.Split(categoryPathSeparator, StringSplitOptions.RemoveEmptyEntries);
+            for (var i = 0; i < categoryNameSegments.Length; i++)
             {
-                var name = categoryNamePatch[i];
-                var temp = parent;
+                var name = categoryNameSegments[i];
+                var parentCategory = parent;
                 Guid? parentId = parent?.Id;
                 // Only the leaf is looked up by PIM id first, so a PIM category that was renamed
                 // or moved is found and re-parented rather than duplicated.
-                if (i == categoryNamePatch.Length - 1)
+                if (i == categoryNameSegments.Length - 1)
                 {
                     // An empty PIM id (the two-argument overload) names no category, so the leaf
                     // is then looked up by name only.
                     parent = pimCategoryId == Guid.Empty ? null : GetCategory(websiteId, pimCategoryId);
                     parent ??= GetEntity<Category>(websiteId, parentId, name);
-                    if (parent != null && temp != null)
+                    if (parent != null && parentCategory != null)
                     {
-                        parent.Parent = temp;
+                        parent.Parent = parentCategory;
                     }
                 }
                 else
@@ -260,12 +260,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                     parent = CreateEntity<Category>(websiteId, parentId, name);
                     parent.UrlSegment = name;
                     parent.ShortDescription = name;
-                    parent.Parent = temp;
+                    parent.Parent = parentCategory;
                 }
 
                 // Only the leaf carries the PIM id, when one is given; intermediate levels keep
                 // theirs.
-                if (i == categoryNamePatch.Length - 1 && pimCategoryId != Guid.Empty)
+                if (i == categoryNameSegments.Length - 1 && pimCategoryId != Guid.Empty)
                 {
                     parent.PimCategoryId = pimCategoryId;
                 }
