@@ -120,24 +120,24 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
         public void SyncCollection<T>(ICollection<T> existingCollection, ICollection<T> currentCollection, bool deleteEntity)
             where T : EntityBase
         {
-            foreach (var productField in currentCollection)
+            foreach (var item in currentCollection)
             {
-                if (!existingCollection.Contains(productField))
+                if (!existingCollection.Contains(item))
                 {
-                    existingCollection.Add(productField);
+                    existingCollection.Add(item);
                 }
             }
 
             // The removals are materialized into a list first, because removing from
             // existingCollection while enumerating it would throw.
-            var remainingProductFields = existingCollection.Where(o => !currentCollection.Contains(o)).ToList();
+            var itemsToRemove = existingCollection.Where(o => !currentCollection.Contains(o)).ToList();
             var repository = UnitOfWork.GetRepository<T>();
-            foreach (var remainingProductField in remainingProductFields)
+            foreach (var itemToRemove in itemsToRemove)
             {
-                existingCollection.Remove(remainingProductField);
+                existingCollection.Remove(itemToRemove);
                 if (deleteEntity)
                 {
-                    repository.Delete(remainingProductField);
+                    repository.Delete(itemToRemove);
                 }
             }
         }
