@@ -448,29 +448,29 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             {
                 if (property.Value != null)
                 {
+                    var keyword = string.Empty;
                     var source = string.Empty;
-                    var customSource = string.Empty;
                     if (property.Value.ParentTable == "attributeType")
                     {
-                        attributeTypes.TryGetValue(property.Value.ParentId, out var newAttributeType);
-                        source = newAttributeType?.Name ?? string.Empty;
-                        customSource = Attribute;
+                        attributeTypes.TryGetValue(property.Value.ParentId, out var attributeType);
+                        keyword = attributeType?.Name ?? string.Empty;
+                        source = Attribute;
                     }
                     else
                     {
-                        attributeValues.TryGetValue(property.Value.ParentId, out var newValue);
-                        source = newValue?.Value ?? string.Empty;
-                        customSource = AttributeValue;
+                        attributeValues.TryGetValue(property.Value.ParentId, out var attributeValue);
+                        keyword = attributeValue?.Value ?? string.Empty;
+                        source = AttributeValue;
                     }
 
                     // Properties whose parent type or value no longer exists, or has an empty
                     // name, are skipped.
-                    if (!string.IsNullOrEmpty(source))
+                    if (!string.IsNullOrEmpty(keyword))
                     {
-                        var dictionaryKey = (customSource, source, property.Value.LanguageId);
+                        var dictionaryKey = (source, keyword, property.Value.LanguageId);
                         if (!translationDictionary.TryGetValue(dictionaryKey, out var foundDictionary))
                         {
-                            foundDictionary = CreateEntity<TranslationDictionary>(property.Value.LanguageId, customSource, source);
+                            foundDictionary = CreateEntity<TranslationDictionary>(property.Value.LanguageId, source, keyword);
                             translationDictionary.Add(dictionaryKey, foundDictionary);
                         }
 
