@@ -41,7 +41,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             var total = context.PimProperties.Total;
             pimDbDataAccess.EnsureCommerIdtoPimIdTableExists();
 
-            var traslationsRepository = entityManager.UnitOfWork.GetRepository<TranslationProperty>();
+            var translationsRepository = entityManager.UnitOfWork.GetRepository<TranslationProperty>();
             var propertyTypeRepository = entityManager.UnitOfWork.GetRepository<AttributeType>();
             var languageRepository = entityManager.UnitOfWork.GetRepository<Language>();
 
@@ -57,7 +57,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                 .Include(o => o.AttributeValues)
                 .ToDictionaryAsync(o => o.Id, context.CancellationToken);
 
-            var translationsTable = await traslationsRepository
+            var translationsTable = await translationsRepository
                 .GetTable()
                 .Include(o => o.Language)
                 .Where(o => o.ParentTable == Property || o.ParentTable == PropertyValue)
@@ -211,7 +211,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             entityManager.UnitOfWork.GetRepository<AttributeValue>()
                 .BatchDelete(o => !attributeValuesInBatch.Contains(o.Id), batchSize, 300);
             propertyTypeRepository.BatchDelete(o => !attributeTypesInBatch.Contains(o.Id), batchSize, 300);
-            traslationsRepository.BatchDelete(o => translationsDeleteInBatch.Contains(o.Id), batchSize, 300);
+            translationsRepository.BatchDelete(o => translationsDeleteInBatch.Contains(o.Id), batchSize, 300);
 
             await entityManager.UnitOfWork.SaveAsync(context.CancellationToken);
             stopWatch.Stop();

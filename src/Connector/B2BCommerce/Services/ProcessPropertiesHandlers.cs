@@ -259,7 +259,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			}
 
 			var total = context.PimProperties.Total;
-			var traslationsRepository = entityManager.UnitOfWork.GetRepository<TranslationProperty>();
+			var translationsRepository = entityManager.UnitOfWork.GetRepository<TranslationProperty>();
 			var attributeTypeRepository = entityManager.UnitOfWork.GetRepository<AttributeType>();
 			var languageRepository = entityManager.UnitOfWork.GetRepository<Language>();
 			var attributeTypesInBatch = new List<Guid>(context.PimProperties.Entities.Count);
@@ -274,7 +274,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
 			// Translations are keyed by parent id, name, language id and parent table, so the same
 			// name in two languages or in property and value tables stays distinct.
-			var translationsTable = await traslationsRepository.GetTable()
+			var translationsTable = await translationsRepository.GetTable()
 				.Include(o => o.Language)
 				.Where(o => o.ParentTable == Property || o.ParentTable == PropertyValue)
 				.ToDictionaryAsync(o => Tuple.Create(o.ParentId, o.Name, o.Language.Id, o.ParentTable), context.CancellationToken);
@@ -426,7 +426,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
 			// Translations of other parent tables are kept too, so only Property and PropertyValue
 			// translations not written in this run are deleted.
-			translationsDeleteInBatch.AddRange(await traslationsRepository.GetTable()
+			translationsDeleteInBatch.AddRange(await translationsRepository.GetTable()
 				.Where(o => o.ParentTable != Property && o.ParentTable != PropertyValue)
 				.Select(o => o.Id)
 				.ToListAsync(context.CancellationToken));
