@@ -98,7 +98,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                 // share an Id.
                 var bufferedValuesBatch = listPropertiesBatch
                     .SelectMany(o => o.PropertyValues)
-                    .Where(p => p.Translations.Any(U => U.Value.Value != null))
+                    .Where(p => p.Translations.Any(t => t.Value.Value != null))
                     .ToDictionary(x => x.Id);
 
                 foreach (var property in listPropertiesBatch)
@@ -314,7 +314,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             var attributeTypesFromRepo = new Dictionary<Guid, AttributeType>();
             for (int index = 0; index < batches; index++)
             {
-                var proposAttributeValueBatch = context
+                var attributePropertiesInBatch = context
                                                     .PimProperties.Entities.Values
                                                     .Where(o => o.Mappings.Any(p => p.MappedToIscField == Attribute))
                                                     .Skip(index * batchSize)
@@ -335,7 +335,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                     .Select(o => new { o.Id, o.Name })
                     .ToListAsync(context.CancellationToken);
 
-                var attributeNameList = proposAttributeValueBatch
+                var attributeNameList = attributePropertiesInBatch
                     .Select(o => new LookupIdMapping { Id = o.Id, Name = o.Name })
                     .ToList();
 

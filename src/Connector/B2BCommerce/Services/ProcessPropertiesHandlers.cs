@@ -310,7 +310,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 				// are applied to each such value of a property.
 				var attributeValuesInChunk = itemsInChunk
 					.SelectMany(o => o.PropertyValues)
-					.Where(p => p.Translations.Any(U => U.Value.Value != null))
+					.Where(p => p.Translations.Any(t => t.Value.Value != null))
 					.OfType<PropertyValueProto>()
 					.ToDictionary(x => x.Id);
 
