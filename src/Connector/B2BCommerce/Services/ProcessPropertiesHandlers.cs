@@ -86,8 +86,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 							.Select(o => o.PropertyValues.ToList().Select(p => p.Value).ToList());
 
 						namesInProtobuf = brandNames.SelectMany(namesInProto => namesInProto).ToList();
-						IEnumerable<List<LookupIdMapping>> idMappingInPro = idMappingInProtobuf;
-						idMappingFromPimDatabase = idMappingInPro.SelectMany(idMappingInPro => idMappingInPro).ToList();
+						idMappingFromPimDatabase = idMappingInProtobuf.SelectMany(idMappingInPro => idMappingInPro).ToList();
 
 						var brandTypeRepository = entityManager.UnitOfWork.GetRepository<Brand>();
 						List<Brand> brandTypes = await brandTypeRepository.GetTable()
@@ -101,7 +100,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 				// Matching is by name only: a commerce row and a source entry with the same name
 				// become one mapping, and duplicate names on either side produce one mapping per
 				// pair.
-				var test = dbIdMapping
+				var matchedMappings = dbIdMapping
 					.Join(
 						idMappingFromPimDatabase,
 						t => t.Name,
@@ -113,7 +112,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 							MappingType = idMapping.MappingType
 						});
 
-				idMappings.AddRange(test.ToList());
+				idMappings.AddRange(matchedMappings.ToList());
 			}
 
 			return idMappings;
