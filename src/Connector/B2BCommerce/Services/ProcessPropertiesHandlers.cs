@@ -236,11 +236,11 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
 			context.Logger.Info($"End Brand sync, {stopWatch.ElapsedMilliseconds} ms");
 
-			var timeout = 300;
+			var deleteBatchSize = 300;
 			// Every brand whose id was not seen in this run is deleted, including brands with no
 			// brand-mapped property at all; with zero brand properties the list is empty and all
 			// brands match.
-			brandTypeRepository.BatchDelete(o => !brandIdsInBatch.Contains(o.Id), timeout, 90);
+			brandTypeRepository.BatchDelete(o => !brandIdsInBatch.Contains(o.Id), deleteBatchSize, 90);
 			await entityManager.UnitOfWork.SaveAsync(context.CancellationToken);
 		}
 
