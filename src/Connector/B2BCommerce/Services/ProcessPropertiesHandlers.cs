@@ -450,7 +450,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			int timeout = 300;
 			var specRepository = entityManager.UnitOfWork.GetRepository<Specification>();
 
-			var propertyValues = context.PimProperties.Entities.Values
+			var specificationProperties = context.PimProperties.Entities.Values
 				.Where(o => o.Mappings.Any(p => p.MappedToIscField == Specification))
 				.ToList();
 
@@ -467,7 +467,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
 			context.Logger.Info("Start Specification delete");
 			stopWatch.Restart();
-			foreach (var item in propertyValues)
+			foreach (var item in specificationProperties)
 			{
 				var name = item.Name;
 				namesInProtoItem.Add(name);
