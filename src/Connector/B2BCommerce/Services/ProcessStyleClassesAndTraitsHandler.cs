@@ -195,13 +195,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
                         foreach (var variantTypePropertyValue in variantTypeProperty.VariantTypePropertyValues)
                         {
-                            var styleTaitValue = styleTrait.StyleTraitValues.FirstOrDefault(o => o.Id == variantTypePropertyValue.Id);
+                            var styleTraitValue = styleTrait.StyleTraitValues.FirstOrDefault(o => o.Id == variantTypePropertyValue.Id);
 
-                            if (styleTaitValue == null)
+                            if (styleTraitValue == null)
                             {
-                                styleTaitValue = entityManager.CreateEntity<StyleTraitValue>(styleTrait.Id, variantTypePropertyValue.Name);
-                                styleTaitValue.Id = variantTypePropertyValue.Id;
-                                styleTrait.StyleTraitValues.Add(styleTaitValue);
+                                styleTraitValue = entityManager.CreateEntity<StyleTraitValue>(styleTrait.Id, variantTypePropertyValue.Name);
+                                styleTraitValue.Id = variantTypePropertyValue.Id;
+                                styleTrait.StyleTraitValues.Add(styleTraitValue);
                             }
 
                             var pimPropertyValue = pimProperty.PropertyValues.FirstOrDefault(o =>
@@ -215,13 +215,13 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                                     $"Unable to locate PIM property value from variant type property {variantTypeProperty.Id}");
                             }
 
-                            styleTaitValue.SortOrder = variantTypePropertyValue.SortOrder;
-                            styleTaitValue.Value = pimPropertyValue.Value;
-                            styleTaitValue.Description = variantTypePropertyValue.SwatchDescription;
+                            styleTraitValue.SortOrder = variantTypePropertyValue.SortOrder;
+                            styleTraitValue.Value = pimPropertyValue.Value;
+                            styleTraitValue.Description = variantTypePropertyValue.SwatchDescription;
                             // Stored without the leading '#', so "#FF0000" becomes "FF0000".
-                            styleTaitValue.SwatchColorValue = variantTypePropertyValue.SwatchHexCode.TrimStart('#');
-                            styleTaitValue.SwatchImageValue = context.PimVariantTypes.Context.GetImageForId(variantTypePropertyValue.AssetId);
-                            styleTaitValue.SwatchType = variantTypePropertyValue.SwatchType.ToString();
+                            styleTraitValue.SwatchColorValue = variantTypePropertyValue.SwatchHexCode.TrimStart('#');
+                            styleTraitValue.SwatchImageValue = context.PimVariantTypes.Context.GetImageForId(variantTypePropertyValue.AssetId);
+                            styleTraitValue.SwatchType = variantTypePropertyValue.SwatchType.ToString();
                         }
                     }
 
