@@ -283,12 +283,12 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 
             foreach (var row in productRows)
             {
-                var value = context.JalnotecPimRefreshEntityManager.GetOrCreateEntity<StyleTrait>(productStyleClass.Id, row.ParseColumnValue("DisplayName", string.Empty));
+                var trait = context.JalnotecPimRefreshEntityManager.GetOrCreateEntity<StyleTrait>(productStyleClass.Id, row.ParseColumnValue("DisplayName", string.Empty));
 
-                value.Description = row.ParseColumnValue("Name", string.Empty);
-                value.SortOrder = row.ParseColumnValue("SortOrder", 0);
+                trait.Description = row.ParseColumnValue("Name", string.Empty);
+                trait.SortOrder = row.ParseColumnValue("SortOrder", 0);
 
-                traits.Add(value);
+                traits.Add(trait);
             }
 
             // The final true argument differs from the false passed for product trait values, and
