@@ -52,7 +52,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
             var batches = total.GetNumberOfBatches(batchSize);
             var stopWatch = Stopwatch.StartNew();
 
-            var commerceIdsFromRepo = await propertyTypeRepository
+            var attributeTypesFromRepo = await propertyTypeRepository
                 .GetTable()
                 .Include(o => o.AttributeValues)
                 .ToDictionaryAsync(o => o.Id, context.CancellationToken);
@@ -109,11 +109,11 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
                     // attribute type created before the mapping keeps its commerce id instead of
                     // being duplicated.
                     var pimOrCommerceId = mapping?.CommerceId ?? property.Id;
-                    if (!commerceIdsFromRepo.TryGetValue(pimOrCommerceId, out var attributeType))
+                    if (!attributeTypesFromRepo.TryGetValue(pimOrCommerceId, out var attributeType))
                     {
                         attributeType = entityManager.CreateEntity<AttributeType>(propertyName);
                         // A new attribute type takes the PIM id, so on later runs it is found in
-                        // commerceIdsFromRepo without needing a mapping.
+                        // attributeTypesFromRepo without needing a mapping.
                         attributeType.Id = property.Id;
                     }
 

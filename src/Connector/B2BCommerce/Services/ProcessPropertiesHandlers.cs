@@ -267,7 +267,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 			var batches = total.GetNumberOfBatches(batchSize);
 			var stopWatch = Stopwatch.StartNew();
 
-			var commerceIdsFromRepo = await attributeTypeRepository.GetTable()
+			var attributeTypesFromRepo = await attributeTypeRepository.GetTable()
 				.Include(o => o.AttributeValues)
 				.ToDictionaryAsync(o => o.Id, context.CancellationToken);
 
@@ -321,7 +321,7 @@ namespace Jalnotec.Pim.Connector.B2BCommerce.Services
 					idsInList.TryGetValue(item.Id, out var idMapping);
 					var pimOrCommerceId = idMapping != null ? idMapping.CommerceId : item.Id;
 
-					if (!commerceIdsFromRepo.TryGetValue(pimOrCommerceId, out var attributeType))
+					if (!attributeTypesFromRepo.TryGetValue(pimOrCommerceId, out var attributeType))
 					{
 						attributeType = entityManager.CreateEntity<AttributeType>(name);
 						attributeType.Id = item.Id;
